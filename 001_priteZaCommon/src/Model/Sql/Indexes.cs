@@ -1,12 +1,7 @@
-using Atlassian.Jira;
 using Dapper;
 using priteZaCommon.DTO.Sql;
 using Microsoft.Data.SqlClient;
-using Microsoft.SqlServer.Assessment;
-using Microsoft.SqlServer.Management.Common;
 using priteZaCommon.Controls.Chart;
-using priteZaCommon.DTO.DataCollectors;
-using priteZaCommon.DTO.EventData;
 using NLog;
 using System;
 using System.Collections.Concurrent;

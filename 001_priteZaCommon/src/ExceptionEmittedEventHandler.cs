@@ -1,0 +1,4 @@
+namespace priteZaCommon
+{
+    public delegate void ExceptionEmittedEventHandler(object sender, ExceptionEmittedEventArgs e);
+}

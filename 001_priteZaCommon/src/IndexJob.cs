@@ -1,0 +1,9 @@
+namespace priteZaCommon
+{
+    /// <summary>
+    /// A saved index maintenance job.
+    /// </summary>
+    public class IndexJob
+    {
+    }
+}

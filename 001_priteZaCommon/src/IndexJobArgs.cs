@@ -1,0 +1,9 @@
+using System;
+
+namespace priteZaCommon
+{
+    public class IndexJobArgs : EventArgs
+    {
+        public IndexJob Job { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace priteZaCommon
+{
+    public class TotalIndexesArgs : EventArgs
+    {
+    }
+}
