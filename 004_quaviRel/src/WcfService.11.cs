@@ -89,34 +89,6 @@ namespace quaviRel
         }
 
         /// <summary>
-        /// Runs the health checks of one Azure database synchronously and returns their list. On
-        /// failure the exception is processed but not logged here, and an empty list is returned.
-        /// </summary>
-        [OperationBehavior]
-        public List<HealthCheck> RequestAzureDbHealthChecks(string server, string dbName)
-        {
-            UseageWcf.AddFeatureUse(Helper.GetCurrentMethod());
-            var hcs = new List<HealthCheck>();
-
-            Console.WriteLine($"returning UseageWcf.AddFeatureUse(GetCurrentMethod()); for {server}");
-            try
-            {
-                var dbVm = GetAzureDbVm(server, dbName);
-                var tvi = (AzureDbHealthCheckVM) TVIHelper.GetTVIChildVm(dbVm, "AzureDbHealthCheckVM");
-                // The refresh must run before ListDbHealthChecks is read, so the list holds the
-                // results of this call.
-                tvi.RefreshHealthChecks();
-                hcs = tvi.ListDbHealthChecks;
-            }
-            catch (Exception e)
-            {
-                ProcessException(e);
-            }
-
-            return hcs;
-        }
-
-        /// <summary>
         /// Returns the resource history of an Azure elastic pool over the given number of days.
         /// Errors are only logged, and an empty list is returned.
         /// </summary>

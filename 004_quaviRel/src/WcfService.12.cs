@@ -488,22 +488,6 @@ namespace quaviRel
             }
         }
 
-        public List<WaitTotal> GetTotalWaits(string server)
-        {
-            try
-            {
-                var smoVm = GetSqlServerVm(server);
-                if (smoVm != null)
-                    return smoVm.ServerModel.ListTotalWaits;
-            }
-            catch (Exception ex)
-            {
-                logger.Error(ex);
-            }
-            // An unknown server or a failure returns an empty list rather than null.
-            return new List<WaitTotal>();
-        }
-
         public async Task<List<MySqlStatementAnalysis>> GetMySqlServerStatementAnalysis(string server)
         {
             try

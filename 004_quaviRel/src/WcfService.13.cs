@@ -185,6 +185,7 @@ namespace quaviRel
            return new List<MySqlDeadlock>();
        }
 
+       [OperationBehavior]
        public async Task<ServersMeta> RequestServers()
        {
            try

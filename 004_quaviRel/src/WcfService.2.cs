@@ -23,9 +23,6 @@ using System.Xml.Linq;
 
 namespace quaviRel
 {
-    [ServiceKnownType(typeof(Microsoft.Data.SqlClient.SqlException))]
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
-    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public partial class WcfService : IWcfService, IDisposable
     {
         public void AzureServerRefreshed(AzureServerRegeristeredEventArgs args)
@@ -386,7 +383,7 @@ namespace quaviRel
                         if (commObj.State == CommunicationState.Opened)
                         {
                             logger.Info("Broadcasting MySql STOP: " + instanceName);
-                            sub.ServerRefreshCallBack.OnPgServerStopped(instanceName, DateTime.Now);
+                            sub.ServerRefreshCallBack.OnMySqlServerStopped(instanceName, DateTime.Now);
                         }
                         else
                         {

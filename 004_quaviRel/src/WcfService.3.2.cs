@@ -533,66 +533,6 @@ namespace quaviRel
         #endregion
 
         #region Deal with SQL Servers meta data XML file
-        [OperationBehavior]
-        public Task<ServersMeta> RequestServers()
-        {
-            // The reads are synchronous and are moved to a pool thread so the operation can be
-            // returned as a Task.
-            return Task<ServersMeta>.Factory.StartNew(() =>
-            {
-                UseageWcf.AddFeatureUse("RequestServers");
-                Console.WriteLine("RequestServers() ServersXmlFile");
-                logger.Info("RequestServers() ServersXmlFile");
-                var servers = new ServersMeta();
-                // The lock is taken on the shared document instance, so saves and reads that lock
-                // the same object cannot interleave with this read.
-                lock (_winService.ServersXmlFile)
-                {
-                    servers.ServersXMLFile = _winService.ServersXmlFile;
-                    if (_winService.ServersXmlFile == null)
-                    {
-                        // First time. Write empty servers list file. Should prompt user creation
-                        _winService.SaveServersXmlFile();
-                    }
-                    else
-                    {
-                        servers.AutoRefreshStartTime = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "AutoRefreshStartTime", "");
-                        servers.AutoRefreshEndTime = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "AutoRefreshEndTime", "");
-                        // Boolean settings count as true only when the text equals "TRUE" ignoring
-                        // case. Any other text is false, and the default is used when the
-                        // attribute is absent.
-                        servers.CheckForProductUpdate = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "CheckForProductUpdate", "true").ToUpper() == "TRUE";
-                        servers.CheckForSchemaChanges = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "CheckForSchemaChanges", "true").ToUpper() == "TRUE";
-                        servers.SchemaChangeIntervalHrs = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SchemaChangeIntervalHrs", "2");
-
-                        servers.RestartServiceAutomatically = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "RestartServiceAutomatically", "true").ToUpper() == "TRUE";
-                        servers.RestartServiceTime = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "RestartServiceTime", "");
-
-                        servers.SenderEmail = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SenderEmail", "");
-                        servers.AlertEmail = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "AlertEmail", "");
-                        servers.SenderDisplayName = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SenderDisplayName", "");
-                        servers.SmtpServer = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SmtpServer", "");
-                        servers.SmtpPort = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SmtpPort", "25");
-                        servers.EmailRetryCount = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "EmailRetryCount", "3");
-                        servers.EmailRetryDelayMinutes = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "EmailRetryDelayMinutes", "1");
-                        servers.SmtpUserName = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SmtpUserName", "");
-                        servers.SmtpPassword = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SmtpPassword", "");
-                        servers.SmtpStartTls = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "SmtpStartTls", "true").ToUpper() == "TRUE";
-                        servers.AlertResendFrequency = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "AlertResendFrequency", "0");
-                        servers.WinUiStartMinimized = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "WinUiStartMinimized", "true").ToUpper() == "TRUE";
-
-                        servers.UiFontFamily = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "UiFontFamily", "Verdana");
-                        servers.UiIsDarkMode = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "UiIsDarkMode", "false").ToUpper() == "TRUE";
-                        // double.Parse uses the current culture and throws on non-numeric text.
-                        // That faults the returned task instead of falling back to 9.
-                        servers.UiFontSize = double.Parse(Helper.TryReadServersAttribute(_winService.ServersXmlFile, "UiFontSize", "9"));
-                        servers.MaintWindowDailyStartTime = Helper.TryReadServersAttribute(_winService.ServersXmlFile, "MaintWindowDailyStartTime", "");
-                    }
-                }
-
-                return servers;
-            });
-        }
 
         [OperationBehavior]
         public void SaveServers(ServersMeta servers)

@@ -73,9 +73,7 @@ namespace quaviRel
                 x.JiraAutoComplete = bool.Parse(_config.AppSettings.Settings["JiraAutoComplete"].Value);
                 x.TeamsMajorAlertWebHookUrl = _config.AppSettings.Settings["TeamsMajorAlertWebHookUrl"].Value;
                 x.TeamsMinorAlertWebHookUrl = _config.AppSettings.Settings["TeamsMinorAlertWebHookUrl"].Value;
-                int y = 1000;
-                Int32.TryParse(null, out y);
-                x.DefaultExEventSlowThresholdMs = y;
+                x.DefaultExEventSlowThresholdMs = int.TryParse(_config.AppSettings.Settings["DefaultExEventSlowThresholdMs"]?.Value, out var wcfThr) ? wcfThr : 1000;
                 x.RequireExplicitGroupMembership = bool.Parse(_config.AppSettings.Settings["RequireExplicitGroupMembership"].Value);
                 if (_config.AppSettings.Settings["AWSKey"] != null)
                 {

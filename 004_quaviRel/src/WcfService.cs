@@ -224,7 +224,7 @@ namespace quaviRel
             string svrName = args.SqlServerVm.Name;
             try
             {
-                LogManager.Flush();
+                NLog.LogManager.Flush();
                 long bef = GC.GetTotalMemory(false);
                 SqlServerStatusResponse response = GenerateSqlServerStatusResponse(svrName);
                 // The timer thread reads these dictionaries, so the add-or-replace must be done
