@@ -79,6 +79,7 @@ namespace quaviRel
 				logger.Error(ex);
 			}
 			return new List<Deadlock>();
+		}
 
 		public async Task<List<PgSettings>> GetPgSettingsAsync(string server)
 		{
