@@ -341,7 +341,11 @@ namespace quaviRel
                 _winService.AzureDbVmRefreshStopped += AzureDbStopped;
                 _winService.AzureDbVmRefreshStarted += AzureDbStarted;
                 _winService.PgServerVmRefreshed += PgServerRefreshed;
+                _winService.PgServerVmRefreshStopped += PgServerStopped;
+                _winService.PgServerVmRefreshStarted += PgServerStarted;
                 _winService.MySqlServerVmRefreshed += MySqlServerRefreshed;
+                _winService.MySqlServerVmRefreshStopped += MySqlServerStopped;
+                _winService.MySqlServerVmRefreshStarted += MySqlServerStarted;
                 _winService.ExEventRaised += ExEvents_ExEventRaised;
 
                 _indexManager.OnGotDbSchema += IndexManager_OnGotDbSchema;

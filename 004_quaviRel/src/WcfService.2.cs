@@ -804,7 +804,7 @@ namespace quaviRel
                         string msg = "Error adding new sql server after it was connected to OK\n" + e;
                         logger.Error(msg);
                         ProcessException(e, msg);
-                        return err;
+                        return msg;
                     }
                 }
                 else

@@ -92,7 +92,7 @@ namespace quaviRel
 
                         // The new GUID is used only for the file entry. The view model is
                         // identified by its server name.
-                        _winService.AddServerToFile(serverName, stringGuid, userName, passWord, InstanceType.AzureSqlServer, DefaultRefreshInterval);
+                        serverVm.ServerElement = _winService.AddServerToFile(serverName, stringGuid, userName, passWord, InstanceType.AzureSqlServer, DefaultRefreshInterval);
 
                         // Attach event handlers
                         serverVm.DataRefreshed += _winService.HandleMonitoredAzureServerVmRefresh;
@@ -202,7 +202,7 @@ namespace quaviRel
                             passWord = Helper.ProtectPw(passWord, k1, k2);
                         }
 
-                        _winService.AddServerToFile(serverName, stringGuid, userName, passWord, InstanceType.PostgreSql, DefaultRefreshInterval);
+                        serverVm.ServerElement = _winService.AddServerToFile(serverName, stringGuid, userName, passWord, InstanceType.PostgreSql, DefaultRefreshInterval);
 
                         // Attach event handlers
                         serverVm.DataRefreshed += _winService.HandleMonitoredPgServerVmRefresh;
@@ -290,7 +290,7 @@ namespace quaviRel
                             passWord = Helper.ProtectPw(passWord, k1, k2);
                         }
 
-                        _winService.AddServerToFile(serverName, stringGuid, userName, passWord, InstanceType.MySql, DefaultRefreshInterval);
+                        serverVm.ServerElement = _winService.AddServerToFile(serverName, stringGuid, userName, passWord, InstanceType.MySql, DefaultRefreshInterval);
 
                         // Attach event handlers
                         serverVm.DataRefreshed += _winService.HandleMonitoredMySqlServerVmRefresh;

@@ -428,6 +428,8 @@ namespace quaviRel
                                             InsertNewServerIntoList(pgServerVm);
 
                                             pgServerVm.DataRefreshed += HandleMonitoredPgServerVmRefresh;
+                                            pgServerVm.RefreshStopped += HandleMonitoredPgServerVmRefreshStopped;
+                                            pgServerVm.RefreshStarted += HandleMonitoredPgServerVmRefreshStarted;
 
 
                                             if (!pgServerVm.IsStoppedByUser)
@@ -512,6 +514,8 @@ namespace quaviRel
 
                                             InsertNewServerIntoList(mySqlServerVm);
                                             mySqlServerVm.DataRefreshed += HandleMonitoredMySqlServerVmRefresh;
+                                            mySqlServerVm.RefreshStopped += HandleMonitoredMySqlServerVmRefreshStopped;
+                                            mySqlServerVm.RefreshStarted += HandleMonitoredMySqlServerVmRefreshStarted;
 
                                             if (!mySqlServerVm.IsStoppedByUser)
                                                 Task.Run(async () =>
@@ -831,12 +835,12 @@ namespace quaviRel
 
         public void HandleMonitoredMySqlServerVmRefreshStopped(object sender, EventArgs e)
         {
-            PgServerVmRefreshStopped?.Invoke(new PgServerRegeristeredEventArgs { PgServerVm = (PgServerVm)sender });
+            MySqlServerVmRefreshStopped?.Invoke(new MySqlServerRegeristeredEventArgs { MySqlServerVm = (MySqlServerVm)sender });
         }
 
         public void HandleMonitoredMySqlServerVmRefreshStarted(object sender, EventArgs e)
         {
-            PgServerVmRefreshStarted?.Invoke(new PgServerRegeristeredEventArgs { PgServerVm = (PgServerVm)sender });
+            MySqlServerVmRefreshStarted?.Invoke(new MySqlServerRegeristeredEventArgs { MySqlServerVm = (MySqlServerVm)sender });
         }
 
 
