@@ -1,0 +1,9 @@
+namespace priteZaCommon.DTO.MySql
+{
+    /// <summary>
+    /// One row of the server's global status variables (SHOW GLOBAL STATUS).
+    /// </summary>
+    public class MySqlStatusVariable
+    {
+    }
+}
