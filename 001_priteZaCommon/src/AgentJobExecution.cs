@@ -1,0 +1,9 @@
+namespace priteZaCommon
+{
+    /// <summary>
+    /// One run of a SQL Server Agent job.
+    /// </summary>
+    public class AgentJobExecution
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace priteZaCommon.DTO.Sql
+{
+    /// <summary>
+    /// One database of an Always On availability group.
+    /// </summary>
+    public class AlwaysOnDatabase
+    {
+    }
+}

@@ -1,0 +1,37 @@
+namespace priteZaCommon
+{
+    /// <summary>
+    /// The perfmon disk counters of one logical or physical drive of a server machine. Free space
+    /// and idle time are filled for logical drives only.
+    /// </summary>
+    public class DriveCounters
+    {
+        public DriveCounters()
+        {
+        }
+
+        public DriveCounters(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; set; }
+        public double AvgDiskBytesRead { get; set; }
+        public double AvgDiskBytesWrite { get; set; }
+        public double AvgDiskQueueLength { get; set; }
+        public double AvgDiskSecRead { get; set; }
+        public double AvgDiskSecWrite { get; set; }
+        public double CurrentDiskQueueLength { get; set; }
+        public double DiskBytesReadSec { get; set; }
+        public double DiskBytesWriteSec { get; set; }
+        public double DiskReadsSec { get; set; }
+        public double DiskTransfersSec { get; set; }
+        public double DiskWritesSec { get; set; }
+        public double PcDiskReadTime { get; set; }
+        public double PcDiskTime { get; set; }
+        public double PcDiskWriteTime { get; set; }
+        public double PcFreeSpace { get; set; }
+        public double FreeMegabytes { get; set; }
+        public double PcIdleTime { get; set; }
+    }
+}
