@@ -9,6 +9,7 @@ using priteZaCommon.DTO.Pg;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.MySql;
+using priteZaCommon.Model.MySql.Dapper.SysViews;
 using priteZaCommon.Model.MySql.MySqlServer;
 using priteZaCommon.Model.Pg.PgServer;
 using priteZaCommon.Model.Sql;

@@ -1,4 +1,3 @@
-using quaviRel.Objects;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Data;
 using priteZaCommon;
-using priteZaCommon.Interfaces;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Model.Sql.SqlServer;
 using priteZaCommon.Vm.Sql;
 using priteZaCommon.Vm.MySql;
 using Microsoft.Data.SqlClient;
@@ -20,12 +18,7 @@ using priteZaCommon.DTO;
 using priteZaCommon.DTO.MySql;
 using priteZaCommon.Model.Pg.PgServer;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Model.Sql.SqlServer.LogStuff;
-using priteZaCommon.Vm.AzureSql;
-using priteZaCommon.Vm.MySql.Dapper;
 using priteZaCommon.Model.MySql.Dapper;
-using priteZaCommon.Models.Sql;
-using priteZaCommon.Vm.Sql.SqlLog;
 
 namespace quaviRel
 {

@@ -26,7 +26,6 @@ using priteZaCommon.Vm.MySql;
 using priteZaCommon.DTO.MySql;
 using priteZaCommon.Model.Pg;
 using priteZaCommon.Model.MySql;
-using priteZaCommon.Model.Sql.QStore;
 using System.Configuration;
 using System.IO;
 

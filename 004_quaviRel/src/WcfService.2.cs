@@ -1,5 +1,4 @@
 using priteZaCommon;
-using priteZaCommon.BusinessLogic;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.MySql;
 using priteZaCommon.DTO.Pg;

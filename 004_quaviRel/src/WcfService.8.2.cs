@@ -1,9 +1,7 @@
 using priteZaCommon;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.DTO.Azure;
 using priteZaCommon.Helpers;
-using priteZaCommon.Services;
 using priteZaCommon.Vm;
 using System;
 using System.Collections.Generic;
@@ -15,11 +13,9 @@ using System.Threading.Tasks;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.DataContracts;
 using System.ServiceModel;
-using priteZaCommon.DTO.TableAudit;
 using priteZaCommon.Vm.Sql;
 using Microsoft.Data.SqlClient;
 using priteZaCommon.Vm.Azure;
-using priteZaCommon.DTO.Sql.Queries;
 using Buffer = priteZaCommon.DTO.Sql.Buffer;
 
 namespace quaviRel

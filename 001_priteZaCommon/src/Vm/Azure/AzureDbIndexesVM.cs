@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
+using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Azure;
 using priteZaCommon.Model.Sql;
 
@@ -21,7 +23,7 @@ namespace priteZaCommon.Vm.Azure
         /// <summary>
         /// Reads the missing indexes into Indexes.ListMissing.
         /// </summary>
-        public Task RefreshMissing()
+        public Task<List<IndexMissing>> RefreshMissing()
         {
             throw new NotImplementedException();
         }
@@ -29,7 +31,7 @@ namespace priteZaCommon.Vm.Azure
         /// <summary>
         /// Reads the unused indexes into Indexes.ListUnused.
         /// </summary>
-        public Task RefreshUnused()
+        public Task<List<IndexUnused>> RefreshUnused()
         {
             throw new NotImplementedException();
         }
