@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.DTO.Pg;
+
+namespace priteZaCommon
+{
+    /// <summary>
+    /// A server's logged history over the requested period: every session seen in every
+    /// sample. PgHistory and MySqlHistory add their servers' query lists.
+    /// </summary>
+    [KnownType(typeof(PgHistory))]
+    [KnownType(typeof(MySqlHistory))]
+    public class HistoryDataBase
+    {
+        public HistoryDataBase()
+        {
+            ListAllConnections = new List<HistoryConnection>();
+        }
+
+        public HistoryDataBase(string instanceName) : this()
+        {
+            InstanceName = instanceName;
+        }
+
+        public string InstanceName { get; set; }
+        public List<HistoryConnection> ListAllConnections { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace priteZaCommon
+{
+    /// <summary>
+    /// Copies values between objects by their public properties.
+    /// </summary>
+    public static class Reflection
+    {
+        /// <summary>
+        /// Sets each public writable property of destination to the value of the same property
+        /// of source.
+        /// </summary>
+        public static void CopyProperties<T>(T source, T destination)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
