@@ -18,7 +18,7 @@ namespace elbeRiaWebsite.Hubs
 {
     public class SamplingHub : Hub
     {
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         private string _serviceUserRole;
         private string _serviceUserPWord;
         private string _serviceIp;

@@ -39,7 +39,7 @@ namespace quaviRel
         public int IndividualLogMaxSizeMb;
         public int LogExePlanThresholdSeconds;
         public int TotalLogsMaxSizeMb;
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
         public static string Licensee;
         public static string InstallationId;
         public string ValidationServiceProxy;
@@ -515,7 +515,7 @@ namespace quaviRel
                 GenerateUsageStats();
                 string message = GenerateUsageMessage();
 
-                FileTarget t = (FileTarget)LogManager.Configuration.FindTargetByName("ErrorLogCurrentExecution");
+                FileTarget t = (FileTarget)NLog.LogManager.Configuration.FindTargetByName("ErrorLogCurrentExecution");
                 Console.WriteLine(t.ToString());
                 // The evaluated NLog file name can still carry single quotes, which are stripped
                 // before the path is checked and opened.

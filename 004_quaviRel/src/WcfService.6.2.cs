@@ -17,6 +17,7 @@ using priteZaCommon.Vm;
 using priteZaCommon.Vm.Azure;
 using priteZaCommon.Vm.MySql;
 using priteZaCommon.Vm.Pg;
+using priteZaCommon.Vm.Sql;
 using NLog;
 
 namespace quaviRel

@@ -83,7 +83,7 @@ namespace quaviRel
                     foreach (var azureDb in azureServer.ChildAzureDbs) azureServerStatusResponse.ChildDbNames.Add(azureDb.Name);
 
                     // 4.3.2 Alert frequency on the clients only
-                    azureServerStatusResponse.RefreshInterval = int.Parse(azureServerVM.RefreshIntervalSecs);
+                    azureServerStatusResponse.RefreshInterval = azureServerVM.RefreshIntervalSecs;
 
                     // 4.1.5
                     var waits2 = new List<Wait>();

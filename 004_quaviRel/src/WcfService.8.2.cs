@@ -701,11 +701,11 @@ namespace quaviRel
             try
             {
                 // load from xml file in AppData if exists
-                if (File.Exists(file))
+                if (System.IO.File.Exists(file))
                 {
                     // The text is returned as stored, with no XML parsing. A hand-edited invalid
                     // file reaches the client unchanged.
-                    ret = File.ReadAllText(file);
+                    ret = System.IO.File.ReadAllText(file);
                 }
             }
             catch (Exception ex)

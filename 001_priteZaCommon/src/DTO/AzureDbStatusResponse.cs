@@ -9,14 +9,12 @@ namespace priteZaCommon.DTO
     /// The state of one monitored Azure SQL database, as the service last built it and sends it to
     /// the clients.
     /// </summary>
-    public class AzureDbStatusResponse
+    public class AzureDbStatusResponse : ServerResponse
     {
         public string ServerName { get; set; }
         public string DbName { get; set; }
-        public string DisplayName { get; set; }
         public string UserName { get; set; }
         public bool ServerFound { get; set; }
-        public bool IsConnected { get; set; }
         public bool IsLicensed { get; set; }
         public string SqlConnectionErrorMessage { get; set; }
 

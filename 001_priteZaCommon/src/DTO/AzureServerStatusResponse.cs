@@ -5,14 +5,10 @@ namespace priteZaCommon.DTO
     /// <summary>
     /// The state of one monitored Azure SQL logical server, as the service last built it.
     /// </summary>
-    public class AzureServerStatusResponse : IServerResponse
+    public class AzureServerStatusResponse : ServerResponse
     {
-        public string Name { get; set; }
-        public string DisplayName { get; set; }
         public string UserName { get; set; }
-        public string ServerGroupName { get; set; }
         public bool ServerFound { get; set; }
-        public bool IsConnected { get; set; }
         public bool IsLicensed { get; set; }
         public string ErrorMessage { get; set; }
         public string ErrorMessageShort { get; set; }

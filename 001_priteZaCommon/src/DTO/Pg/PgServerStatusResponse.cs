@@ -14,14 +14,11 @@ namespace priteZaCommon.DTO.Pg
     {
         public bool ServerFound { get; set; }
         public bool IsLicensed { get; set; }
-        public string Name { get; set; }
-        public string DisplayName { get; set; }
 
         /// <summary>
         /// The account the service runs under.
         /// </summary>
         public string UserName { get; set; }
-        public bool IsConnected { get; set; }
         public int RefreshInterval { get; set; }
         public string ErrorMessage { get; set; }
         public string SqlConnectionErrorMessage { get; set; }

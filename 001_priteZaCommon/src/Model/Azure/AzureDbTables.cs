@@ -1,5 +1,6 @@
 using System;
-using System.Data;
+using System.Collections.Generic;
+using priteZaCommon.DTO.Sql;
 using System.Threading.Tasks;
 
 namespace priteZaCommon.Model.Azure
@@ -16,10 +17,10 @@ namespace priteZaCommon.Model.Azure
             _azureDb = azureDb;
         }
 
-        public DataTable TableList { get; set; }
-        public double TablesTotalSize { get; set; }
-        public DataTable PartitionList { get; set; }
-        public DataTable TableSchemas { get; set; }
+        public List<DbTable> TableList { get; set; }
+        public decimal TablesTotalSize { get; set; }
+        public List<DbTablePartition> PartitionList { get; set; }
+        public List<string> TableSchemas { get; set; }
 
         /// <summary>
         /// Reads the lists again; returns null on success, otherwise the error text.

@@ -1,4 +1,6 @@
-namespace priteZaCommon.Vm
+using priteZaCommon.Vm;
+
+namespace priteZaCommon
 {
     /// <summary>
     /// A monitored server or database that the service connects, samples, stops, starts and
