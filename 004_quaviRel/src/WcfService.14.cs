@@ -273,8 +273,9 @@ namespace quaviRel
 
                         // Saving happens only if every default above was applied without an
                         // exception. An IOException here is logged, and the in-memory values are
-                        // still used for this run.
-                        _config.Save(ConfigurationSaveMode.Modified);
+                        // still used for this run. Full, because Mono writes an empty file
+                        // when saving Modified with nothing modified.
+                        _config.Save(ConfigurationSaveMode.Full);
 
                     }
                     catch (IOException ex)
