@@ -2,7 +2,8 @@ namespace priteZaCommon
 {
     /// <summary>
     /// The kind of a monitored server. The parts of the program spell the kinds in several ways;
-    /// each kind has one value and the other spellings are aliases of it.
+    /// each kind has one value and the other spellings are aliases of it. AzureDatabase names the
+    /// kind of an Azure server's entry in conf.xml (WindowsService loads Azure servers by it).
     /// </summary>
     public enum InstanceType
     {
@@ -15,6 +16,7 @@ namespace priteZaCommon
         AzureSqlServer = 1,
         Azure = AzureSqlServer,
         AzureServer = AzureSqlServer,
+        AzureDatabase = AzureSqlServer,
 
         AzureSqlDatabase = 2,
         AzureSql = AzureSqlDatabase,
@@ -22,7 +24,6 @@ namespace priteZaCommon
         AzureDb = AzureSqlDatabase,
         AzureDB = AzureSqlDatabase,
         AzureDbSQL = AzureSqlDatabase,
-        AzureDatabase = AzureSqlDatabase,
         AzureElasticDb = AzureSqlDatabase,
 
         PostgreSql = 3,
