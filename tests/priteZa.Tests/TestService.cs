@@ -1,0 +1,49 @@
+using System.Configuration;
+using System.IO;
+using quaviRel;
+
+namespace priteZa.Tests
+{
+    /// <summary>
+    /// Builds the service in-process as Host does once its licence check has given a connection
+    /// count: a fresh data folder holding the settings copied from the template, then
+    /// new WcfService(connections).
+    /// </summary>
+    public static class TestService
+    {
+        static TestService()
+        {
+            if (System.Reflection.Assembly.GetEntryAssembly() == null)
+                System.AppDomain.CurrentDomain.ExecuteAssembly(typeof(TestService).Assembly.Location);
+        }
+
+        public static string ConfigPath => Path.Combine(TestPaths.DataFolder, "elbeRia.exe.config");
+
+        /// <summary>
+        /// Empties the data folder (keeping the links that datafolder.sh made), copies the
+        /// settings template and applies the given settings to it.
+        /// </summary>
+        public static void ResetDataFolder(params string[] keyValues)
+        {
+            var data = new DirectoryInfo(TestPaths.DataFolder);
+            foreach (var file in data.GetFiles())
+                if (file.Name != "ElbeRia.exe.config")
+                    file.Delete();
+            foreach (var dir in data.GetDirectories())
+                dir.Delete(true);
+            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "template", "elbeRia.exe.config"), ConfigPath);
+            if (keyValues.Length == 0)
+                return;
+            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = ConfigPath }, ConfigurationUserLevel.None);
+            for (int i = 0; i < keyValues.Length; i += 2)
+                config.AppSettings.Settings[keyValues[i]].Value = keyValues[i + 1];
+            config.Save(ConfigurationSaveMode.Full);
+        }
+
+        public static WcfService Start(int connections, params string[] keyValues)
+        {
+            ResetDataFolder(keyValues);
+            return new WcfService(connections);
+        }
+    }
+}
