@@ -1,3 +1,5 @@
+using System;
+
 namespace priteZaCommon
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace priteZaCommon
     /// </summary>
     public class ActiveAgentJob
     {
+        public Guid JobId { get; set; }
+        public string JobName { get; set; }
+        public DateTime StartTime { get; set; }
+        public int? CurrentStepId { get; set; }
+        public string CurrentStepName { get; set; }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace priteZaCommon
 {
     /// <summary>
@@ -5,5 +8,13 @@ namespace priteZaCommon
     /// </summary>
     public class AgentJobExecution
     {
+        public Guid JobId { get; set; }
+        public string JobName { get; set; }
+        public int InstanceId { get; set; }
+        public DateTime RunDateTime { get; set; }
+        public int DurationSeconds { get; set; }
+        public int RunStatus { get; set; }
+        public string Message { get; set; }
+        public List<AgentJobStep> Steps { get; set; } = new List<AgentJobStep>();
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace priteZaCommon
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace priteZaCommon
     /// </summary>
     public class AgentJobScheduledExecution
     {
+        public Guid JobId { get; set; }
+        public string JobName { get; set; }
+        public string ScheduleName { get; set; }
+        public bool Enabled { get; set; }
+        public DateTime? NextRunDateTime { get; set; }
     }
 }

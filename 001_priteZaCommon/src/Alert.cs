@@ -1,4 +1,5 @@
 using System;
+using priteZaCommon.DTO;
 
 namespace priteZaCommon
 {
@@ -6,12 +7,8 @@ namespace priteZaCommon
     /// An alert raised by a trigger on one monitored server, as shown to clients and kept in the
     /// alert history.
     /// </summary>
-    public class Alert
+    public class Alert : AlertDto
     {
-        public string UniqueId { get; set; }
-        public string Instance { get; set; }
         public DateTime StartedTime { get; set; }
-        public string Description { get; set; }
-        public string Comment { get; set; }
     }
 }

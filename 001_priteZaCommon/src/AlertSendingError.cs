@@ -1,3 +1,5 @@
+using System;
+
 namespace priteZaCommon
 {
     /// <summary>
@@ -5,5 +7,13 @@ namespace priteZaCommon
     /// </summary>
     public class AlertSendingError
     {
+        public DateTime Time { get; set; }
+        public string AlertName { get; set; }
+
+        /// <summary>
+        /// How the alert was being sent: Email, SendGrid, Teams or Jira.
+        /// </summary>
+        public string Method { get; set; }
+        public string Error { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using priteZaCommon.Model;
 
 namespace priteZaCommon
@@ -22,8 +23,23 @@ namespace priteZaCommon
 
         internal Server Owner { get; private set; }
 
+        /// <summary>
+        /// True for the database-scoped sessions of an Azure database; false for a server's.
+        /// </summary>
+        public bool IsDatabaseScoped { get; set; }
+
         public List<ExEventSession> ExSessionsCollection { get; set; }
 
+        /// <summary>
+        /// The readers of the connected sessions, by session name.
+        /// </summary>
+        internal Dictionary<string, CancellationTokenSource> Readers { get; } = new Dictionary<string, CancellationTokenSource>();
+
         public event ExEventRaisedEventHandler ExEventRaised;
+
+        internal void Raise(ExEvent exEvent)
+        {
+            ExEventRaised?.Invoke(exEvent);
+        }
     }
 }

@@ -1,9 +1,13 @@
 namespace priteZaCommon
 {
     /// <summary>
-    /// One event captured by an extended events session.
+    /// One event an extended events session captures, with its predicate.
     /// </summary>
     public class ExEventsSessionEvent
     {
+        public string SessionName { get; set; }
+        public string Package { get; set; }
+        public string Name { get; set; }
+        public string Predicate { get; set; }
     }
 }

@@ -212,12 +212,12 @@ namespace priteZaCommon
         }
 
         /// <summary>
-        /// The path of a file in the template folder beside the running program. The path keeps
-        /// Windows separators; under Mono MONO_IOMAP=all maps them.
+        /// The path of a file in the template folder beside the running program (whose base
+        /// folder may be given with or without a final separator).
         /// </summary>
         public static string GetTemplateFilePath(string fileName)
         {
-            return AppDomain.CurrentDomain.BaseDirectory + "template\\" + fileName;
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "template", fileName);
         }
 
         /// <summary>
@@ -402,11 +402,23 @@ namespace priteZaCommon
         }
 
         /// <summary>
-        /// Sends an HTML email through SendGrid's API to "to" (and "cc" when not empty).
+        /// Sends an HTML email through SendGrid's API, at the host of the service's SendGridHost
+        /// setting, to "to" (addresses separated by commas or semicolons) and "cc" when not empty.
         /// </summary>
         public static Task<SendGrid.Response> SendEmailSendGrid(string apiKey, string to, string cc, string subject, string htmlContent, string from)
         {
-            throw new NotImplementedException();
+            var host = AlertSender.ReadSettings(SqlDataAccess.LocalAppDataFolder)["SendGridHost"];
+            var client = new SendGrid.SendGridClient(apiKey, host == null || host.Value.Length == 0 ? null : host.Value);
+            var message = new SendGrid.Helpers.Mail.SendGridMessage { From = new SendGrid.Helpers.Mail.EmailAddress(from), Subject = subject, HtmlContent = htmlContent };
+            foreach (string address in to.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                message.AddTo(address.Trim());
+            }
+            if (!string.IsNullOrEmpty(cc))
+            {
+                message.AddCc(cc);
+            }
+            return client.SendEmailAsync(message);
         }
     }
 }

@@ -20,6 +20,11 @@ namespace priteZaCommon
         public long CpuMs { get; set; }
         public long Reads { get; set; }
         public long Writes { get; set; }
+
+        /// <summary>
+        /// How long the session's current statement had been running.
+        /// </summary>
+        public long ElapsedMs { get; set; }
         public string QueryText { get; set; }
     }
 }

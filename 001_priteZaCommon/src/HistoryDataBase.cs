@@ -7,7 +7,7 @@ namespace priteZaCommon
 {
     /// <summary>
     /// A server's logged history over the requested period: every session seen in every
-    /// sample. PgHistory and MySqlHistory add their servers' query lists.
+    /// sample and the figures sampled. PgHistory and MySqlHistory add their servers' query lists.
     /// </summary>
     [KnownType(typeof(PgHistory))]
     [KnownType(typeof(MySqlHistory))]
@@ -16,6 +16,7 @@ namespace priteZaCommon
         public HistoryDataBase()
         {
             ListAllConnections = new List<HistoryConnection>();
+            Figures = new List<HistoryFigure>();
         }
 
         public HistoryDataBase(string instanceName) : this()
@@ -25,5 +26,6 @@ namespace priteZaCommon
 
         public string InstanceName { get; set; }
         public List<HistoryConnection> ListAllConnections { get; set; }
+        public List<HistoryFigure> Figures { get; set; }
     }
 }

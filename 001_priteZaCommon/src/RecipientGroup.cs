@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace priteZaCommon
 {
     /// <summary>
@@ -7,5 +9,10 @@ namespace priteZaCommon
     {
         public int Id { get; set; }
         public string Name { get; set; }
+
+        /// <summary>
+        /// The group's members, as TriggerManager.GetRecipientGroups reads them.
+        /// </summary>
+        public List<Recipient> Recipients { get; set; } = new List<Recipient>();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace priteZaCommon
 {
@@ -13,7 +14,10 @@ namespace priteZaCommon
         /// </summary>
         public static void CopyProperties<T>(T source, T destination)
         {
-            throw new NotImplementedException();
+            foreach (var property in typeof(T).GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0))
+            {
+                property.SetValue(destination, property.GetValue(source));
+            }
         }
     }
 }

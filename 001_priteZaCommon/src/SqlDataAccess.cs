@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
 using Microsoft.ApplicationInsights;
 using Microsoft.Data.SqlClient;
@@ -41,7 +42,10 @@ namespace priteZaCommon
                 DataSource = server,
                 TrustServerCertificate = true,
                 ConnectTimeout = ConnectTimeoutSeconds,
-                ApplicationName = Helper.AppTitleSingleWord + " Server"
+                ApplicationName = Helper.AppTitleSingleWord + " Server",
+                // Mono's WCF leaves a completed TransactionScope on the threads it used, on which
+                // enlisting would fail.
+                Enlist = false
             };
             if (string.IsNullOrEmpty(user))
             {
@@ -116,6 +120,75 @@ namespace priteZaCommon
             {
                 logger.Warn(ex, "VerifyNecessarySqlPerms");
                 return ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Runs sql and returns its first result set. A failed connection or query throws.
+        /// </summary>
+        public static DataTable GetDataTable(string connectionString, string sql, int timeoutSecs, params SqlParameter[] parameters)
+        {
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                command.CommandTimeout = timeoutSecs;
+                command.Parameters.AddRange(parameters);
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                {
+                    var table = new DataTable();
+                    table.Load(reader);
+                    return table;
+                }
+            }
+        }
+
+        public static async Task<DataTable> GetDataTableAsync(string connectionString, string sql, int timeoutSecs, params SqlParameter[] parameters)
+        {
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                command.CommandTimeout = timeoutSecs;
+                command.Parameters.AddRange(parameters);
+                await connection.OpenAsync();
+                using (var reader = await command.ExecuteReaderAsync())
+                {
+                    var table = new DataTable();
+                    table.Load(reader);
+                    return table;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs sql and returns every result set, one table each.
+        /// </summary>
+        public static async Task<DataSet> GetDataSetAsync(string connectionString, string sql, int timeoutSecs, params SqlParameter[] parameters)
+        {
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                command.CommandTimeout = timeoutSecs;
+                command.Parameters.AddRange(parameters);
+                await connection.OpenAsync();
+                var dataSet = new DataSet();
+                using (var adapter = new SqlDataAdapter(command))
+                {
+                    adapter.Fill(dataSet);
+                }
+                return dataSet;
+            }
+        }
+
+        public static async Task<object> ExecuteScalarAsync(string connectionString, string sql, int timeoutSecs, params SqlParameter[] parameters)
+        {
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                command.CommandTimeout = timeoutSecs;
+                command.Parameters.AddRange(parameters);
+                await connection.OpenAsync();
+                return await command.ExecuteScalarAsync();
             }
         }
 

@@ -35,10 +35,17 @@ namespace priteZaCommon
         /// </summary>
         protected string FilePath { get; private set; }
 
+        /// <summary>
+        /// Opens outside any ambient transaction: Mono's WCF channels leave a completed
+        /// TransactionScope on the thread that opened them, on which Open would throw.
+        /// </summary>
         protected SqliteConnection OpenConnection()
         {
             var conn = new SqliteConnection(_connectionString);
-            conn.Open();
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+            {
+                conn.Open();
+            }
             return conn;
         }
 

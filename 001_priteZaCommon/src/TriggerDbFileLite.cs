@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Dapper;
+using Mono.Data.Sqlite;
+using Newtonsoft.Json;
 
 namespace priteZaCommon
 {
@@ -41,13 +46,14 @@ namespace priteZaCommon
             "CREATE TABLE IF NOT EXISTS server_group_instances (" +
             " id INTEGER PRIMARY KEY AUTOINCREMENT," +
             " groupname TEXT NOT NULL," +
-            " instancename TEXT NOT NULL," +
-            " UNIQUE (groupname, instancename));" +
+            " instancename TEXT NOT NULL UNIQUE);" +
             "CREATE TABLE IF NOT EXISTS server_group_users (" +
             " id INTEGER PRIMARY KEY AUTOINCREMENT," +
             " groupname TEXT NOT NULL," +
-            " username TEXT NOT NULL," +
+            " username TEXT NOT NULL COLLATE NOCASE," +
             " UNIQUE (groupname, username));";
+
+        private readonly ConcurrentQueue<Tuple<string, InstanceType, Trigger>> _triggersToWrite = new ConcurrentQueue<Tuple<string, InstanceType, Trigger>>();
 
         /// <summary>
         /// Opens the file, creating it and its tables when absent.
@@ -58,11 +64,19 @@ namespace priteZaCommon
         }
 
         /// <summary>
+        /// A connection to the file, for TriggerManager's tables.
+        /// </summary>
+        internal SqliteConnection Open()
+        {
+            return OpenConnection();
+        }
+
+        /// <summary>
         /// Queues a server's trigger for the next WriteTriggers.
         /// </summary>
         public void EnqueueTrigger(string instanceName, InstanceType instanceType, Trigger trigger)
         {
-            throw new NotImplementedException();
+            _triggersToWrite.Enqueue(Tuple.Create(instanceName, instanceType, trigger));
         }
 
         /// <summary>
@@ -70,42 +84,95 @@ namespace priteZaCommon
         /// </summary>
         public void WriteTriggers()
         {
-            throw new NotImplementedException();
+            using (var conn = OpenConnection())
+            using (var tran = conn.BeginTransaction())
+            {
+                Tuple<string, InstanceType, Trigger> queued;
+                while (_triggersToWrite.TryDequeue(out queued))
+                {
+                    conn.Execute("INSERT OR REPLACE INTO triggers (instance_name, instance_type, name, trigger_json) VALUES (@instanceName, @instanceType, @name, @json)",
+                        new { instanceName = queued.Item1, instanceType = (int)queued.Item2, name = queued.Item3.Name, json = JsonConvert.SerializeObject(queued.Item3) }, tran);
+                }
+                tran.Commit();
+            }
+        }
+
+        /// <summary>
+        /// The triggers of one server.
+        /// </summary>
+        public async Task<List<Trigger>> GetTriggers(string instanceName, InstanceType instanceType)
+        {
+            using (var conn = OpenConnection())
+            {
+                var rows = await conn.QueryAsync<string>("SELECT trigger_json FROM triggers WHERE instance_name = @instanceName AND instance_type = @instanceType ORDER BY name",
+                    new { instanceName, instanceType = (int)instanceType });
+                return rows.Select(JsonConvert.DeserializeObject<Trigger>).ToList();
+            }
         }
 
         public void DeleteTrigger(string instanceName, InstanceType instanceType, string name)
         {
-            throw new NotImplementedException();
+            using (var conn = OpenConnection())
+            {
+                conn.Execute("DELETE FROM triggers WHERE instance_name = @instanceName AND instance_type = @instanceType AND name = @name",
+                    new { instanceName, instanceType = (int)instanceType, name });
+            }
         }
 
         public Task<List<HealthCheck>> GetCustomHealthChecks()
         {
-            throw new NotImplementedException();
+            return GetHealthChecks("custom_health_checks");
         }
 
         public void WriteCustomHealthCheck(HealthCheck hc)
         {
-            throw new NotImplementedException();
+            WriteHealthCheck("custom_health_checks", hc);
         }
 
         public void DeleteCustomHealthCheck(string name)
         {
-            throw new NotImplementedException();
+            DeleteHealthCheck("custom_health_checks", name);
         }
 
         public Task<List<HealthCheck>> GetCustomDbHealthChecks()
         {
-            throw new NotImplementedException();
+            return GetHealthChecks("custom_db_health_checks");
         }
 
         public void WriteCustomDbHealthCheck(HealthCheck hc)
         {
-            throw new NotImplementedException();
+            WriteHealthCheck("custom_db_health_checks", hc);
         }
 
         public void DeleteCustomDbHealthCheck(string name)
         {
-            throw new NotImplementedException();
+            DeleteHealthCheck("custom_db_health_checks", name);
+        }
+
+        private async Task<List<HealthCheck>> GetHealthChecks(string table)
+        {
+            using (var conn = OpenConnection())
+            {
+                var rows = await conn.QueryAsync<string>("SELECT health_check_json FROM " + table + " ORDER BY name");
+                return rows.Select(JsonConvert.DeserializeObject<HealthCheck>).OrderBy(x => x.SortOrder).ToList();
+            }
+        }
+
+        private void WriteHealthCheck(string table, HealthCheck hc)
+        {
+            using (var conn = OpenConnection())
+            {
+                conn.Execute("INSERT OR REPLACE INTO " + table + " (name, health_check_json) VALUES (@name, @json)",
+                    new { name = hc.Name, json = JsonConvert.SerializeObject(hc) });
+            }
+        }
+
+        private void DeleteHealthCheck(string table, string name)
+        {
+            using (var conn = OpenConnection())
+            {
+                conn.Execute("DELETE FROM " + table + " WHERE name = @name", new { name });
+            }
         }
     }
 }

@@ -45,6 +45,7 @@ namespace quaviRel
         public string ValidationServiceProxy;
         public string ValidationServiceProxyUserName;
         public string ValidationServiceProxyPassword;
+        public string UsageReportUrl;
         public int LicenseMaxConnections { get; set; }
         public bool Demo;
         public bool DemoExpired;
@@ -598,7 +599,7 @@ namespace quaviRel
                     // The post is waited on synchronously through Result, so a timeout or network
                     // failure surfaces here and is caught below.
                     client
-                        .PostAsync("https://usage-reports.example/meta/SubmitAppStop", data)
+                        .PostAsync(UsageReportUrl, data)
                         .Result
                         .Content
                         .ReadAsStringAsync();

@@ -136,6 +136,7 @@ namespace quaviRel
                 // before and after it so the two can be compared.
                 GC.Collect(2, GCCollectionMode.Forced);
                 output += priteZaCommon.Helper.GetCurrentMb() + "Mb, " + priteZaCommon.Helper.GetMemoryDetail();
+                logger.Info(output);
                 // The timestamp is set only after a collection completes. A failure inside the try
                 // therefore leaves the throttle unchanged.
                 _lastGcTime = DateTime.Now;

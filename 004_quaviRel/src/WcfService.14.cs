@@ -291,6 +291,8 @@ namespace quaviRel
 
                 logger.Info("Log Folder: " + _config.AppSettings.Settings["LogFolder"].Value);
                 logger.Info("InstallationId: " + _config.AppSettings.Settings["InstallationId"].Value);
+                priteZaCommon.Helpers.CloudAccessHelper.AzureAuthorityHost = _config.AppSettings.Settings["AzureAuthorityHost"].Value;
+                priteZaCommon.Helpers.CloudAccessHelper.AzureManagementScope = _config.AppSettings.Settings["AzureManagementScope"].Value;
 
                 logger.Info("Service Logon Account: " + ServiceLogonAccount);
                 Console.WriteLine("Service Logon Account: " + ServiceLogonAccount);
@@ -307,6 +309,7 @@ namespace quaviRel
                     IndividualLogMaxSizeMb = int.Parse(_config.AppSettings.Settings["IndividualLogMaxSizeMb"].Value),
                     TotalLogsMaxSizeMb = int.Parse(_config.AppSettings.Settings["TotalLogsMaxSizeMb"].Value),
                     LogExePlanThresholdSeconds = int.Parse(_config.AppSettings.Settings["LogExePlanThresholdSeconds"].Value),
+                    UsageReportUrl = _config.AppSettings.Settings["UsageReportUrl"].Value,
                 };
 
                 // This is static, so every Useage sees the same id.
@@ -321,6 +324,7 @@ namespace quaviRel
                 // Instance is read only after Instantiate has been given the folder.
                 priteZaCommon.TriggerManager.Instantiate(_appDataFolder);
                 _TriggerManager = TriggerManager.Instance;
+                _TriggerManager.ServerGroupsChanged += TriggerManager_ServerGroupsChanged;
 
                 _LogManager = new priteZaCommon.LogManager(UseageWcf.LogFolder, UseageWcf.TemplateFilePath, UseageWcf.TotalLogsMaxSizeMb, UseageWcf.IndividualLogMaxSizeMb, UseageWcf.LogExePlanThresholdSeconds,UseageWcf.AITelemetry);
 
@@ -403,6 +407,7 @@ namespace quaviRel
                     _config.AppSettings.Settings["AWSSecretHash"].Value,
                     _config.AppSettings.Settings["AWSRegion"].Value
                     );
+                AWSMetricMonitor.ServiceUrl = _config.AppSettings.Settings["AWSServiceUrl"]?.Value;
 
                 // find any RDS instances and add them to the metric monitor
                 foreach (TreeViewItemVM serverVM in _winService.ServerVmsList)
@@ -640,6 +645,7 @@ namespace quaviRel
 
             RemoveAllSubscribers();
 
+            _indexManager.Dispose();
             _winService.Stop();
             _winService.Dispose();
             _winService = null;

@@ -626,7 +626,7 @@ namespace quaviRel
 
                 // Azure
                 var AzureServersList = from server in _winService.ServersXmlFile.Descendants("Server")
-                                       where server.Attribute("Type").Value == "azure"
+                                       where server.Attribute("Type").Value == "azure" || server.Attribute("Type").Value == InstanceType.AzureDatabase.ToString()
                                        orderby server.Attribute("Name").Value
                                        select server;
                 foreach (var server in AzureServersList)

@@ -55,6 +55,10 @@ namespace quaviRel
             server = null;
             // Status responses are keyed by name only, not by name and type.
             _currentSqlStatusResponses.Remove(serverName);
+            if (instanceType == InstanceType.PostgreSql)
+              _currentPgStatusResponses.Remove(serverName);
+            if (instanceType == InstanceType.MySql)
+              _currentMySqlStatusResponses.Remove(serverName);
           }
           else
           {

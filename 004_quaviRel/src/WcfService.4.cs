@@ -129,6 +129,7 @@ namespace quaviRel
                 _config.AppSettings.Settings["LogExePlanThresholdSeconds"].Value = so.LogExePlanThresholdSeconds.ToString();
                 _config.AppSettings.Settings["LogFolder"].Value = so.LogFolder;
                 UseageWcf.LogFolder = so.LogFolder;
+                _LogManager.LogFolder = so.LogFolder;
                 try
                 {
                     if (_winService != null && _winService.ServerVmsList != null)
@@ -140,6 +141,10 @@ namespace quaviRel
                             if (instance is SqlServerVM)
                             {
                                 ((SqlServerVM)instance).LogManager.LogFolder = so.LogFolder;
+                            }
+                            else if (instance is priteZaCommon.Vm.AbstractServerVm)
+                            {
+                                ((priteZaCommon.Vm.AbstractServerVm)instance).LogManager.LogFolder = so.LogFolder;
                             }
                         }
                     }
@@ -164,6 +169,8 @@ namespace quaviRel
                 _config.AppSettings.Settings["SlackChannel"].Value = so.SlackChannel;
                 _config.AppSettings.Settings["SlackUrl"].Value = so.SlackUrl;
                 _config.AppSettings.Settings["SlackUserName"].Value = so.SlackUserName;
+                _config.AppSettings.Settings["SlackIncludeMinor"].Value = so.SlackIncludeMinor.ToString();
+                _config.AppSettings.Settings["SlackSendSummary"].Value = so.SlackSendSummary.ToString();
                 _config.AppSettings.Settings["PagerDutyIntegrationKey"].Value = so.PagerDutyIntegrationKey;
                 _config.AppSettings.Settings["JiraKey"].Value = so.JiraKey;
                 _config.AppSettings.Settings["JiraProject"].Value = so.JiraProject;

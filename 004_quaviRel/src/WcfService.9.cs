@@ -54,6 +54,7 @@ namespace quaviRel
 			try
 			{
 
+				CloudAccessHelper.AWSServiceUrl = _config.AppSettings.Settings["AWSServiceUrl"]?.Value;
 				return await CloudAccessHelper.TestAWSConnectionAsync(awsKey, awsSecret, awsRegion);
 			}
 			catch (Exception ex)

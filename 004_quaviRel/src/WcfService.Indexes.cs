@@ -1,5 +1,5 @@
-using System;
 using priteZaCommon;
+using priteZaCommon.Helpers;
 using priteZaCommon.Vm;
 
 namespace quaviRel
@@ -13,7 +13,13 @@ namespace quaviRel
         /// </summary>
         private IServerIndexVM GetIndexVm(string server, string db, InstanceType instanceType)
         {
-            throw new NotImplementedException();
+            if (instanceType == InstanceType.OnPremSQL)
+                return (IServerIndexVM)TVIHelper.GetTVIChildVm(GetSqlDbVm(server, db), "IndexesVM");
+
+            if (instanceType == InstanceType.AzureDbSQL)
+                return (IServerIndexVM)TVIHelper.GetTVIChildVm(GetAzureDbVm(server, db), "AzureDbIndexesVM");
+
+            return null;
         }
     }
 }

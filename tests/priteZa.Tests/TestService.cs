@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using quaviRel;
 
 namespace priteZa.Tests
@@ -21,10 +22,13 @@ namespace priteZa.Tests
 
         /// <summary>
         /// Empties the data folder (keeping the links that datafolder.sh made), copies the
-        /// settings template and applies the given settings to it.
+        /// settings template and applies the given settings to it. The usage report, which the
+        /// service sends when it stops, goes to a closed port of this machine unless a setting
+        /// says otherwise.
         /// </summary>
         public static void ResetDataFolder(params string[] keyValues)
         {
+            keyValues = new[] { "UsageReportUrl", "http://127.0.0.1:9/" }.Concat(keyValues).ToArray();
             var data = new DirectoryInfo(TestPaths.DataFolder);
             foreach (var file in data.GetFiles())
                 if (file.Name != "ElbeRia.exe.config")
@@ -32,8 +36,6 @@ namespace priteZa.Tests
             foreach (var dir in data.GetDirectories())
                 dir.Delete(true);
             File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "template", "elbeRia.exe.config"), ConfigPath);
-            if (keyValues.Length == 0)
-                return;
             var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = ConfigPath }, ConfigurationUserLevel.None);
             for (int i = 0; i < keyValues.Length; i += 2)
                 config.AppSettings.Settings[keyValues[i]].Value = keyValues[i + 1];

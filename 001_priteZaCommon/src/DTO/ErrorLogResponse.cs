@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace priteZaCommon.DTO
 {
     /// <summary>
@@ -5,5 +7,7 @@ namespace priteZaCommon.DTO
     /// </summary>
     public class ErrorLogResponse
     {
+        public List<Sql.ErrorLogEntry> Entries { get; set; } = new List<Sql.ErrorLogEntry>();
+        public string ErrorMessage { get; set; }
     }
 }

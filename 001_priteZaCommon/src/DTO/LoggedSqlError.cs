@@ -1,3 +1,5 @@
+using System;
+
 namespace priteZaCommon.DTO
 {
     /// <summary>
@@ -6,5 +8,12 @@ namespace priteZaCommon.DTO
     /// </summary>
     public class LoggedSqlError
     {
+        public DateTime Time { get; set; }
+
+        /// <summary>
+        /// Which of the monitoring queries failed.
+        /// </summary>
+        public string Query { get; set; }
+        public string Message { get; set; }
     }
 }

@@ -16,9 +16,16 @@ namespace priteZaCommon.DTO
         /// Runs getData and wraps its result; an exception it throws becomes a failed response
         /// carrying the exception's message.
         /// </summary>
-        public static Task<ServiceResponse<T>> CreateServiceResponse(Func<Task<T>> getData)
+        public static async Task<ServiceResponse<T>> CreateServiceResponse(Func<Task<T>> getData)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return new ServiceResponse<T> { Data = await getData(), Success = true };
+            }
+            catch (Exception ex)
+            {
+                return new ServiceResponse<T> { Success = false, ErrorMessage = ex.Message };
+            }
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
+using Azure.Core;
+using Azure.Identity;
 
 namespace priteZaCommon.Helpers
 {
@@ -10,20 +13,43 @@ namespace priteZaCommon.Helpers
     public static class CloudAccessHelper
     {
         /// <summary>
-        /// True when a token can be obtained for the Azure management API with the service
-        /// principal's credentials.
+        /// The Microsoft Entra authority that issues Azure tokens (setting AzureAuthorityHost).
         /// </summary>
-        public static Task<bool> TestAzureConnectionAsync(string azureClientId, string azureClientSecret, string azureTenantId)
+        public static string AzureAuthorityHost { get; set; }
+
+        /// <summary>
+        /// The scope of the Azure management API's tokens (setting AzureManagementScope).
+        /// </summary>
+        public static string AzureManagementScope { get; set; }
+
+        /// <summary>
+        /// True when a token can be obtained for the Azure management API with the service
+        /// principal's credentials; a refusal or an unreachable authority throws.
+        /// </summary>
+        public static async Task<bool> TestAzureConnectionAsync(string azureClientId, string azureClientSecret, string azureTenantId)
         {
-            throw new NotImplementedException();
+            var credential = new ClientSecretCredential(azureTenantId, azureClientId, azureClientSecret,
+                new ClientSecretCredentialOptions { AuthorityHost = new Uri(AzureAuthorityHost) });
+            var token = await credential.GetTokenAsync(new TokenRequestContext(new[] { AzureManagementScope }), CancellationToken.None);
+            return !string.IsNullOrEmpty(token.Token);
         }
 
         /// <summary>
         /// True when the AWS access key can read CloudWatch metrics in the region.
         /// </summary>
-        public static Task<bool> TestAWSConnectionAsync(string awsKey, string awsSecret, string awsRegion)
+        public static async Task<bool> TestAWSConnectionAsync(string awsKey, string awsSecret, string awsRegion)
         {
-            throw new NotImplementedException();
+            using (var client = priteZaCommon.Model.AWS.AWSMetricMonitor.CreateClient(awsKey, awsSecret, awsRegion, AWSServiceUrl))
+            {
+                await client.GetMetricStatisticsAsync(priteZaCommon.Model.AWS.AWSMetricMonitor.CpuRequest(null, DateTime.UtcNow)).ConfigureAwait(false);
+            }
+            return true;
         }
+
+        /// <summary>
+        /// The CloudWatch endpoint that TestAWSConnectionAsync calls (the service's AWSServiceUrl
+        /// setting); when empty, the region's AWS endpoint.
+        /// </summary>
+        public static string AWSServiceUrl { get; set; }
     }
 }

@@ -45,7 +45,11 @@ namespace priteZaCommon.Helpers
                 Server = host,
                 Port = port,
                 UserID = userName ?? "",
-                Password = password ?? ""
+                Password = password ?? "",
+                // The monitoring takes part in no ambient transaction; under Mono a thread that
+                // served a WCF call can carry a completed TransactionScope, on which enlisting
+                // throws.
+                AutoEnlist = false
             };
             return builder.ConnectionString;
         }

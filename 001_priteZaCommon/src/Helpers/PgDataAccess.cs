@@ -7,7 +7,8 @@ namespace priteZaCommon.Helpers
     /// <summary>
     /// Connections to monitored PostgreSQL servers. A server name is "host", "host:port" or
     /// "host,port" ("[address]:port" for an IPv6 address with a port); without a port, 5432.
-    /// Connections go to the maintenance database "postgres".
+    /// Connections go to the maintenance database "postgres" and take no part in an ambient
+    /// transaction (under Mono a WCF call can leave a completed one on its thread).
     /// </summary>
     public static class PgDataAccess
     {
@@ -70,7 +71,8 @@ namespace priteZaCommon.Helpers
                 Port = port,
                 Database = MaintenanceDatabase,
                 Username = userName,
-                Password = password
+                Password = password,
+                Enlist = false
             };
             return builder.ConnectionString;
         }

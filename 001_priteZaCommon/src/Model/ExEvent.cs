@@ -1,3 +1,5 @@
+using System;
+
 namespace priteZaCommon.Model
 {
     /// <summary>
@@ -5,6 +7,17 @@ namespace priteZaCommon.Model
     /// </summary>
     public class ExEvent
     {
+        public string ServerName { get; set; }
+        public string SessionName { get; set; }
+        public string Name { get; set; }
+        public DateTime Timestamp { get; set; }
+
+        /// <summary>
+        /// In microseconds; null when the event carries no duration.
+        /// </summary>
+        public long? Duration { get; set; }
+        public string DatabaseName { get; set; }
+        public string UserName { get; set; }
         public string BatchText { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using priteZaCommon.DTO;
 
 namespace priteZaCommon.Model
@@ -16,5 +17,19 @@ namespace priteZaCommon.Model
         /// Local time of the last change of LoggedSqlErrors; DateTime.MinValue while none.
         /// </summary>
         public DateTime LastTimeSqlErrorsChanged { get; set; }
+
+        /// <summary>
+        /// Keeps the errors of the sample just taken. The list and its time change only when the
+        /// queries that failed, or their messages, differ from the sample before.
+        /// </summary>
+        public void SetSampleErrors(List<LoggedSqlError> errors)
+        {
+            bool same = errors.Count == LoggedSqlErrors.Count &&
+                        errors.Zip(LoggedSqlErrors, (a, b) => a.Query == b.Query && a.Message == b.Message).All(x => x);
+            if (same)
+                return;
+            LoggedSqlErrors = errors;
+            LastTimeSqlErrorsChanged = DateTime.Now;
+        }
     }
 }

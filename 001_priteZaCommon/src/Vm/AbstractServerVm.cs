@@ -140,6 +140,8 @@ namespace priteZaCommon.Vm
                 logger.Error(Name + " refresh failed: " + ex.Message);
             }
             LastRefreshTime = DateTime.Now;
+            if (ErrorMessage == null && AlerterVm != null)
+                await AlerterVm.CheckTriggersAsync(GetTriggerFigures);
             try
             {
                 DataRefreshed?.Invoke(this, EventArgs.Empty);
@@ -148,6 +150,8 @@ namespace priteZaCommon.Vm
             {
                 logger.Error(ex, Name + " DataRefreshed handler");
             }
+            if (LogManager != null)
+                await LogManager.LogSampleAsync(this);
         }
 
         /// <summary>
@@ -187,12 +191,13 @@ namespace priteZaCommon.Vm
         }
 
         /// <summary>
-        /// Keeps the stopped state in this server's element and saves conf.xml.
+        /// Keeps the stopped state in this server's element and saves conf.xml. An element already
+        /// taken out of conf.xml (the server is being removed) is not saved.
         /// </summary>
         private void SaveStoppedByUser(bool stopped)
         {
             IsStoppedByUser = stopped;
-            if (ServerElement == null)
+            if (ServerElement == null || ServerElement.Parent == null)
                 return;
             try
             {
@@ -217,6 +222,14 @@ namespace priteZaCommon.Vm
         public virtual void Disconnect()
         {
             StopRefreshLoop();
+        }
+
+        /// <summary>
+        /// The figures of the last sample that this server's triggers can watch, by name.
+        /// </summary>
+        protected virtual System.Collections.Generic.Dictionary<string, double> GetTriggerFigures()
+        {
+            return new System.Collections.Generic.Dictionary<string, double>();
         }
 
         public virtual AlerterVM GetAlerterVm()

@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using priteZaCommon.Model.Agent;
 using priteZaCommon.Model.Sql;
@@ -24,7 +23,7 @@ namespace priteZaCommon.Vm
         /// </summary>
         public Task RefreshJobHistory()
         {
-            throw new NotImplementedException();
+            return Agent.RefreshJobHistory();
         }
 
         /// <summary>
@@ -32,7 +31,7 @@ namespace priteZaCommon.Vm
         /// </summary>
         public Task RefreshJobSchedule()
         {
-            throw new NotImplementedException();
+            return Agent.RefreshJobSchedule();
         }
     }
 }

@@ -1,5 +1,7 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using Microsoft.Data.SqlClient;
 
 namespace priteZaCommon.Vm
 {
@@ -21,12 +23,21 @@ namespace priteZaCommon.Vm
 
         public List<TranLogEntry> ListTranLogEntries { get; set; } = new List<TranLogEntry>();
 
+        private const string TranLogSql = @"
+            SELECT [Current LSN] AS CurrentLsn, Operation, Context, [Transaction ID] AS TransactionId,
+                [Transaction Name] AS TransactionName, [Begin Time] AS BeginTime, [End Time] AS EndTime,
+                AllocUnitName, CONVERT(int, [Log Record Length]) AS LogRecordLength, Description
+            FROM sys.fn_dblog(NULL, NULL)";
+
         /// <summary>
         /// Re-reads ListTranLogEntries; returns when it is filled.
         /// </summary>
         public void RefreshData()
         {
-            throw new NotImplementedException();
+            using (var conn = new SqlConnection(_connectionString))
+            {
+                ListTranLogEntries = conn.Query<TranLogEntry>(TranLogSql).ToList();
+            }
         }
     }
 }

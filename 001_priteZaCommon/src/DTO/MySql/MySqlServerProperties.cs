@@ -10,5 +10,14 @@ namespace priteZaCommon.DTO.MySql
         /// (AWSMetricMonitor).
         /// </summary>
         public bool IsRds { get; set; }
+        public string Version { get; set; }
+        public string VersionComment { get; set; }
+        public string HostName { get; set; }
+        public string BaseDir { get; set; }
+        public string DataDir { get; set; }
+        public long MaxConnections { get; set; }
+        public long InnoDbBufferPoolSize { get; set; }
+        public bool PerformanceSchema { get; set; }
+        public bool ReadOnly { get; set; }
     }
 }

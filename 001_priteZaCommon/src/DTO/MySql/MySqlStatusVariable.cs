@@ -5,5 +5,7 @@ namespace priteZaCommon.DTO.MySql
     /// </summary>
     public class MySqlStatusVariable
     {
+        public string Name { get; set; }
+        public string Value { get; set; }
     }
 }

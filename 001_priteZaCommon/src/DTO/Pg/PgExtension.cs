@@ -1,9 +1,11 @@
 namespace priteZaCommon.DTO.Pg
 {
     /// <summary>
-    /// One extension installed in the PostgreSQL server (pg_extension).
+    /// One extension installed in the maintenance database (pg_extension).
     /// </summary>
     public class PgExtension
     {
+        public string Name { get; set; }
+        public string Version { get; set; }
     }
 }

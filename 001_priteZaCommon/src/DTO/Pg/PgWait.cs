@@ -1,9 +1,12 @@
 namespace priteZaCommon.DTO.Pg
 {
     /// <summary>
-    /// Wait events of the PostgreSQL server, totalled by wait event.
+    /// The sessions waiting on one wait event at the sample.
     /// </summary>
     public class PgWait
     {
+        public string WaitEventType { get; set; }
+        public string WaitEvent { get; set; }
+        public int Sessions { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace priteZaCommon.DTO.Sql
     /// </summary>
     public class AlwaysOnGroup
     {
+        public string GroupName { get; set; }
+        public string PrimaryReplica { get; set; }
+        public string SynchronizationHealth { get; set; }
     }
 }

@@ -5,5 +5,12 @@ namespace priteZaCommon.DTO.Sql
     /// </summary>
     public class AlwaysOnReplica
     {
+        public string GroupName { get; set; }
+        public string ReplicaServerName { get; set; }
+        public string Role { get; set; }
+        public string AvailabilityMode { get; set; }
+        public string FailoverMode { get; set; }
+        public string ConnectedState { get; set; }
+        public string SynchronizationHealth { get; set; }
     }
 }

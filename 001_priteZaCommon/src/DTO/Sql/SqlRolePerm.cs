@@ -5,5 +5,10 @@ namespace priteZaCommon.DTO.Sql
     /// </summary>
     public class SqlRolePerm
     {
+        public string LoginName { get; set; }
+        public string LoginType { get; set; }
+        public bool IsDisabled { get; set; }
+        public string Roles { get; set; }
+        public string Permissions { get; set; }
     }
 }

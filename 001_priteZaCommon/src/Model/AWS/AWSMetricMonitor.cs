@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Amazon.CloudWatch;
+using Amazon.CloudWatch.Model;
 
 namespace priteZaCommon.Model.AWS
 {
@@ -14,7 +18,23 @@ namespace priteZaCommon.Model.AWS
     {
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public static readonly TimeSpan RefreshPeriod = TimeSpan.FromMinutes(5);
+        public const string CpuMetricName = "CPUUtilization";
+
+        /// <summary>
+        /// The period of CloudWatch's RDS metrics, in seconds.
+        /// </summary>
+        public const int MetricPeriodSecs = 300;
+
+        /// <summary>
+        /// How long after a refresh NeedsRefreshing says no: one metric period.
+        /// </summary>
+        public TimeSpan RefreshPeriod { get; set; } = TimeSpan.FromSeconds(MetricPeriodSecs);
+
+        /// <summary>
+        /// The CloudWatch endpoint (the service's AWSServiceUrl setting); when empty, the
+        /// region's AWS endpoint.
+        /// </summary>
+        public string ServiceUrl { get; set; }
 
         private readonly object _credentialsLock = new object();
         private string _accessKey;
@@ -78,9 +98,67 @@ namespace priteZaCommon.Model.AWS
         /// Reads the latest CPUUtilization average of every instance from CloudWatch into its
         /// Metrics, through the AWSSDK.CloudWatch client (the stand-in in stubs/ here).
         /// </summary>
-        public Task Refresh()
+        public async Task Refresh()
         {
-            throw new NotImplementedException();
+            string accessKey, secretKey, region;
+            lock (_credentialsLock)
+            {
+                accessKey = _accessKey;
+                secretKey = _secretKey;
+                region = _region;
+            }
+            _lastRefreshUtc = DateTime.UtcNow;
+
+            using (AmazonCloudWatchClient client = CreateClient(accessKey, secretKey, region, ServiceUrl))
+            {
+                foreach (AWSRDSInstance instance in DbInstanceList.Values)
+                {
+                    try
+                    {
+                        GetMetricStatisticsResponse response = await client.GetMetricStatisticsAsync(
+                            CpuRequest(instance.InstanceIdentifier, DateTime.UtcNow)).ConfigureAwait(false);
+                        Datapoint latest = response.Datapoints.OrderByDescending(d => d.Timestamp).FirstOrDefault();
+                        instance.Metrics = latest == null
+                            ? new List<AWSRDSMetric>()
+                            : new List<AWSRDSMetric> { new AWSRDSMetric { Label = CpuMetricName, Average = latest.Average, Timestamp = latest.Timestamp } };
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex, "Could not read the " + CpuMetricName + " of RDS instance " + instance.InstanceIdentifier);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// A client for the region, calling serviceUrl when it is set.
+        /// </summary>
+        public static AmazonCloudWatchClient CreateClient(string accessKey, string secretKey, string region, string serviceUrl)
+        {
+            var config = new AmazonCloudWatchConfig { AuthenticationRegion = region };
+            if (!string.IsNullOrEmpty(serviceUrl))
+                config.ServiceURL = serviceUrl;
+            return new AmazonCloudWatchClient(accessKey, secretKey, config);
+        }
+
+        /// <summary>
+        /// The average CPUUtilization of an RDS instance over the last three metric periods up
+        /// to endUtc.
+        /// </summary>
+        public static GetMetricStatisticsRequest CpuRequest(string instanceIdentifier, DateTime endUtc)
+        {
+            var request = new GetMetricStatisticsRequest
+            {
+                Namespace = "AWS/RDS",
+                MetricName = CpuMetricName,
+                StartTimeUtc = endUtc.AddSeconds(-3 * MetricPeriodSecs),
+                EndTimeUtc = endUtc,
+                Period = MetricPeriodSecs
+            };
+            if (instanceIdentifier != null)
+                request.Dimensions.Add(new Dimension { Name = "DBInstanceIdentifier", Value = instanceIdentifier });
+            request.Statistics.Add("Average");
+            return request;
         }
     }
 }

@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
-using priteZaCommon.DTO;
-using priteZaCommon.DTO.Sql;
 
 namespace priteZaCommon.Model.Azure
 {
@@ -11,6 +9,27 @@ namespace priteZaCommon.Model.Azure
     /// </summary>
     public class AzureDbSessionActivity
     {
+        private const string QuerySessionText = @"
+SELECT st.text
+FROM sys.dm_exec_connections c
+CROSS APPLY sys.dm_exec_sql_text(c.most_recent_sql_handle) st
+WHERE c.session_id = @spid";
+
+        private const string QueryPlan = @"
+SELECT CONVERT(nvarchar(max), query_plan)
+FROM sys.dm_exec_query_plan(CONVERT(varbinary(64), @planHandle, 1))";
+
+        // One row per operator of the plan; the threads of a parallel operator are summed.
+        private const string QueryLiveStats = @"
+SELECT node_id AS NodeId, physical_operator_name AS PhysicalOperatorName,
+    SUM(row_count) AS [RowCount], MAX(estimate_row_count) AS EstimateRowCount,
+    MAX(elapsed_time_ms) AS ElapsedTimeMs, SUM(cpu_time_ms) AS CpuTimeMs,
+    SUM(logical_read_count) AS LogicalReadCount, COUNT(*) AS ThreadCount
+FROM sys.dm_exec_query_profiles
+WHERE session_id = @spid AND request_id = @requestId
+GROUP BY node_id, physical_operator_name
+ORDER BY node_id";
+
         private readonly AzureDb _azureDb;
 
         public AzureDbSessionActivity(AzureDb azureDb)
@@ -18,9 +37,16 @@ namespace priteZaCommon.Model.Azure
             _azureDb = azureDb;
         }
 
-        public Task<SessionDetail> GetSessionDetailAsync(string spid, string planHandle)
+        /// <summary>
+        /// The last SQL text of the session and, when planHandle is given, that plan's XML.
+        /// </summary>
+        public async Task<SessionDetail> GetSessionDetailAsync(string spid, string planHandle)
         {
-            throw new NotImplementedException();
+            var detail = new SessionDetail();
+            detail.SqlText = (await _azureDb.QueryAsync<string>(QuerySessionText, new { spid = int.Parse(spid) })).FirstOrDefault();
+            if (!string.IsNullOrEmpty(planHandle))
+                detail.QueryPlan = (await _azureDb.QueryAsync<string>(QueryPlan, new { planHandle })).FirstOrDefault();
+            return detail;
         }
 
         /// <summary>
@@ -29,7 +55,7 @@ namespace priteZaCommon.Model.Azure
         /// </summary>
         public Task<List<LiveQueryNode>> GetLiveSessionStatsAsync(int spid, int requestId)
         {
-            throw new NotImplementedException();
+            return _azureDb.QueryAsync<LiveQueryNode>(QueryLiveStats, new { spid, requestId });
         }
     }
 }

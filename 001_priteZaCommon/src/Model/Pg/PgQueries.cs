@@ -1,6 +1,8 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Dapper;
+using Npgsql;
 using priteZaCommon.DTO.Pg;
 
 namespace priteZaCommon.Model.Pg
@@ -10,6 +12,21 @@ namespace priteZaCommon.Model.Pg
     /// </summary>
     public class PgQueries
     {
+        /// <summary>
+        /// The statements with the most execution time first, as many as the analysis shows.
+        /// </summary>
+        private const int StatementLimit = 100;
+
+        private const string StatementsSql =
+            "SELECT r.rolname AS username, d.datname, s.queryid, s.query, s.calls," +
+            " s.total_exec_time AS totalexectime, s.mean_exec_time AS meanexectime," +
+            " s.min_exec_time AS minexectime, s.max_exec_time AS maxexectime, s.rows," +
+            " s.shared_blks_hit AS sharedblkshit, s.shared_blks_read AS sharedblksread," +
+            " s.temp_blks_written AS tempblkswritten" +
+            " FROM pg_stat_statements s" +
+            " LEFT JOIN pg_roles r ON r.oid = s.userid LEFT JOIN pg_database d ON d.oid = s.dbid" +
+            " ORDER BY s.total_exec_time DESC LIMIT @limit";
+
         public PgQueries(string connectionString)
         {
             ConnectionString = connectionString;
@@ -23,11 +40,16 @@ namespace priteZaCommon.Model.Pg
         public List<PgStatStatement> StatementAnalysisList { get; set; } = new List<PgStatStatement>();
 
         /// <summary>
-        /// Reads pg_stat_statements into StatementAnalysisList.
+        /// Reads pg_stat_statements into StatementAnalysisList. Throws the server's error when the
+        /// extension is not installed in the maintenance database or not preloaded.
         /// </summary>
-        public Task GetStatementAnalysis()
+        public async Task GetStatementAnalysis()
         {
-            throw new NotImplementedException();
+            using (var conn = new NpgsqlConnection(ConnectionString))
+            {
+                await conn.OpenAsync().ConfigureAwait(false);
+                StatementAnalysisList = (await conn.QueryAsync<PgStatStatement>(StatementsSql, new { limit = StatementLimit }).ConfigureAwait(false)).ToList();
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Dapper;
+using Npgsql;
 using priteZaCommon.DTO.Pg;
 using priteZaCommon.Vm.Pg;
 
@@ -26,11 +28,23 @@ namespace priteZaCommon.Model.Pg
         public List<PgStatActivity> PgStatActivityList { get; set; } = new List<PgStatActivity>();
 
         /// <summary>
-        /// The plan of a query, for the session detail view.
+        /// The plan of a query, for the session detail view: EXPLAIN of the query text, run in a
+        /// read-only transaction that is rolled back. A query EXPLAIN cannot plan (one with
+        /// parameters, or not a plannable statement) throws the server's error.
         /// </summary>
-        public Task<PgSessionDetail> GetQueryPlan(string query)
+        public async Task<PgSessionDetail> GetQueryPlan(string query)
         {
-            throw new NotImplementedException();
+            using (var conn = new NpgsqlConnection(ConnectionString))
+            {
+                await conn.OpenAsync().ConfigureAwait(false);
+                using (var tran = conn.BeginTransaction())
+                {
+                    await conn.ExecuteAsync("SET TRANSACTION READ ONLY", transaction: tran).ConfigureAwait(false);
+                    var lines = await conn.QueryAsync<string>("EXPLAIN " + query, transaction: tran).ConfigureAwait(false);
+                    tran.Rollback();
+                    return new PgSessionDetail { Query = query, Plan = string.Join("\n", lines) };
+                }
+            }
         }
     }
 }

@@ -8,6 +8,22 @@ namespace priteZaCommon.Model.Sql
     {
         public string Name { get; set; }
         public string ConnectionString { get; set; }
-        public QueryStore QueryStore { get; set; }
+
+        private QueryStore _queryStore;
+
+        /// <summary>
+        /// The database's Query Store reader, made on first use.
+        /// </summary>
+        public QueryStore QueryStore
+        {
+            get { return _queryStore ?? (_queryStore = new QueryStore(ConnectionString, Name)); }
+            set { _queryStore = value; }
+        }
+
+        /// <summary>
+        /// Set by SqlServer.SetChildDbsRequireSummaryData; SqlDbSummaryVM.UpdateCollections then
+        /// reads the summaries and clears it.
+        /// </summary>
+        public bool RequiresSummaryData { get; set; }
     }
 }

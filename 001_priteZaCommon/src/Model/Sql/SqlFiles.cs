@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using priteZaCommon.DTO.Sql;
 
@@ -31,7 +30,7 @@ namespace priteZaCommon.Model.Sql
         /// </summary>
         public void RefreshData()
         {
-            throw new NotImplementedException();
+            FileList = _server.ReadFiles(_dbName);
         }
     }
 }

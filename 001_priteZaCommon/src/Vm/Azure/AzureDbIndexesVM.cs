@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using priteZaCommon.DTO.Sql;
@@ -25,7 +24,7 @@ namespace priteZaCommon.Vm.Azure
         /// </summary>
         public Task<List<IndexMissing>> RefreshMissing()
         {
-            throw new NotImplementedException();
+            return Indexes.RefreshMissing();
         }
 
         /// <summary>
@@ -33,7 +32,7 @@ namespace priteZaCommon.Vm.Azure
         /// </summary>
         public Task<List<IndexUnused>> RefreshUnused()
         {
-            throw new NotImplementedException();
+            return Indexes.RefreshUnused();
         }
     }
 }

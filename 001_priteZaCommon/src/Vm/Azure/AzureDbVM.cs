@@ -43,12 +43,16 @@ namespace priteZaCommon.Vm.Azure
                 ConnectionString = AzureServerVM.CreateConnectionString(parentAzureServerVM.Name, dbName, UserName, password)
             };
             AzureDb.SqlSessionActivity = new AzureDbSessionActivity(AzureDb);
+            AzureDb.ExEvents = new ExEvents(AzureDb);
+            AzureDb.ExEvents.ExEventRaised += exEvent => ExEventRaised?.Invoke(exEvent);
 
             AddChild(new AzureDbHealthCheckVM(AzureDb));
             AddChild(new AzureDbLocksVM(AzureDb));
             AddChild(new AzureDbQueriesVM(AzureDb));
             AddChild(new AzureTablesVM(AzureDb));
             AddChild(new AzureDbIndexesVM(AzureDb));
+            AlerterVm = new AlerterVM(Name, InstanceType.AzureSqlDatabase, AppDataFolder);
+            AddChild(new AzureDbAlertsVM(AlerterVm));
         }
 
         public override InstanceType InstanceType
@@ -58,6 +62,11 @@ namespace priteZaCommon.Vm.Azure
 
         public AzureServerVM ParentAzureServerVM { get; private set; }
         public AzureDb AzureDb { get; private set; }
+
+        protected override System.Collections.Generic.Dictionary<string, double> GetTriggerFigures()
+        {
+            return AlerterVM.FiguresOf(AzureDb);
+        }
         public string DbName { get; private set; }
 
         /// <summary>
@@ -74,12 +83,19 @@ namespace priteZaCommon.Vm.Azure
 
         public void SetIncludeQueryFullQueryText(bool include)
         {
-            throw new NotImplementedException();
+            AzureDb.IncludeQueryFullQueryText = include;
         }
 
-        protected override Task RefreshServerAsync()
+        /// <summary>
+        /// Samples the database, with its waits while a client asks for them, and the current
+        /// index usage while a client has asked for it lately.
+        /// </summary>
+        protected override async Task RefreshServerAsync()
         {
-            throw new NotImplementedException();
+            AzureDb.QueryTimeoutSeconds = QueryTimeoutSeconds;
+            await AzureDb.RefreshAsync(LastTimeWaitsRequested != DateTime.MinValue);
+            if (DateTime.Now - LastTimeIndexCurrentUsageRequested <= UserInterestSpan)
+                await ((AzureDbIndexesVM)this.GetTVIChildVm(nameof(AzureDbIndexesVM))).Indexes.RefreshCurrentUsage();
         }
 
         /// <summary>

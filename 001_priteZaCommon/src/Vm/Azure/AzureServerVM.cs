@@ -1,7 +1,9 @@
 using System;
+using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Dapper;
 using Microsoft.Data.SqlClient;
 using priteZaCommon.Model.Azure;
 
@@ -14,6 +16,14 @@ namespace priteZaCommon.Vm.Azure
     public class AzureServerVM : AbstractServerVm
     {
         private new static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+
+        private const string QueryServerPerms = "SELECT permission_name FROM fn_my_permissions(NULL, 'SERVER')";
+
+        private const string QueryDatabases = @"
+SELECT d.name, d.state_desc, dso.edition, dso.service_objective, dso.elastic_pool_name
+FROM sys.databases d
+LEFT JOIN sys.database_service_objectives dso ON dso.database_id = d.database_id
+ORDER BY d.name";
 
         public AzureServerVM(string name, string userName, string password, int refreshIntervalSecs,
             string appDataFolder, LogManager logManager)
@@ -37,6 +47,12 @@ namespace priteZaCommon.Vm.Azure
                 RefreshIntervalSecs = refreshIntervalSecs,
                 ConnectionString = CreateConnectionString(name, "master", userName, password)
             };
+            // A stopped server stops sampling its databases; its next sample starts them again.
+            RefreshStopped += (sender, e) =>
+            {
+                foreach (var db in Children.OfType<AzureDbVM>().ToList())
+                    db.Disconnect();
+            };
         }
 
         public override InstanceType InstanceType
@@ -50,14 +66,77 @@ namespace priteZaCommon.Vm.Azure
         /// Reads the server's databases and adds an AzureDbVM for each new one (and removes those
         /// dropped), keeping AzureServer.ChildAzureDbs in step.
         /// </summary>
-        public Task CallLoadChildren()
+        public async Task CallLoadChildren()
         {
-            throw new NotImplementedException();
+            using (var conn = new SqlConnection(AzureServer.ConnectionString))
+            using (var reader = await conn.ExecuteReaderAsync(QueryDatabases, commandTimeout: QueryTimeoutSeconds))
+            {
+                var databases = new DataTable();
+                databases.Load(reader);
+                LoadChildren(databases);
+            }
         }
 
-        protected override Task RefreshServerAsync()
+        /// <summary>
+        /// Keeps one AzureDbVM for each online user database among the rows of sys.databases
+        /// (with their service objectives); while this server samples, it starts the databases
+        /// not sampled yet, except those the user stopped.
+        /// </summary>
+        internal void LoadChildren(DataTable databases)
         {
-            throw new NotImplementedException();
+            var online = databases.Rows.Cast<DataRow>()
+                .Where(r => r.Field<string>("name") != "master" && r.Field<string>("state_desc") == "ONLINE")
+                .ToList();
+            var names = online.Select(r => r.Field<string>("name")).ToList();
+
+            foreach (var gone in Children.OfType<AzureDbVM>().Where(db => !names.Contains(db.DbName)).ToList())
+            {
+                gone.Disconnect();
+                Children.Remove(gone);
+                AzureServer.ChildAzureDbs.Remove(gone.AzureDb);
+            }
+
+            foreach (var row in online)
+            {
+                var db = Children.OfType<AzureDbVM>().FirstOrDefault(d => d.DbName == row.Field<string>("name"));
+                if (db == null)
+                {
+                    db = AddChild(new AzureDbVM(this, row.Field<string>("name"), Password));
+                    AzureServer.ChildAzureDbs.Add(db.AzureDb);
+                }
+                db.AzureDb.ServiceTier = row.Field<string>("edition");
+                db.AzureDb.ServiceObjective = row.Field<string>("service_objective");
+                db.AzureDb.ElasticPoolName = row.Field<string>("elastic_pool_name");
+
+                if (IsRefreshing && !db.IsRefreshing && !db.IsStoppedByUser)
+                    Task.Run(() => db.Connect());
+            }
+        }
+
+        /// <summary>
+        /// Reads the login's server permissions on master, then the databases.
+        /// </summary>
+        protected override async Task RefreshServerAsync()
+        {
+            try
+            {
+                AzureServer.QueryTimeoutSeconds = QueryTimeoutSeconds;
+                using (var conn = new SqlConnection(AzureServer.ConnectionString))
+                {
+                    var perms = await conn.QueryAsync<string>(QueryServerPerms, commandTimeout: QueryTimeoutSeconds);
+                    AzureServer.MyServerPerms = perms.Distinct().ToDictionary(p => p, p => true);
+                }
+                AzureServer.HasViewServerPerformanceState = AzureServer.MyServerPerms.ContainsKey("VIEW SERVER PERFORMANCE STATE")
+                    || AzureServer.MyServerPerms.ContainsKey("VIEW SERVER STATE");
+                AzureServer.AccessLevel = AzureServer.HasViewServerPerformanceState ? "VIEW SERVER STATE" : "Limited";
+                await CallLoadChildren();
+                AzureServer.IsConnected = true;
+            }
+            catch (Exception)
+            {
+                AzureServer.IsConnected = false;
+                throw;
+            }
         }
 
         /// <summary>
@@ -126,7 +205,10 @@ namespace priteZaCommon.Vm.Azure
                 Password = password ?? "",
                 Encrypt = true,
                 TrustServerCertificate = false,
-                ConnectTimeout = 30
+                ConnectTimeout = 30,
+                // Mono's WCF leaves a completed TransactionScope on the threads it used, on which
+                // enlisting would fail.
+                Enlist = false
             };
             return builder.ConnectionString;
         }

@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using priteZaCommon.Model.Pg.PgServer;
@@ -21,6 +20,7 @@ namespace priteZaCommon.Vm.Pg
         {
             ServerModel = new PgServer(name, userName, password, osUserName, osPassword, refreshIntervalSecs);
             AddChild(new PgServerHealthCheckVm(ServerModel));
+            AlerterVm = new AlerterVM(name, InstanceType.PostgreSql, appDataFolder);
         }
 
         public override InstanceType InstanceType
@@ -30,9 +30,16 @@ namespace priteZaCommon.Vm.Pg
 
         public PgServer ServerModel { get; private set; }
 
+        protected override System.Collections.Generic.Dictionary<string, double> GetTriggerFigures()
+        {
+            return AlerterVM.FiguresOf(ServerModel.Metrics);
+        }
+
         protected override Task RefreshServerAsync()
         {
-            throw new NotImplementedException();
+            ServerModel.QueryTimeoutSeconds = QueryTimeoutSeconds;
+            ServerModel.RefreshIntervalSecs = RefreshIntervalSecs;
+            return ServerModel.RefreshAsync();
         }
     }
 }

@@ -5,5 +5,11 @@ namespace priteZaCommon.Vm.Pg
     /// </summary>
     public class PgSessionDetail
     {
+        public string Query { get; set; }
+
+        /// <summary>
+        /// The estimated plan, as EXPLAIN writes it in text.
+        /// </summary>
+        public string Plan { get; set; }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using priteZaCommon.DTO.Sql;
@@ -22,12 +21,21 @@ namespace priteZaCommon.Vm.Sql
 
         public Task<List<IndexMissing>> RefreshMissing()
         {
-            throw new NotImplementedException();
+            return Indexes.RefreshMissing();
         }
 
         public Task<List<IndexUnused>> RefreshUnused()
         {
-            throw new NotImplementedException();
+            return Indexes.RefreshUnused();
+        }
+
+        /// <summary>
+        /// Re-reads Indexes.ListCurrentUsageStats, the index usage since the previous read, which
+        /// GetIndexCurrentUsageAsync returns.
+        /// </summary>
+        public Task<List<IndexUsageStat>> RefreshCurrentUsage()
+        {
+            return Indexes.RefreshCurrentUsage();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace priteZaCommon.Vm.Sql
@@ -17,11 +16,12 @@ namespace priteZaCommon.Vm.Sql
         }
 
         /// <summary>
-        /// Gives this server's triggers the settings of the given triggers of the same names.
+        /// Saves copies of the given triggers as this server's, each replacing the one of the same
+        /// name.
         /// </summary>
         public void CopyLocalConfigFromTriggers(List<Trigger> triggers)
         {
-            throw new NotImplementedException();
+            _alerterVm.SaveTriggers(triggers).GetAwaiter().GetResult();
         }
     }
 }

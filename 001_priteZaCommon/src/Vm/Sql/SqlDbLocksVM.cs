@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 
 namespace priteZaCommon.Vm.Sql
@@ -13,6 +12,23 @@ namespace priteZaCommon.Vm.Sql
     {
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
+        private const string LocksSql = @"
+SELECT l.request_session_id AS session_id, s.login_name, l.resource_type, l.resource_description, l.request_mode,
+       l.request_type, l.request_status, l.request_owner_type, DB_NAME(l.resource_database_id) AS name,
+       r.blocking_session_id, at.transaction_begin_time,
+       DATEDIFF(SECOND, at.transaction_begin_time, GETDATE()) AS trans_duration,
+       COALESCE(OBJECT_NAME(p.object_id), CASE WHEN l.resource_type = 'OBJECT' THEN OBJECT_NAME(l.resource_associated_entity_id) END) AS object_name,
+       i.name AS [index], s.host_name AS host, s.program_name
+FROM sys.dm_tran_locks l
+LEFT JOIN sys.dm_exec_sessions s ON s.session_id = l.request_session_id
+LEFT JOIN sys.dm_exec_requests r ON r.session_id = l.request_session_id
+LEFT JOIN sys.dm_tran_session_transactions st ON st.session_id = l.request_session_id
+LEFT JOIN sys.dm_tran_active_transactions at ON at.transaction_id = st.transaction_id
+LEFT JOIN sys.partitions p ON p.hobt_id = l.resource_associated_entity_id AND l.resource_type IN ('KEY', 'PAGE', 'RID', 'HOBT')
+LEFT JOIN sys.indexes i ON i.object_id = p.object_id AND i.index_id = p.index_id
+WHERE l.resource_database_id = DB_ID()
+ORDER BY l.request_session_id";
+
         private readonly string _connectionString;
         private readonly string _dbName;
 
@@ -24,12 +40,13 @@ namespace priteZaCommon.Vm.Sql
 
         public DataTable LocksDt { get; set; } = new DataTable();
 
+
         /// <summary>
         /// Re-reads LocksDt; returns when it is filled.
         /// </summary>
         public void Refresh()
         {
-            throw new NotImplementedException();
+            LocksDt = SqlDataAccess.GetDataTable(_connectionString, LocksSql, 30);
         }
     }
 }

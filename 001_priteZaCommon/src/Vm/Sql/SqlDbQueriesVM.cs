@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using priteZaCommon.Model.Sql;
 
@@ -6,47 +5,47 @@ namespace priteZaCommon.Vm.Sql
 {
     /// <summary>
     /// The slow, recent and most expensive queries of one database; each Refresh fills its list
-    /// in SqlQueries.
+    /// in SqlQueries from the plan cache of the database, read by its SqlQueriesVM.
     /// </summary>
     public class SqlDbQueriesVM : TreeViewItemVM
     {
-        private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+        private readonly SqlQueriesVM _planCacheQueries;
 
-        private readonly string _connectionString;
-        private readonly string _dbName;
-
-        public SqlDbQueriesVM(string connectionString, string dbName)
+        public SqlDbQueriesVM(SqlQueriesVM planCacheQueries)
         {
-            _connectionString = connectionString;
-            _dbName = dbName;
+            _planCacheQueries = planCacheQueries;
         }
 
         public SqlDbQueries SqlQueries { get; } = new SqlDbQueries();
 
-        public Task RefreshSlowQueries()
+        public async Task RefreshSlowQueries()
         {
-            throw new NotImplementedException();
+            await _planCacheQueries.RefreshSlowQueries();
+            SqlQueries.ListSlowQueries = _planCacheQueries.SqlQueries.ListSlowQueries;
         }
 
-        public Task RefreshRecentQueries()
+        public async Task RefreshRecentQueries()
         {
-            throw new NotImplementedException();
+            await _planCacheQueries.RefreshRecentQueries();
+            SqlQueries.ListRecentQueries = _planCacheQueries.SqlQueries.ListRecentQueries;
         }
 
         /// <summary>
         /// Fills SqlQueries.ListCpuQueries.
         /// </summary>
-        public Task RefreshExpensiveCpu()
+        public async Task RefreshExpensiveCpu()
         {
-            throw new NotImplementedException();
+            await _planCacheQueries.RefreshExpensiveCpu();
+            SqlQueries.ListCpuQueries = _planCacheQueries.SqlQueries.ListCpuQueries;
         }
 
         /// <summary>
         /// Fills SqlQueries.ListReadsQueries.
         /// </summary>
-        public Task RefreshExpensiveReads()
+        public async Task RefreshExpensiveReads()
         {
-            throw new NotImplementedException();
+            await _planCacheQueries.RefreshExpensiveReads();
+            SqlQueries.ListReadsQueries = _planCacheQueries.SqlQueries.ListReadsQueries;
         }
     }
 }

@@ -5,8 +5,9 @@ namespace priteZaCommon.Vm.Sql
 {
     /// <summary>
     /// One database of a SQL Server, child of its SqlDbSummaryVM. Its children are the
-    /// database's parts: indexes ("IndexesVM"), locks, memory, queries, health checks, tables,
-    /// transaction log and default trace.
+    /// database's parts: indexes ("IndexesVM"), locks, memory, queries (SqlDbQueriesVM, and the
+    /// plan-cache SqlQueriesVM of the database), health checks, tables, transaction log, default
+    /// trace and files.
     /// </summary>
     public class SqlDbVM : TreeViewItemVM
     {
@@ -18,14 +19,17 @@ namespace priteZaCommon.Vm.Sql
             SqlDb = sqlDb;
             DbName = sqlDb.Name;
 
+            var planCacheQueries = new SqlQueriesVM(parentSqlServerVM.ServerModel, sqlDb.Name);
             AddChild(new IndexesVM(sqlDb.ConnectionString, sqlDb.Name));
             AddChild(new SqlDbLocksVM(sqlDb.ConnectionString, sqlDb.Name));
             AddChild(new SqlDbMemoryVM(sqlDb.ConnectionString, sqlDb.Name));
-            AddChild(new SqlDbQueriesVM(sqlDb.ConnectionString, sqlDb.Name));
+            AddChild(new SqlDbQueriesVM(planCacheQueries));
             AddChild(new SqlDbHealthCheckVM(sqlDb.ConnectionString, sqlDb.Name));
             AddChild(new TablesVM(sqlDb.ConnectionString, sqlDb.Name));
             AddChild(new TranLogVM(sqlDb.ConnectionString, sqlDb.Name));
             AddChild(new DefaultTraceVM(sqlDb.ConnectionString, sqlDb.Name));
+            AddChild(new FilesVM(parentSqlServerVM.ServerModel, sqlDb.Name));
+            AddChild(planCacheQueries);
         }
 
         public SqlServerVM ParentSqlServerVM { get; private set; }
@@ -43,7 +47,7 @@ namespace priteZaCommon.Vm.Sql
         /// </summary>
         public void SetIncludeDatabaseMetrics(bool include)
         {
-            throw new NotImplementedException();
+            IncludeDatabaseMetricsSetTime = include ? DateTime.Now : DateTime.MinValue;
         }
     }
 }

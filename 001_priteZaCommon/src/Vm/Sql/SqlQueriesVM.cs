@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using priteZaCommon.Model.Sql;
 
@@ -22,24 +21,27 @@ namespace priteZaCommon.Vm.Sql
 
         public SqlQueries SqlQueries { get; private set; }
 
-        public Task RefreshSlowQueries()
+        /// <summary>
+        /// The longest average elapsed time first.
+        /// </summary>
+        public async Task RefreshSlowQueries()
         {
-            throw new NotImplementedException();
+            SqlQueries.ListSlowQueries = await SqlQueries.ReadQueries("qs.total_elapsed_time / qs.execution_count");
         }
 
-        public Task RefreshRecentQueries()
+        public async Task RefreshRecentQueries()
         {
-            throw new NotImplementedException();
+            SqlQueries.ListRecentQueries = await SqlQueries.ReadQueries("qs.last_execution_time");
         }
 
-        public Task RefreshExpensiveCpu()
+        public async Task RefreshExpensiveCpu()
         {
-            throw new NotImplementedException();
+            SqlQueries.ListCpuQueries = await SqlQueries.ReadQueries("qs.total_worker_time");
         }
 
-        public Task RefreshExpensiveReads()
+        public async Task RefreshExpensiveReads()
         {
-            throw new NotImplementedException();
+            SqlQueries.ListReadsQueries = await SqlQueries.ReadQueries("qs.total_logical_reads");
         }
     }
 }

@@ -24,7 +24,7 @@ namespace priteZaCommon.Vm.Sql
         public Task<HistoryDataBase> GetHistory(string instanceName, InstanceType instanceType, List<int> requiredDates,
             DateTime? startTime, DateTime? endTime, DateTime? alertTime)
         {
-            throw new NotImplementedException();
+            return LogManager.GetHistory(instanceName, instanceType, requiredDates, startTime, endTime, alertTime);
         }
     }
 }

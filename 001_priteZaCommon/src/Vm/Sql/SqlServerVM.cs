@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Newtonsoft.Json;
+using priteZaCommon.Helpers;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Sql;
 
@@ -58,6 +60,13 @@ namespace priteZaCommon.Vm.Sql
             AddChild(new FilesVM(ServerModel));
             AddChild(new AgentVM(ServerModel));
             SqlDbSummaryVm = AddChild(new SqlDbSummaryVM(ServerModel));
+            AlerterVm = new AlerterVM(name, InstanceType.SqlServer, appDataFolder);
+            AddChild(new SqlAlertsVM(AlerterVm));
+        }
+
+        protected override Dictionary<string, double> GetTriggerFigures()
+        {
+            return AlerterVM.FiguresOf(ServerModel);
         }
 
         public override InstanceType InstanceType
@@ -112,43 +121,123 @@ namespace priteZaCommon.Vm.Sql
             ExEventRaised?.Invoke(exEvent);
         }
 
-        protected override Task RefreshServerAsync()
+        private readonly Dictionary<string, double> _hourSums = new Dictionary<string, double>();
+        private readonly Dictionary<string, int> _hourCounts = new Dictionary<string, int>();
+        private int _baselineHour = -1;
+        private DateTime _driveCountersSetTime = DateTime.MinValue;
+
+        /// <summary>
+        /// Samples the server: the model reads it on a pool thread, then the view-model follows.
+        /// The view-model's settings reach the model first; the query waits are read while a
+        /// client asked for them within UserInterestSpan, the current index usage of the databases
+        /// looked at while a client asks for it, and the processes of the machine while a client
+        /// looks at the server.
+        /// </summary>
+        protected override async Task RefreshServerAsync()
         {
-            throw new NotImplementedException();
+            ServerModel.RefreshIntervalSecs = RefreshIntervalSecs;
+            ServerModel.QueryTimeoutSeconds = QueryTimeoutSeconds;
+            ServerModel.RetryConnectionMinutes = RetryConnectionMinutes;
+            ServerModel.BackgroundSamplingIntervalMinutes = BackgroundSamplingIntervalMinutes;
+            ServerModel.DetectDeadlockDetails = DetectDeadlockDetails;
+            ServerModel.PerfmonInstanceOveride = PerfmonInstanceOveride;
+            ServerModel.IncludeQueryWaits = DateTime.Now - LastTimeWaitsRequested <= UserInterestSpan;
+
+            await Task.Run(() => ServerModel.RefreshData());
+            RefreshData();
+            if (DateTime.Now - LastTimeIndexCurrentUsageRequested <= UserInterestSpan)
+                await SqlDbSummaryVm.RefreshIndexCurrentUsage();
+            if (IsUserInterestedInServer())
+            {
+                var cpuVm = (SqlServerCpuVM)this.GetTVIChildVm(nameof(SqlServerCpuVM));
+                await Task.Run(() => cpuVm.Processes.Refresh());
+            }
         }
 
         /// <summary>
-        /// Brings the view-model up to date with its model.
+        /// Brings the view-model up to date with its model: the product, the hourly averages of
+        /// the counters and the databases node.
         /// </summary>
         public void RefreshData()
         {
-            throw new NotImplementedException();
+            string value;
+            if (ServerModel.SqlServerPropertiesDictionary.TryGetValue("Edition", out value))
+                ProductName = "SQL Server " + ServerModel.ProductYear + " " + value;
+            if (ServerModel.SqlServerPropertiesDictionary.TryGetValue("ProductLevel", out value))
+                ProductLevel = value;
+            PhysicalCpus = ServerModel.LogicalCpus;
+
+            Dictionary<string, double> counters;
+            lock (ServerModel.PointInTimeCountersDictionary)
+            {
+                counters = new Dictionary<string, double>(ServerModel.PointInTimeCountersDictionary);
+            }
+            UpdateBaselines(counters, DateTime.Now);
+
+            try
+            {
+                SqlDbSummaryVm.UpdateCollections();
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, Name + ": the databases node was not brought up to date");
+            }
         }
 
         /// <summary>
-        /// Runs a query a client sent and returns its result as text.
+        /// Adds one sample of the counters to the averages of the current hour; a new hour starts
+        /// them again.
         /// </summary>
-        public Task<string> ExecuteQuery(string sql, int timeoutSecs)
+        public void UpdateBaselines(Dictionary<string, double> counters, DateTime sampleTime)
         {
-            throw new NotImplementedException();
+            if (sampleTime.Hour != _baselineHour)
+            {
+                _baselineHour = sampleTime.Hour;
+                _hourSums.Clear();
+                _hourCounts.Clear();
+            }
+            foreach (var name in BaselineCounterNames)
+            {
+                double sample;
+                if (!counters.TryGetValue(name, out sample) || double.IsNaN(sample))
+                    continue;
+                double sum;
+                int count;
+                _hourSums.TryGetValue(name, out sum);
+                _hourCounts.TryGetValue(name, out count);
+                _hourSums[name] = sum + sample;
+                _hourCounts[name] = count + 1;
+                RACountersDic[name].Avg = (sum + sample) / (count + 1);
+            }
+        }
+
+        /// <summary>
+        /// Runs a query a client sent and returns its rows as JSON text.
+        /// </summary>
+        public async Task<string> ExecuteQuery(string sql, int timeoutSecs)
+        {
+            var table = await SqlDataAccess.GetDataTableAsync(ServerModel.ConnectionString, sql, timeoutSecs);
+            return JsonConvert.SerializeObject(table);
         }
 
         public void SetIncludeDriveCounters(bool include)
         {
-            throw new NotImplementedException();
+            ServerModel.IncludeDriveCounters = include;
+            _driveCountersSetTime = include ? DateTime.Now : DateTime.MinValue;
         }
 
         /// <summary>
-        /// True while a client looks at the drive counters of this server.
+        /// True while a client looks at the drive counters of this server: they were switched on
+        /// within UserInterestSpan.
         /// </summary>
         public bool IsUSerInterestedDriveCounters()
         {
-            throw new NotImplementedException();
+            return ServerModel.IncludeDriveCounters && DateTime.Now - _driveCountersSetTime <= UserInterestSpan;
         }
 
         public void SetIncludeQueryFullQueryText(bool include)
         {
-            throw new NotImplementedException();
+            ServerModel.SetIncludeQueryFullQueryText(include);
         }
 
         /// <summary>
@@ -156,7 +245,7 @@ namespace priteZaCommon.Vm.Sql
         /// </summary>
         public void SetUserSessionDetailInterest()
         {
-            throw new NotImplementedException();
+            ServerModel.SetSessionDetailInterest();
         }
     }
 }

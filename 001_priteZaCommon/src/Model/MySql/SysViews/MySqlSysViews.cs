@@ -1,6 +1,8 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Dapper;
+using MySqlConnector;
 using priteZaCommon.Model.MySql.Dapper.SysViews;
 
 namespace priteZaCommon.Model.MySql.SysViews
@@ -25,34 +27,42 @@ namespace priteZaCommon.Model.MySql.SysViews
         public List<memory_by_user_by_current_bytes> MemByUserByCurrentBytes { get; set; } = new List<memory_by_user_by_current_bytes>();
         public List<memory_global_by_current_bytes> MemGlobalByCurrentBytes { get; set; } = new List<memory_global_by_current_bytes>();
 
-        public Task GetIoGlobalByFileByLatencies()
+        public async Task GetIoGlobalByFileByLatencies()
         {
-            throw new NotImplementedException();
+            IoGlobalByFileByLatencies = await ReadView<io_global_by_file_by_latency>("SELECT * FROM sys.io_global_by_file_by_latency");
         }
 
-        public Task GetIoGlobalByWaitByLatencies()
+        public async Task GetIoGlobalByWaitByLatencies()
         {
-            throw new NotImplementedException();
+            IoGlobalByWaitByLatencies = await ReadView<io_global_by_wait_by_latency>("SELECT * FROM sys.io_global_by_wait_by_latency");
         }
 
-        public Task GetLatestFileIos()
+        public async Task GetLatestFileIos()
         {
-            throw new NotImplementedException();
+            LatestFileIos = await ReadView<latest_file_io>("SELECT * FROM sys.latest_file_io");
         }
 
-        public Task GetMemoryByHostByCurrentBytes()
+        public async Task GetMemoryByHostByCurrentBytes()
         {
-            throw new NotImplementedException();
+            MemByHostByCurrentBytes = await ReadView<memory_by_host_by_current_bytes>("SELECT * FROM sys.memory_by_host_by_current_bytes");
         }
 
-        public Task GetMemoryByUserByCurrentBytes()
+        public async Task GetMemoryByUserByCurrentBytes()
         {
-            throw new NotImplementedException();
+            MemByUserByCurrentBytes = await ReadView<memory_by_user_by_current_bytes>("SELECT * FROM sys.memory_by_user_by_current_bytes");
         }
 
-        public Task GetMemoryGlobalByCurrentBytes()
+        public async Task GetMemoryGlobalByCurrentBytes()
         {
-            throw new NotImplementedException();
+            MemGlobalByCurrentBytes = await ReadView<memory_global_by_current_bytes>("SELECT * FROM sys.memory_global_by_current_bytes");
+        }
+
+        private async Task<List<T>> ReadView<T>(string sql)
+        {
+            using (var connection = new MySqlConnection(ConnectionString))
+            {
+                return (await connection.QueryAsync<T>(sql).ConfigureAwait(false)).ToList();
+            }
         }
     }
 }
