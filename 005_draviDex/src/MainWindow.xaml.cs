@@ -41,9 +41,9 @@ namespace draviDex
 
                 RestartWarning.Text = "! Restart the Windows Service after applying license changes";
                 
-                string appCfgPath = AppDomain.CurrentDomain.BaseDirectory + "\\SelvoFenServer.exe.Config";
+                string appCfgPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\priteZa Server\\elbeRia.exe.config";
                 logger.Info("1: " + appCfgPath);
-                configFile = ConfigurationManager.OpenExeConfiguration(appCfgPath);
+                configFile = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = appCfgPath }, ConfigurationUserLevel.None);
                 logger.Info("1a");
                 var appSettings = configFile.AppSettings.Settings;
                 if (appSettings["WebProxyUrl"] != null)

@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using LogicNP.CryptoLicensing;
 
@@ -25,7 +24,15 @@ namespace draviDex.View.Crypto
         /// </summary>
         public void ShowDialogInt()
         {
-            throw new NotImplementedException();
+            if (ShowDialog() == true)
+            {
+                _license.LicenseCode = LicenseCodeText.Text.Trim();
+            }
+        }
+
+        private void OkButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
         }
     }
 }
