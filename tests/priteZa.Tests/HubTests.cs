@@ -156,10 +156,10 @@ namespace priteZa.Tests
                 Environment.CurrentDirectory = root;
 
                 typeof(SamplingHub).GetMethod("SaveConnectionDetails", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(new SamplingHub(), new object[] { "10.0.0.7", "8733", "s3cret" });
+                    .Invoke(new SamplingHub(), new object[] { "monitor.example", "8733", "s3cret" });
 
                 var settings = XDocument.Load(webConfig).Descendants("add").ToDictionary(a => (string)a.Attribute("key"), a => (string)a.Attribute("value"));
-                Assert.Equal("10.0.0.7", settings["ServerIp"]);
+                Assert.Equal("monitor.example", settings["ServerIp"]);
                 Assert.Equal("8733", settings["ServerPort"]);
                 Assert.Equal("s3cret", settings["ServerAdminPw"]);
             }
