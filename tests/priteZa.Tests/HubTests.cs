@@ -45,10 +45,9 @@ namespace priteZa.Tests
 
                 SamplingHub.ElbeRiaProxy.PostgresRefreshed += (Action<PgServerStatusResponse>)Delegate.CreateDelegate(typeof(Action<PgServerStatusResponse>), hub, "HandlePostgresServerRefreshed");
                 Assert.Equal("", service.RequestConnectPgServer(name, "priteza", "priteza").Result);
-                Assert.True(PgTestServer.WaitFor(() => clients.Args("All.NewPostgresResponse") != null), string.Join("; ", clients.Calls.Select(c => c.Item1)));
-                var relayed = (PgServerStatusResponse)clients.Args("All.NewPostgresResponse")[0];
-                Assert.Equal(name, relayed.Name);
-                Assert.True(relayed.IsConnected);
+                Func<PgServerStatusResponse> relayed = () => clients.Calls.Where(c => c.Item1 == "All.NewPostgresResponse").Select(c => (PgServerStatusResponse)c.Item2[0]).FirstOrDefault(r => r.Name == name);
+                Assert.True(PgTestServer.WaitFor(() => relayed() != null), string.Join("; ", clients.Calls.Select(c => c.Item1)));
+                Assert.True(relayed().IsConnected);
             }
             finally
             {
