@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -297,8 +295,13 @@ namespace priteZa.Tests
         [Fact]
         public async Task An_rds_server_gets_its_cpu_from_cloudwatch()
         {
-            using (var cloudWatch = new FakeCloudWatch())
+            using (var cloudWatch = new HttpReceiver { Status = 200 })
             {
+                cloudWatch.Answer = path => cloudWatch.Status == 200
+                    ? "<GetMetricStatisticsResponse><GetMetricStatisticsResult><Label>CPUUtilization</Label><Datapoints><member>"
+                      + "<Timestamp>" + DateTime.UtcNow.AddMinutes(-5).ToString("yyyy-MM-ddTHH:mm:ssZ") + "</Timestamp><Average>42.5</Average>"
+                      + "</member></Datapoints></GetMetricStatisticsResult></GetMetricStatisticsResponse>"
+                    : "<ErrorResponse><Error><Code>InvalidClientTokenId</Code><Message>i6 refused</Message></Error></ErrorResponse>";
                 TestService.ResetDataFolder("AWSKey", "i6-key", "AWSSecretHash", "i6-secret", "AWSRegion", "eu-west-1",
                     "AWSServiceUrl", cloudWatch.Url);
                 const string rds = "i6db.abc123.eu-west-1.rds.amazonaws.com";
@@ -321,12 +324,12 @@ namespace priteZa.Tests
                         tick.Invoke(svc, new object[] { null, null });
                         return vm.ServerModel.HostOsMetrics.CpuPc == 42.5;
                     });
-                    string request = cloudWatch.Requests.Last();
+                    string request = cloudWatch.Requests.Last().Body;
                     Assert.Contains("Namespace=AWS%2FRDS", request);
                     Assert.Contains("MetricName=CPUUtilization", request);
                     Assert.Contains("Dimensions.member.1.Name=DBInstanceIdentifier&Dimensions.member.1.Value=i6db", request);
 
-                    cloudWatch.Status = HttpStatusCode.Forbidden;
+                    cloudWatch.Status = 403;
                     Assert.False(await svc.TestAWSConnectionAsync("i6-key", "i6-secret", "eu-west-1"));
                 }
                 finally
@@ -421,73 +424,6 @@ namespace priteZa.Tests
         {
             using (var command = new MySqlCommand(sql, c))
                 return (T)Convert.ChangeType(command.ExecuteScalar(), typeof(T));
-        }
-
-        /// <summary>
-        /// A local HTTP endpoint that answers CloudWatch's GetMetricStatistics with one datapoint,
-        /// an Average of 42.5, or with Status when that is not OK; it keeps the request bodies.
-        /// </summary>
-        private sealed class FakeCloudWatch : IDisposable
-        {
-            private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-
-            public FakeCloudWatch()
-            {
-                _listener.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
-                Task.Run(Serve);
-            }
-
-            public string Url { get; }
-            public HttpStatusCode Status { get; set; } = HttpStatusCode.OK;
-            public List<string> Requests { get; } = new List<string>();
-
-            private async Task Serve()
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try
-                    {
-                        client = await _listener.AcceptTcpClientAsync();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    using (client)
-                    using (NetworkStream stream = client.GetStream())
-                    {
-                        var reader = new StreamReader(stream, Encoding.ASCII);
-                        int length = 0;
-                        string line;
-                        while (!string.IsNullOrEmpty(line = reader.ReadLine()))
-                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                                length = int.Parse(line.Substring(15).Trim());
-                        var body = new char[length];
-                        for (int read = 0; read < length; )
-                            read += reader.Read(body, read, length - read);
-                        lock (Requests)
-                            Requests.Add(new string(body));
-
-                        string answer = Status == HttpStatusCode.OK
-                            ? "<GetMetricStatisticsResponse><GetMetricStatisticsResult><Label>CPUUtilization</Label><Datapoints><member>"
-                              + "<Timestamp>" + DateTime.UtcNow.AddMinutes(-5).ToString("yyyy-MM-ddTHH:mm:ssZ") + "</Timestamp><Average>42.5</Average>"
-                              + "</member></Datapoints></GetMetricStatisticsResult></GetMetricStatisticsResponse>"
-                            : "<ErrorResponse><Error><Code>InvalidClientTokenId</Code><Message>i6 refused</Message></Error></ErrorResponse>";
-                        byte[] content = Encoding.UTF8.GetBytes(answer);
-                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + (int)Status + " " + Status + "\r\nContent-Type: text/xml\r\nContent-Length: "
-                            + content.Length + "\r\nConnection: close\r\n\r\n");
-                        stream.Write(head, 0, head.Length);
-                        stream.Write(content, 0, content.Length);
-                    }
-                }
-            }
-
-            public void Dispose()
-            {
-                _listener.Stop();
-            }
         }
     }
 }

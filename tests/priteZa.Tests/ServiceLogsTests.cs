@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using priteZaCommon;
 using quaviRel;
@@ -72,42 +67,11 @@ namespace priteZa.Tests
             }
         }
 
-        /// <summary>
-        /// Takes one HTTP POST on a port of this machine and answers 200; gives the body.
-        /// </summary>
-        private static Task<string> ReceiveOnePost(TcpListener server)
-        {
-            return Task.Run(() =>
-            {
-                using (var client = server.AcceptTcpClient())
-                {
-                    var stream = client.GetStream();
-                    var head = new List<byte>();
-                    while (!Encoding.ASCII.GetString(head.ToArray()).EndsWith("\r\n\r\n"))
-                        head.Add((byte)stream.ReadByte());
-                    string headers = Encoding.ASCII.GetString(head.ToArray());
-                    if (headers.IndexOf("Expect: 100-continue", StringComparison.OrdinalIgnoreCase) >= 0)
-                        stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
-                    int length = int.Parse(Regex.Match(headers, @"Content-Length: (\d+)", RegexOptions.IgnoreCase).Groups[1].Value);
-                    var body = new byte[length];
-                    for (int read = 0; read < length; )
-                        read += stream.Read(body, read, length - read);
-                    byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                    stream.Write(ok, 0, ok.Length);
-                    return Encoding.UTF8.GetString(body);
-                }
-            });
-        }
-
         [Fact]
         public void The_usage_report_goes_to_its_address_with_the_feature_uses_and_exceptions()
         {
-            var server = new TcpListener(IPAddress.Loopback, 0);
-            server.Start();
-            var received = ReceiveOnePost(server);
-            string url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/meta/SubmitAppStop";
-
-            var service = TestService.Start(0, "UsageReportUrl", url);
+            var server = new HttpReceiver { Status = 200 };
+            var service = TestService.Start(0, "UsageReportUrl", server.Url + "meta/SubmitAppStop");
             try
             {
                 service.SaveSqlSettings(new priteZaCommon.DTO.Sql.SqlServerOptions { Name = "i12-not-monitored", RefreshInterval = "5" });
@@ -117,9 +81,9 @@ namespace priteZa.Tests
                 service.Dispose();
             }
 
-            Assert.True(received.Wait(15000), "no usage report arrived");
-            server.Stop();
-            var report = JsonConvert.DeserializeObject<Dictionary<string, string>>(received.Result);
+            Assert.True(ServiceOptionsTests.WaitFor(() => server.Requests.Count > 0, 15), "no usage report arrived");
+            server.Dispose();
+            var report = JsonConvert.DeserializeObject<Dictionary<string, string>>(server.Requests[0].Body);
             Assert.Contains("SaveSqlSettings: 1", report["message"]);
             Assert.Equal(Useage.ExceptionCount.ToString(), report["exceptions"]);
             Assert.Contains("NullReferenceException", report["errorLog"]);
