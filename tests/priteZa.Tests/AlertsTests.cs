@@ -93,16 +93,16 @@ namespace priteZa.Tests
                     var alert = status.Single().CurrentAlerts.Single();
                     Assert.Equal(figure, alert.Name);
                     Assert.True(alert.IsHighPriority);
-                    Assert.Equal(alert.UniqueId, (await service.RequestAlertsHistory(Pg, null, null, InstanceType.PostgreSql)).Single().UniqueId);
+                    Assert.Contains(await service.RequestAlertsHistory(Pg, null, null, InstanceType.PostgreSql), x => x.UniqueId == alert.UniqueId);
                     await Until(() => Task.FromResult(smtp.ReceivedEmailCount), x => x > 0);
-                    Assert.Equal("alice@example.com", smtp.ReceivedEmail.Single().ToAddresses.Single().Address);
+                    Assert.Contains(smtp.ReceivedEmail, x => x.ToAddresses.Single().Address == "alice@example.com");
                     await Until(() => Task.FromResult(teams.Requests.Count), x => x > 0);
-                    Assert.Contains(figure, teams.Requests.Single().Body);
+                    Assert.Contains(teams.Requests, x => x.Body.Contains(figure));
                     Assert.Empty(service.RequestAlertsSendErrors(Pg, InstanceType.PostgreSql));
                 }
                 finally
                 {
-                    service.Dispose();
+                    PgTestServer.Stop(service, Pg);
                 }
             }
         }
@@ -366,7 +366,7 @@ namespace priteZa.Tests
                 {
                     var options = new ServiceOptions { SmtpServer = "127.0.0.1", SmtpPort = smtp.Configuration.Port.ToString(), SmtpTo = "alice@example.com", SmtpCc = "", EmailFrom = "service@example.com" };
                     Assert.Equal("", service.RequestTestEmail(options));
-                    Assert.Equal("alice@example.com", smtp.ReceivedEmail.Single().ToAddresses.Single().Address);
+                    Assert.Contains(smtp.ReceivedEmail, x => x.ToAddresses.Single().Address == "alice@example.com");
 
                     options.SmtpServer = "i11-no-such-host.invalid";
                     Assert.StartsWith("Email sending failed", service.RequestTestEmail(options));

@@ -142,6 +142,9 @@ namespace priteZa.Tests
                 PgTestServer.Exec("CREATE EXTENSION pg_stat_statements");
             try
             {
+                // The analysis shows the 100 statements of most time: start the count afresh.
+                if (loaded)
+                    PgTestServer.Exec("SELECT pg_stat_statements_reset()");
                 using (var conn = PgTestServer.Open())
                     PgTestServer.Scalar(conn, "SELECT count(*) AS i4_statement FROM pg_class");
                 var statements = _m.Service.GetPgServerStatementAnalysis(_m.Name).Result;
