@@ -28,6 +28,11 @@ namespace priteZa.Tests
         [Fact]
         public void The_hub_connects_to_the_service_gets_an_answer_and_relays_a_pushed_PostgreSQL_status()
         {
+            TestService.OnOwnThread(ConnectGetAnAnswerAndRelayAPush);
+        }
+
+        private static void ConnectGetAnAnswerAndRelayAPush()
+        {
             const string address = "net.tcp://localhost:18736/priteZa/ElbeRiaService";
             var service = TestService.Start(2, "AdminPw", "i13admin");
             var host = new ServiceHost(service);

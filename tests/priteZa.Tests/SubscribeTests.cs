@@ -53,6 +53,11 @@ namespace priteZa.Tests
         [Fact]
         public void A_subscribed_client_receives_the_statuses_stop_and_start_of_a_PostgreSQL_server()
         {
+            TestService.OnOwnThread(SubscribeAndReceive);
+        }
+
+        private static void SubscribeAndReceive()
+        {
             const string address = "net.tcp://localhost:18735/priteZa/ElbeRiaService";
             var service = TestService.Start(2, "AdminPw", "i4admin");
             var binding = new NetTcpBinding(SecurityMode.None);

@@ -42,6 +42,32 @@ namespace priteZa.Tests
             config.Save(ConfigurationSaveMode.Full);
         }
 
+        /// <summary>
+        /// Runs a test's body on a thread of its own. Mono's WCF leaves a completed
+        /// TransactionScope on the thread that opens a host or a channel, and SqlClient's OpenAsync
+        /// then refuses to open on it: the test runner's thread, which runs the next tests, must
+        /// not keep it.
+        /// </summary>
+        public static void OnOwnThread(System.Action body)
+        {
+            System.Exception failure = null;
+            var thread = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    body();
+                }
+                catch (System.Exception e)
+                {
+                    failure = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
         public static WcfService Start(int connections, params string[] keyValues)
         {
             ResetDataFolder(keyValues);
