@@ -106,14 +106,7 @@ namespace priteZa.Tests
         /// </summary>
         internal static bool WaitFor(System.Func<bool> condition, int seconds = 20)
         {
-            var end = System.DateTime.Now.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (System.DateTime.Now > end)
-                    return false;
-                System.Threading.Thread.Sleep(250);
-            }
-            return true;
+            return PgTestServer.WaitFor(condition, seconds);
         }
 
         [Fact]

@@ -34,16 +34,13 @@ namespace priteZa.Tests
                     Assert.Contains("License contains 0 server connections", output.ToString());
                     Assert.Contains("Started wcf service in service host!", output.ToString());
 
-                    // Mono's WCF client leaves a completed TransactionScope as the ambient transaction
-                    // of the thread it ran on, which fails every later database connection opened
-                    // there (SQLite, Npgsql, MySqlConnector): the client gets a thread of its own.
-                    System.Threading.Tasks.Task.Factory.StartNew(() =>
+                    TestService.OnOwnThread(() =>
                     {
                         using (var proxy = new WcfProxy<IWcfService>("localhost:8733"))
                         {
                             proxy.Service.TestWcfConnection();
                         }
-                    }, System.Threading.Tasks.TaskCreationOptions.LongRunning).Wait();
+                    });
 
                     service.StandardInput.Close();
                     WaitForLine(lines, output, "Stopped wcf service in service host");

@@ -44,9 +44,9 @@ namespace priteZa.Tests
 
         /// <summary>
         /// Runs a test's body on a thread of its own. Mono's WCF leaves a completed
-        /// TransactionScope on the thread that opens a host or a channel, and SqlClient's OpenAsync
-        /// then refuses to open on it: the test runner's thread, which runs the next tests, must
-        /// not keep it.
+        /// TransactionScope on the thread that opens a host or a channel, and the database
+        /// connections later opened there fail (SqlClient's OpenAsync, SQLite, Npgsql,
+        /// MySqlConnector): the test runner's thread, which runs the next tests, must not keep it.
         /// </summary>
         public static void OnOwnThread(System.Action body)
         {
