@@ -196,7 +196,14 @@ namespace priteZa.Tests
 
                     Assert.Contains(await svc.GetMySqlIoGlobalByFileByLatencies(Server), f => f.file.Contains("i6_db/t1.ibd"));
                     Assert.Contains(await svc.GetMySqlIoGlobalByWaitByLatencies(Server), w => w.event_name == "innodb/innodb_data_file");
-                    Assert.Contains(await svc.GetMySqlLatestFileIos(Server), f => f.file.Contains("i6_db/t2"));
+                    // The table's own file I/O, then the history kept as it stands, as the service's
+                    // samples would soon push it out of events_waits_history_long.
+                    Sql("INSERT INTO i6_db.t2 VALUES (1); FLUSH TABLES i6_db.t2");
+                    Sql("UPDATE performance_schema.setup_consumers SET ENABLED = 'NO' WHERE NAME = 'events_waits_history_long'");
+                    var ios = await svc.GetMySqlLatestFileIos(Server);
+                    Assert.Contains(ios, f => f.file.Contains("i6_db/t2"));
+                    using (MySqlConnection c = Open())
+                        Assert.Equal(Scalar<long>(c, "SELECT COUNT(*) FROM sys.latest_file_io"), ios.Count);
 
                     using (MySqlConnection c = Open())
                     {
