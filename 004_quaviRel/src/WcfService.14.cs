@@ -433,12 +433,11 @@ namespace quaviRel
                 // only do a refresh if the monitor says its needed
                 if (AWSMetricMonitor.NeedsRefreshing())
                 {
-                    // The refresh is not awaited, so the loop below may copy averages the monitor
-                    // held before this refresh finished.
+                    // The refresh is waited for, so the loop below copies the averages it read.
                     Task.Run(() =>
                     {
                         return AWSMetricMonitor.Refresh();
-                    });
+                    }).Wait();
 
                     // AWS metrics have 5 minute granularity and we check every 20 seconds
                     // after getting average, update the stats in the main loop

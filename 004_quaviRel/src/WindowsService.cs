@@ -409,8 +409,8 @@ namespace quaviRel
                                                 server.Attribute("Name").Value,
                                                 username,
                                                 pw,
-                                                "",
-                                                "",
+                                                server.Attribute("OSUserName")?.Value ?? "",
+                                                string.IsNullOrEmpty(server.Attribute("OSHash")?.Value) ? "" : Helper.UnprotectPw(server.Attribute("OSHash").Value, _k1, _k2),
                                                 refreshInterval,
                                                 _appDataFolder,
                                                 new LogManager(UseageWinService.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), 10000, 100, 5, UseageWinService.AITelemetry),
@@ -1422,6 +1422,8 @@ namespace quaviRel
             {
                 if (vm == null)
                     return;
+                if (vm is AbstractServerVm serverVm)
+                    serverVm.ServersDocument = () => ServersXmlFile;
 
                 // The loaders run on several tasks at once, including a Parallel.ForEach, so the
                 // position search and the Insert must happen under one lock. Without it, two

@@ -320,17 +320,16 @@ namespace priteZa.Tests
                 {
                     Assert.True(await svc.TestAWSConnectionAsync("i6-key", "i6-secret", "eu-west-1"));
 
-                    svc.AWSMetricMonitor.RefreshPeriod = TimeSpan.Zero;
                     MethodInfo tick = typeof(WcfService).GetMethod("CloudMetricsTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance);
                     var winService = (WindowsService)typeof(WcfService).GetField("_winService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(svc);
                     await Until(() => winService.ServerVmsList.OfType<MySqlServerVm>().Any());
                     MySqlServerVm vm = winService.ServerVmsList.OfType<MySqlServerVm>().Single();
                     Assert.True(vm.ServerModel.Properties.IsRds);
-                    await Until(() =>
-                    {
-                        tick.Invoke(svc, new object[] { null, null });
-                        return vm.ServerModel.HostOsMetrics.CpuPc == 42.5;
-                    });
+                    tick.Invoke(svc, new object[] { null, null });
+                    await Until(() => vm.ServerModel.HostOsMetrics.CpuPc == 42.5);
+                    int asked = cloudWatch.Requests.Count;
+                    tick.Invoke(svc, new object[] { null, null });
+                    Assert.Equal(asked, cloudWatch.Requests.Count);
                     string request = cloudWatch.Requests.Last().Body;
                     Assert.Contains("Namespace=AWS%2FRDS", request);
                     Assert.Contains("MetricName=CPUUtilization", request);

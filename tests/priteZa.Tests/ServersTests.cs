@@ -68,6 +68,59 @@ namespace priteZa.Tests
             }
         }
 
+        [Fact]
+        public void Stopping_and_removing_servers_after_SaveServers_keep_what_SaveServers_saved()
+        {
+            string first = PgTestServer.Name("127.0.0.1"), second = PgTestServer.Name("localhost");
+            var service = TestService.Start(3);
+            service.UseageWcf.LicenseMaxConnections = 3;
+            try
+            {
+                Assert.Equal("", service.RequestConnectPgServer(first, "priteza", "priteza").Result);
+                Assert.Equal("", service.RequestConnectPgServer(second, "priteza", "priteza").Result);
+                var servers = service.RequestServers().Result;
+                servers.ServersXMLFile.Elements("Server").Single(s => s.Attribute("Name").Value == second).SetAttributeValue("RefreshInterval", "17");
+                service.SaveServers(servers);
+
+                service.RequestStopServer(first, InstanceType.PostgreSql);
+                Assert.Equal("true", ConfServer(first).Attribute("StoppedByUser").Value);
+                Assert.Equal("17", ConfServer(second).Attribute("RefreshInterval").Value);
+
+                service.RequestDisconnectServer(second, InstanceType.PostgreSql);
+                Assert.Null(ConfServer(second));
+                service.RequestDisconnectServer(first, InstanceType.PostgreSql);
+                Assert.Empty(XElement.Load(Path.Combine(TestPaths.DataFolder, "conf.xml")).Descendants("Server"));
+            }
+            finally
+            {
+                PgTestServer.Stop(service, first, second);
+            }
+        }
+
+        [Fact]
+        public void A_PostgreSQL_servers_OS_login_is_kept_and_read_again_on_restart_for_the_hosts_cpu()
+        {
+            string name = PgTestServer.Name();
+            var service = TestService.Start(1);
+            Assert.Equal("", service.RequestConnectPgServer(name, "priteza", "priteza").Result);
+            Assert.Contains("successful", service.TestPgOSLogin(name, "priteza", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("priteza"))).Result);
+            Assert.Equal("priteza", ConfServer(name).Attribute("OSUserName").Value);
+            service.RequestStopServer(name, InstanceType.PostgreSql);
+            service.Dispose();
+
+            service = new WcfService(1);
+            try
+            {
+                Assert.True(PgTestServer.WaitFor(() => service.RequestServerLicenseStates().Result.Count == 1));
+                service.RequestStartServer(name, InstanceType.PostgreSql);
+                Assert.True(PgTestServer.WaitFor(() => PgTestServer.Status(service, name)?.HostOsMetrics.CpuPc > 0), "no CPU figure of the host");
+            }
+            finally
+            {
+                PgTestServer.Stop(service, name);
+            }
+        }
+
         /// <summary>
         /// Adding past the count is refused; on the next start the servers are loaded in name order
         /// and the one past the count is unlicensed: starting it samples nothing. The stopped state

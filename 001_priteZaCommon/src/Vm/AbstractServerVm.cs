@@ -66,6 +66,12 @@ namespace priteZaCommon.Vm
         public XElement ServerElement { get; set; }
 
         /// <summary>
+        /// The service's current servers document (conf.xml), which a client's SaveServers
+        /// replaces; when not set, the document of ServerElement.
+        /// </summary>
+        public Func<XElement> ServersDocument { get; set; }
+
+        /// <summary>
         /// The error of the last sample, or null when it succeeded.
         /// </summary>
         public string ErrorMessage { get; protected set; }
@@ -191,18 +197,21 @@ namespace priteZaCommon.Vm
         }
 
         /// <summary>
-        /// Keeps the stopped state in this server's element and saves conf.xml. An element already
-        /// taken out of conf.xml (the server is being removed) is not saved.
+        /// Keeps the stopped state in this server's element of the current servers document and
+        /// saves conf.xml. A server no longer in the document (it is being removed) is not saved.
         /// </summary>
         private void SaveStoppedByUser(bool stopped)
         {
             IsStoppedByUser = stopped;
-            if (ServerElement == null || ServerElement.Parent == null)
+            XElement servers = ServersDocument?.Invoke() ?? ServerElement?.AncestorsAndSelf().Last();
+            XElement element = servers?.Descendants("Server").FirstOrDefault(x => (string)x.Attribute("Name") == Name
+                && (string)x.Attribute("Type") == (string)ServerElement?.Attribute("Type"));
+            if (element == null)
                 return;
             try
             {
-                ServerElement.SetAttributeValue("StoppedByUser", stopped.ToString().ToLower());
-                ServerElement.AncestorsAndSelf().Last().Save(AppDataFolder + "\\conf.xml");
+                element.SetAttributeValue("StoppedByUser", stopped.ToString().ToLower());
+                servers.Save(AppDataFolder + "\\conf.xml");
             }
             catch (Exception ex)
             {
