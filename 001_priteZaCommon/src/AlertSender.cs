@@ -15,13 +15,20 @@ namespace priteZaCommon
 {
     /// <summary>
     /// Tells the recipients of raised alerts, as the service's settings say: e-mail by SMTP and
-    /// by SendGrid, Teams web hooks, and Jira issues. Each failure becomes an AlertSendingError.
+    /// by SendGrid, Teams web hooks, Slack, PagerDuty events, and Jira issues. Each failure
+    /// becomes an AlertSendingError.
     /// </summary>
     public static class AlertSender
     {
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private static readonly HttpClient HttpClient = new HttpClient();
+
+        /// <summary>
+        /// Raised with "Email", "Slack" or "PagerDuty" for each alert e-mail, Slack message and
+        /// PagerDuty event sent.
+        /// </summary>
+        public static event Action<string> Sent;
 
         /// <summary>
         /// The service's settings, as last saved in the data folder.
@@ -38,8 +45,10 @@ namespace priteZaCommon
         }
 
         /// <summary>
-        /// Sends the alerts to their triggers' recipients and web hooks, and opens their Jira
-        /// issues (setting JiraId and JiraUrl); returns the failures.
+        /// Sends the alerts to their triggers' recipients, web hooks and Slack (minor alerts when
+        /// SlackIncludeMinor; one summing message when SlackSendSummary), triggers a PagerDuty
+        /// event for each major alert, and opens their Jira issues (setting JiraId and JiraUrl);
+        /// returns the failures.
         /// </summary>
         public static async Task<List<AlertSendingError>> SendAsync(string appDataFolder, List<Alert> alerts)
         {
@@ -63,6 +72,25 @@ namespace priteZaCommon
                 await SendEmailAsync(settings, message.Item1, message.Item2, errors);
             }
 
+            string slackUrl = Setting(settings, "SlackUrl");
+            if (slackUrl.Length > 0)
+            {
+                var slackAlerts = alerts.Where(x => x.IsHighPriority || bool.Parse(Setting(settings, "SlackIncludeMinor"))).ToList();
+                var slackMessages = bool.Parse(Setting(settings, "SlackSendSummary")) && slackAlerts.Count > 0
+                    ? new List<List<Alert>> { slackAlerts }
+                    : slackAlerts.Select(x => new List<Alert> { x }).ToList();
+                foreach (var message in slackMessages)
+                {
+                    var slack = new JObject { ["text"] = Subject(message) + "\n" + string.Join("\n", message.Select(x => x.Description)) };
+                    if (Setting(settings, "SlackChannel").Length > 0)
+                        slack["channel"] = Setting(settings, "SlackChannel");
+                    if (Setting(settings, "SlackUserName").Length > 0)
+                        slack["username"] = Setting(settings, "SlackUserName");
+                    if (await PostAsync(slackUrl, slack, null, "Slack", message, errors) != null)
+                        Sent?.Invoke("Slack");
+                }
+            }
+
             foreach (var alert in alerts)
             {
                 string webHookUrl = Setting(settings, alert.IsHighPriority ? "TeamsMajorAlertWebHookUrl" : "TeamsMinorAlertWebHookUrl");
@@ -75,7 +103,23 @@ namespace priteZaCommon
                         ["summary"] = Subject(new List<Alert> { alert }),
                         ["title"] = Subject(new List<Alert> { alert }),
                         ["text"] = alert.Description
-                    }, null, "Teams", alert, errors);
+                    }, null, "Teams", new List<Alert> { alert }, errors);
+                }
+                if (alert.IsHighPriority && Setting(settings, "PagerDutyIntegrationKey").Length > 0)
+                {
+                    var pagerDutyEvent = new JObject
+                    {
+                        ["routing_key"] = Setting(settings, "PagerDutyIntegrationKey"),
+                        ["event_action"] = "trigger",
+                        ["payload"] = new JObject
+                        {
+                            ["summary"] = alert.Description,
+                            ["source"] = alert.Instance,
+                            ["severity"] = "critical"
+                        }
+                    };
+                    if (await PostAsync(Setting(settings, "PagerDutyEventsUrl"), pagerDutyEvent, null, "PagerDuty", new List<Alert> { alert }, errors) != null)
+                        Sent?.Invoke("PagerDuty");
                 }
                 if (Setting(settings, "JiraServerUrl").Length > 0)
                 {
@@ -128,6 +172,7 @@ namespace priteZaCommon
                         message.Body = body;
                         message.IsBodyHtml = true;
                         await smtpClient.SendMailAsync(message);
+                        Sent?.Invoke("Email");
                     }
                 }
                 catch (Exception ex)
@@ -143,6 +188,8 @@ namespace priteZaCommon
                     var response = await Helper.SendEmailSendGrid(sendGridKey, string.Join(",", to), "", subject, body, Setting(settings, "EmailFrom"));
                     if (!Helper.IsSendGridResponseOk(response))
                         AddError(errors, alerts, "SendGrid", "HTTP result = " + response.StatusCode);
+                    else
+                        Sent?.Invoke("Email");
                 }
                 catch (Exception ex)
                 {
@@ -164,7 +211,7 @@ namespace priteZaCommon
                     ["issuetype"] = new JObject { ["name"] = Setting(settings, "JiraIssueType") }
                 }
             };
-            var created = await PostAsync(url + "/rest/api/2/issue", issue, JiraAuthorization(settings), "Jira", alert, errors);
+            var created = await PostAsync(url + "/rest/api/2/issue", issue, JiraAuthorization(settings), "Jira", new List<Alert> { alert }, errors);
             if (created != null)
             {
                 alert.JiraId = (string)created["key"];
@@ -199,7 +246,7 @@ namespace priteZaCommon
                         AddError(errors, new List<Alert> { alert }, "Jira", "No transition to done for " + alert.JiraId);
                         continue;
                     }
-                    await PostAsync(transitionsUrl, new JObject { ["transition"] = new JObject { ["id"] = done["id"] } }, JiraAuthorization(settings), "Jira", alert, errors);
+                    await PostAsync(transitionsUrl, new JObject { ["transition"] = new JObject { ["id"] = done["id"] } }, JiraAuthorization(settings), "Jira", new List<Alert> { alert }, errors);
                 }
                 catch (Exception ex)
                 {
@@ -218,7 +265,7 @@ namespace priteZaCommon
         /// Posts the JSON and returns the JSON answered (an empty object when the answer has none),
         /// or null after recording the failure.
         /// </summary>
-        private static async Task<JObject> PostAsync(string url, JObject content, AuthenticationHeaderValue authorization, string method, Alert alert, List<AlertSendingError> errors)
+        private static async Task<JObject> PostAsync(string url, JObject content, AuthenticationHeaderValue authorization, string method, List<Alert> alerts, List<AlertSendingError> errors)
         {
             try
             {
@@ -231,14 +278,14 @@ namespace priteZaCommon
                 string answer = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                 {
-                    AddError(errors, new List<Alert> { alert }, method, "HTTP " + (int)response.StatusCode + " " + answer);
+                    AddError(errors, alerts, method, "HTTP " + (int)response.StatusCode + " " + answer);
                     return null;
                 }
                 return answer.TrimStart().StartsWith("{") ? JObject.Parse(answer) : new JObject();
             }
             catch (Exception ex)
             {
-                AddError(errors, new List<Alert> { alert }, method, ex.Message);
+                AddError(errors, alerts, method, ex.Message);
                 return null;
             }
         }

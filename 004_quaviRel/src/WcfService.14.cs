@@ -334,6 +334,7 @@ namespace quaviRel
                 //give useage its new service
 
                 UseageWcf.Service = _winService;
+                AlertSender.Sent += CountAlertSent;
 
                 _winService.SqlServerVmRefreshed += SqlServerRefreshed;
                 _winService.SqlServerVmRefreshStopped += SqlServerStopped;
@@ -643,6 +644,7 @@ namespace quaviRel
             UseageWcf.UploadUsage();
 
             RemoveAllSubscribers();
+            AlertSender.Sent -= CountAlertSent;
 
             _indexManager.Dispose();
             _winService.Stop();
@@ -650,6 +652,19 @@ namespace quaviRel
             _winService = null;
         }
        
+
+        /// <summary>
+        /// Counts each alert e-mail, Slack message and PagerDuty event sent, for the usage report.
+        /// </summary>
+        private void CountAlertSent(string method)
+        {
+            if (method == "Slack")
+                Interlocked.Increment(ref UseageWcf.SlacksSent);
+            else if (method == "PagerDuty")
+                Interlocked.Increment(ref UseageWcf.PagerDutiesSent);
+            else
+                Interlocked.Increment(ref UseageWcf.AlertsEmailsSent);
+        }
 
         /// <summary>
         /// Errors are logged and passed to ProcessException here, so they do not reach the caller.

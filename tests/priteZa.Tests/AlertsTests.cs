@@ -72,38 +72,51 @@ namespace priteZa.Tests
 
         /// <summary>
         /// Needs the PostgreSQL refresh (issue 4) to fill the server's metrics: it watches the
-        /// first figure that the refresh fills.
+        /// first two figures that the refresh fills, one for a major alert, one for a minor. The
+        /// receiver refuses the second Slack post; the usage report on stop counts what was sent.
         /// </summary>
         [Fact]
         public async Task A_PostgreSQL_sample_crossing_a_trigger_raises_an_alert_shown_kept_and_sent()
         {
             using (var smtp = SimpleSmtpServer.Start())
-            using (var teams = new HttpReceiver())
+            using (var web = new HttpReceiver())
             {
+                web.Answer = path => { web.Status = path == "/slack" && web.Requests.Count(x => x.Path == "/slack") > 1 ? 400 : 202; return ""; };
                 var service = StartWith(new[] { Server(Pg, InstanceType.PostgreSql, false, "priteza", "priteza") },
                     "SmtpServer", "127.0.0.1", "SmtpPort", smtp.Configuration.Port.ToString(), "EmailFrom", "service@example.com",
-                    "TeamsMajorAlertWebHookUrl", teams.Url + "teams");
+                    "TeamsMajorAlertWebHookUrl", web.Url + "teams", "SlackUrl", web.Url + "slack", "SlackChannel", "#dba", "SlackUserName", "priteza",
+                    "SlackIncludeMinor", "True", "PagerDutyIntegrationKey", "i20-key", "PagerDutyEventsUrl", web.Url + "pagerduty", "UsageReportUrl", web.Url + "usage");
                 try
                 {
-                    var sampled = await Until(() => service.RequestAllCurrentPgServerStatuses(), x => x.Any(r => r.Metrics != null && AlerterVM.FiguresOf(r.Metrics).Count > 0));
-                    string figure = AlerterVM.FiguresOf(sampled.Single().Metrics).Keys.First();
+                    var sampled = await Until(() => service.RequestAllCurrentPgServerStatuses(), x => x.Any(r => r.Metrics != null && AlerterVM.FiguresOf(r.Metrics).Count > 1));
+                    string figure = AlerterVM.FiguresOf(sampled.Single().Metrics).Keys.First(), minor = AlerterVM.FiguresOf(sampled.Single().Metrics).Keys.ElementAt(1);
                     service.SaveTrigger(Pg, InstanceType.PostgreSql, new Trigger { Name = figure, MajorThreshold = -1e12, MajorRecipients = new List<Recipient> { new Recipient { Email = "alice@example.com" } } });
+                    service.SaveTrigger(Pg, InstanceType.PostgreSql, new Trigger { Name = minor, MinorThreshold = -1e12 });
 
-                    var status = await Until(() => service.RequestAllCurrentPgServerStatuses(), x => x.Single().CurrentAlerts.Any());
-                    var alert = status.Single().CurrentAlerts.Single();
+                    var status = await Until(() => service.RequestAllCurrentPgServerStatuses(), x => x.Single().CurrentAlerts.Count == 2);
+                    var alert = status.Single().CurrentAlerts.Single(x => x.IsHighPriority);
                     Assert.Equal(figure, alert.Name);
-                    Assert.True(alert.IsHighPriority);
                     Assert.Contains(await service.RequestAlertsHistory(Pg, null, null, InstanceType.PostgreSql), x => x.UniqueId == alert.UniqueId);
                     await Until(() => Task.FromResult(smtp.ReceivedEmailCount), x => x > 0);
                     Assert.Contains(smtp.ReceivedEmail, x => x.ToAddresses.Single().Address == "alice@example.com");
-                    await Until(() => Task.FromResult(teams.Requests.Count), x => x > 0);
-                    Assert.Contains(teams.Requests, x => x.Body.Contains(figure));
-                    Assert.Empty(service.RequestAlertsSendErrors(Pg, InstanceType.PostgreSql));
+                    var refused = Assert.Single(await Until(() => Task.FromResult(service.RequestAlertsSendErrors(Pg, InstanceType.PostgreSql)), x => x.Count > 0));
+                    Assert.Equal("Slack", refused.Method);
+                    Assert.Contains(web.Requests, x => x.Path == "/teams" && x.Body.Contains(figure));
+                    Assert.Contains(web.Requests, x => x.Path == "/slack" && x.Body.Contains("\"channel\":\"#dba\"") && x.Body.Contains("\"username\":\"priteza\""));
+                    Assert.Equal(2, web.Requests.Count(x => x.Path == "/slack"));
+                    var pagerDuty = web.Requests.Single(x => x.Path == "/pagerduty").Body;
+                    Assert.Contains("\"routing_key\":\"i20-key\",\"event_action\":\"trigger\"", pagerDuty);
+                    Assert.Contains(figure, pagerDuty);
                 }
                 finally
                 {
                     PgTestServer.Stop(service, Pg);
                 }
+                var report = (await Until(() => Task.FromResult(web.Requests.FirstOrDefault(x => x.Path == "/usage").Body), x => x != null));
+                string message = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(report)["message"];
+                Assert.Contains("AlertsEmailsSent:1;", message);
+                Assert.Contains("Slacks Sent:1;", message);
+                Assert.Contains("PagerDutiesSent Sent:1", message);
             }
         }
 
