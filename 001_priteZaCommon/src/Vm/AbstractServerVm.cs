@@ -61,7 +61,8 @@ namespace priteZaCommon.Vm
         public LogManager LogManager { get; protected set; }
 
         /// <summary>
-        /// This server's element of conf.xml, where its stopped state is kept.
+        /// This server's element of conf.xml as loaded or added; its Type, with Name, finds the
+        /// server's element of ServersDocument, where the stopped state is kept.
         /// </summary>
         public XElement ServerElement { get; set; }
 
