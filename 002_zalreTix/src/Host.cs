@@ -279,8 +279,8 @@ namespace zalreTix
                 _wcfService.UseageWcf.ValidationServiceProxy = _validationServiceProxy;
                 _wcfService.UseageWcf.ValidationServiceProxyUserName = _validationServiceProxyUserName;
                 _wcfService.UseageWcf.ValidationServiceProxyPassword = _validationServiceProxyPassword;
-                // When a host is passed in, no ServiceHost is created or opened here, and the
-                // _service field is used as it stands.
+                // When a host is passed in, no ServiceHost is created or opened here, and that
+                // host becomes the _service field.
                 if (existingHost == null)
                 {
                     if (_service == null)
@@ -303,6 +303,10 @@ namespace zalreTix
                             _service.Open();
                         }
                     }
+                }
+                else
+                {
+                    _service = existingHost;
                 }
                 Console.WriteLine("Started wcf service in service host!");
                 logger.Info($"Started wcf service in service host (licensee: {_licensee}, key:{License.LicenseCode}, conns: {maxConnections})");
@@ -342,8 +346,9 @@ namespace zalreTix
             }
 		}
 		/// <summary>
-		/// Disposes the WCF service and, unless restart is true, closes an open host. The _service
-		/// reference is cleared at the end in every case, so the next Start builds a new host.
+		/// Disposes the WCF service and closes an open host, which serves that instance, restart
+		/// or not. The _service reference is cleared at the end in every case, so the next Start
+		/// builds a new host.
 		/// </summary>
 		public void Stop(bool restart=false)
 		{
@@ -357,20 +362,17 @@ namespace zalreTix
 					_wcfService.RemoveAllSubscribers();
 					_wcfService.Dispose();
                     _wcfService = null;
-                    if (!restart)
+                    if (_service != null)
                     {
-                        if (_service != null)
+                        // Close is called only on an open host. In other states the reference
+                        // is just dropped.
+                        if (_service.State == CommunicationState.Opened)
                         {
-                            // Close is called only on an open host. In other states the reference
-                            // is just dropped.
-                            if (_service.State == CommunicationState.Opened)
-                            {
-                                logger.Info("closing service...");
-                                _service.Close();
-                                logger.Info("service closed.");
-                            }
-                            _service = null;
+                            logger.Info("closing service...");
+                            _service.Close();
+                            logger.Info("service closed.");
                         }
+                        _service = null;
                     }
 				}
                 logger.Info("Stopped wcf service in service host");

@@ -95,8 +95,8 @@ namespace zalreTix
 
 
         /// <summary>
-        /// Stops the current host so its WCF listener is closed, then builds and runs a new one.
-        /// This call blocks in Run, like the first start.
+        /// Stops the current host so its WCF listener is closed. The process ends after this
+        /// handler; the service recovery set in StartHost starts it again.
         /// </summary>
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
@@ -110,7 +110,7 @@ namespace zalreTix
             {
                 err += "\nInnerException: " + ex.InnerException?.ToString();
             }
-            err += "\nRestarting host...";
+            err += "\nStopping host, service recovery restarts it...";
             Console.WriteLine(err);
             logger.Error(err);
             if(_host != null)
@@ -118,7 +118,6 @@ namespace zalreTix
                 _host.Stop(false);
             }
             _host = null;
-            StartHost();
         }
 
         /// <summary>

@@ -65,14 +65,14 @@ namespace elbeRiaWebsite.Hubs
         public Task Reconnect(IEnumerable<string> groups)
         {
             _logger.Info($@"Hub: Reconnect");
-            _connectionCount++;
+            Interlocked.Increment(ref _connectionCount);
             return base.OnReconnected();
         }
 
         public override Task OnDisconnected(bool stopCalled)
         {
             _logger.Info($@"Hub: OnDisconnected");
-            _connectionCount--;
+            Interlocked.Decrement(ref _connectionCount);
             try
             {
                 if (_connectionCount < 1 && ElbeRiaProxy != null)
@@ -91,14 +91,14 @@ namespace elbeRiaWebsite.Hubs
         public Task OnDisconnected()
         {
             _logger.Info($@"Hub: OnDisconnected");
-            _connectionCount--;
+            Interlocked.Decrement(ref _connectionCount);
             return base.OnDisconnected(true);
         }
 
         public override Task OnConnected()
         {
             _logger.Info($@"Hub: OnConnected");
-            _connectionCount++;
+            Interlocked.Increment(ref _connectionCount);
             
             if (ElbeRiaProxy != null)
             {
@@ -173,7 +173,7 @@ namespace elbeRiaWebsite.Hubs
 
             if (!string.IsNullOrEmpty(WcfConnectionError))
             {
-                Clients.Caller.wcfConnectionError(WcfConnectionError, ip, port, p);
+                Clients.Caller.wcfConnectionError(WcfConnectionError, ip, port, string.Empty);
                 return;
             }
 
@@ -193,7 +193,7 @@ namespace elbeRiaWebsite.Hubs
                 {
                     var tryConnectMsg = "Could not connect to service at: " + connectUrl + "\n" + e.Message;
                     Console.WriteLine(tryConnectMsg);
-                    Clients.Caller.wcfConnectionError(tryConnectMsg, ip, port, p);
+                    Clients.Caller.wcfConnectionError(tryConnectMsg, ip, port, string.Empty);
                     return;
                 }
             }
@@ -213,7 +213,7 @@ namespace elbeRiaWebsite.Hubs
                         ElbeRiaProxy = null;
                         _logger.Error("Server subscribe error: " + WcfConnectionError);
                         WcfConnectionError = "Login/Password Error";
-                        Clients.Caller.wcfConnectionError(WcfConnectionError, ip, port, p);
+                        Clients.Caller.wcfConnectionError(WcfConnectionError, ip, port, string.Empty);
                         return;
                     }
                     ElbeRiaProxy.InternalProxy.Faulted += HandleServiceFaulted;
@@ -258,7 +258,7 @@ namespace elbeRiaWebsite.Hubs
                     //save successful login details into configuration, could
                     //obfuscate password with a default key but hardly helps
                     //security any
-                    SaveConnectionDetails(_serviceIp, _servicePort, _serviceUserPWord);
+                    SaveConnectionDetails(_serviceIp, _servicePort, _serviceUserRole == "Administrator" ? _serviceUserPWord : null);
                 }
                 catch (ProtocolException) //happens on first connect, cleared by reconnect
                 {
@@ -274,7 +274,7 @@ namespace elbeRiaWebsite.Hubs
                 {
                     WcfConnectionError = "Can't connect to service: \n" + f.Message;
                     
-                    Clients.Caller.wcfConnectionError(f.Message, ip, port, p);
+                    Clients.Caller.wcfConnectionError(f.Message, ip, port, string.Empty);
                     _logger.Error(WcfConnectionError);
                 }
                 finally
@@ -474,7 +474,8 @@ namespace elbeRiaWebsite.Hubs
             {
                 var rootWebConfig = WebConfigurationManager.OpenWebConfiguration("~");
                 rootWebConfig.AppSettings.Settings["ServerIp"].Value = url;
-                rootWebConfig.AppSettings.Settings["ServerAdminPw"].Value = adminPw;
+                if (adminPw != null)
+                    rootWebConfig.AppSettings.Settings["ServerAdminPw"].Value = adminPw;
                 rootWebConfig.AppSettings.Settings["ServerPort"].Value = port;
                 rootWebConfig.Save();
             }
@@ -607,8 +608,9 @@ namespace elbeRiaWebsite.Hubs
                 ElbeRiaProxy.Service.SaveServiceOptions(settings);
                 Clients.All.serviceOptions(settings);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Clients.Caller.showError("Couldnt save service options: " + ex.Message);
             }
         }
 

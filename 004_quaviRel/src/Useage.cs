@@ -440,7 +440,8 @@ namespace quaviRel
                 {
                 }
 
-                // Feature counts are read without the lock AddFeatureUse takes.
+                // Feature counts are read under the lock AddFeatureUse takes.
+                lock (FeatureUses)
                 foreach (var feature in FeatureUses)
                 {
                     s += feature.Key + ": " + feature.Value + ", ";
@@ -479,7 +480,7 @@ namespace quaviRel
                 {
                     s += "<br/><br/>";
 
-                    if (authFails == 0) s += "; All Win Logons";
+                    if (authSuccess == 0) s += "; All Win Logons";
                     else s += "; " + authSuccess + " SS Logons";
 
                     if (svrCountersSuccess == connected) s += "; All Server Perfmons OK";
@@ -754,7 +755,7 @@ namespace quaviRel
             }
             catch (Exception ex)
             {
-                string z = "UsageStatsSubmit data collection error: " + ex;
+                logger.Error(ex, "UsageStatsSubmit data collection error");
             }
         }
 

@@ -744,7 +744,7 @@ namespace quaviRel
                 if (sw.Elapsed > UseageWcf.LongestHistoryLoadTime)
                 {
                     UseageWcf.LongestHistoryLoadTime = sw.Elapsed;
-                    UseageWcf.LongestHistoryLoadDays = requiredDates.Count;
+                    UseageWcf.LongestHistoryLoadDays = requiredDates?.Count ?? 0;
                 }
 
                 // add features
@@ -755,7 +755,7 @@ namespace quaviRel
                 properties.Add("BlockingQueriesList.Count", history.BlockingQueriesList.Count);
                 properties.Add("ActiveQueriesList.Count", history.ActiveQueriesList.Count);
 
-                UseageWcf.AddFeatureUse(@"RequestMySqlHistoryData", null, properties);
+                UseageWcf.AddFeatureUse(@"RequestPgHistoryData", null, properties);
 
                 Console.WriteLine("returning RequestPgHistoryData");
                 return history;
@@ -784,7 +784,7 @@ namespace quaviRel
                 if (sw.Elapsed > UseageWcf.LongestHistoryLoadTime)
                 {
                     UseageWcf.LongestHistoryLoadTime = sw.Elapsed;
-                    UseageWcf.LongestHistoryLoadDays = requiredDates.Count;
+                    UseageWcf.LongestHistoryLoadDays = requiredDates?.Count ?? 0;
                 }
 
                 // add features
@@ -825,7 +825,7 @@ namespace quaviRel
                     UseageWcf.LongestHistoryLoadTime = sw.Elapsed;
                     // The day count stored here is the number of requested dates, not the span
                     // between the start time and the end time.
-                    UseageWcf.LongestHistoryLoadDays = requiredDates.Count;
+                    UseageWcf.LongestHistoryLoadDays = requiredDates?.Count ?? 0;
                 }
 
                 // add features

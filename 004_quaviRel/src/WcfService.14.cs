@@ -134,8 +134,8 @@ namespace quaviRel
                 try
                 {
                     // The template is copied only when the file is absent, so edits in an existing
-                    // file are kept. A failed copy is only logged. The lookups below then find no
-                    // LogFolder key, and the outer catch ends initialisation.
+                    // file are kept. A failed copy is only logged. The defaults and the
+                    // missing-key repair below then fill in the absent keys.
                     if (!File.Exists(configPath))
                     {
                         logger.Info("Copying " + ConfigFileName + ".exe.config from template");
@@ -152,8 +152,12 @@ namespace quaviRel
 
                 try
                 {
-                    // LogFolder must already exist as a key, because .Value is read directly. An
+                    // A missing LogFolder key is added blank first. An
                     // empty value becomes the logs subfolder of the app data folder.
+                    if (_config.AppSettings.Settings["LogFolder"] == null)
+                    {
+                        _config.AppSettings.Settings.Add("LogFolder", "");
+                    }
                     if (string.IsNullOrEmpty(_config.AppSettings.Settings["LogFolder"].Value))
                     {
                         _config.AppSettings.Settings["LogFolder"].Value = _appDataFolder + "\\logs";

@@ -566,7 +566,7 @@ namespace quaviRel
             logger.Error(new Exception(),"  !***! IServerRefreshCallBack_Faulted; type: " + sender.GetType().ToString());
             try
             {
-                _subscribers.Remove(sender as SecureSubscriber);
+                lock (_subscribers) _subscribers.RemoveAll(x => ReferenceEquals(x.ServerRefreshCallBack, sender));
             }
             catch (Exception Ex)
             {

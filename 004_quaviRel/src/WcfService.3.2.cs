@@ -363,12 +363,14 @@ namespace quaviRel
                 var azureDbVm = GetAzureDbVm(TVIHelper.GetAzServerNameFromInstance(server), TVIHelper.GetAzDbNameFromInstance(server));
                 // DateTime.MinValue marks waits as not requested. Enabling records the current
                 // time as the moment of the last request.
-                azureDbVm.LastTimeWaitsRequested = (enable ? DateTime.Now : DateTime.MinValue);
+                if (azureDbVm != null)
+                    azureDbVm.LastTimeWaitsRequested = (enable ? DateTime.Now : DateTime.MinValue);
             }
             else if (instanceType == InstanceType.SqlServer)
             {
                 var svm = GetSqlServerVm(server);  // retrieve serverVm
-                svm.LastTimeWaitsRequested = (enable ? DateTime.Now : DateTime.MinValue);
+                if (svm != null)
+                    svm.LastTimeWaitsRequested = (enable ? DateTime.Now : DateTime.MinValue);
             }
         }
 
@@ -407,15 +409,16 @@ namespace quaviRel
                 if (instanceType == InstanceType.SqlServer)
                 {
                     SqlServerVM ss = GetSqlServerVm(serverName);
-                    // The null-conditional applies only to this call. The next call uses ss
-                    // directly.
+                    // The null-conditional applies only to this call. The next call checks ss
+                    // itself.
                     ss?.SetIncludeQueryFullQueryText(isEnabling);
 
                     if (isEnabling)
                     {
                         // Enabling full query text also registers interest in session details, so
                         // they keep being refreshed. Disabling does not withdraw that interest.
-                        ss.SetUserSessionDetailInterest();  // keep refreshing session details
+                        if (ss != null)
+                            ss.SetUserSessionDetailInterest();  // keep refreshing session details
                     }
 
                 }

@@ -187,6 +187,9 @@ namespace quaviRel
                 _config.AppSettings.Settings["TeamsMinorAlertWebHookUrl"].Value = so.TeamsMinorAlertWebHookUrl;
                 _config.AppSettings.Settings["DefaultExEventSlowThresholdMs"].Value = so.DefaultExEventSlowThresholdMs.ToString();
                 _config.AppSettings.Settings["RequireExplicitGroupMembership"].Value = so.RequireExplicitGroupMembership.ToString();
+                // The cloud keys are optional in the file (the read path allows them absent).
+                foreach (var key in new[] { "AWSKey", "AWSSecretHash", "AWSRegion", "AzureTenantId", "AzureClientId", "AzureClientSecretHash", "AzureRegion" })
+                    if (_config.AppSettings.Settings[key] == null) _config.AppSettings.Settings.Add(key, "");
                 _config.AppSettings.Settings["AWSKey"].Value = so.AWSKey;
                 _config.AppSettings.Settings["AWSSecretHash"].Value = so.AWSSecretHash;
                 _config.AppSettings.Settings["AWSRegion"].Value = so.AWSRegion;
@@ -353,7 +356,6 @@ namespace quaviRel
         {
             UseageWcf.AddFeatureUse("RequestSqlSettings");
             Console.WriteLine("RequestSqlSettings()");
-            UseageWcf.AddFeatureUse("RequestSqlSettings");
             var x = new SqlServerOptions();
 
             try
@@ -466,7 +468,7 @@ namespace quaviRel
                 if (sw.Elapsed >UseageWcf.LongestHistoryLoadTime )
                 {
                     UseageWcf.LongestHistoryLoadTime = sw.Elapsed;
-                    UseageWcf.LongestHistoryLoadDays = requiredDates.Count;
+                    UseageWcf.LongestHistoryLoadDays = requiredDates?.Count ?? 0;
                 }
                 Dictionary<string, double> m = Useage.GetDefaultAIMetrics();                
                 m.Add("Dates.Count", requiredDates?.Count ?? 0);

@@ -59,7 +59,7 @@ namespace quaviRel
                 sqlServer = sqlServerVm.ServerModel;
                 response.IsLicensed = sqlServerVm.IsLicensed;
                 response.IsUserInterestedInServer = sqlServerVm.IsUserInterestedInServer();
-                response.RefreshCounter = sqlServerVm.ServerModel.RefreshCounter;
+                response.RefreshCounter = sqlServer?.RefreshCounter ?? 0;
                 if (sqlServer != null)
                 {
                     response.ServerFound = true;

@@ -68,7 +68,7 @@ namespace quaviRel
             var list = new List<ServerLicenseState>();
             if(_winService != null && _winService.ServerVmsList != null)
             {
-                foreach(var serverVm in _winService.ServerVmsList)
+                foreach(var serverVm in _winService.ServerVmsList.ToList())
                 {
                     // The "as" cast yields null for an entry that does not implement
                     // IControllableServerObjectVm, and reading Name from it then throws; nothing
@@ -103,14 +103,14 @@ namespace quaviRel
             UseageWcf.AddFeatureUse("RequestAllCurrentStatuses");
             Console.WriteLine("returning RequestAllCurrentStatuses (" + _currentSqlStatusResponses.Count + " @ " + DateTime.Now);
 
-            // A null principal list, or a setup that does not require explicit group membership,
-            // returns every cached status unfiltered.
-            if (winPrincipals == null || !RequireExplicitGroupMembership())
+            // A setup that does not require explicit group membership returns every cached status
+            // unfiltered.
+            if (!RequireExplicitGroupMembership())
             {
                 return _currentSqlStatusResponses.Select(response => response.Value).ToList();
             }
 
-            var serverGroups = await priteZaCommon.TriggerManager.Instance.GetServerGroups(winPrincipals);
+            var serverGroups = await priteZaCommon.TriggerManager.Instance.GetServerGroups(winPrincipals ?? new List<string>());
             var validGroupName = serverGroups.Select(group => group.name).ToList();
 
             // Non-null principals with explicit group membership required: only responses whose

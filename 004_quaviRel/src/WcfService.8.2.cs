@@ -338,7 +338,7 @@ namespace quaviRel
                 // Works like RequestDbBuffers, but against the database's SqlQueriesVM child. The
                 // recent-query list is what is returned.
                 var queryVm = (SqlQueriesVM)TVIHelper.GetTVIChildVm(GetSqlDbVm(server, db), "SqlQueriesVM");
-                queryVm.RefreshRecentQueries();
+                queryVm.RefreshRecentQueries().Wait();
                 returnList = queryVm.SqlQueries.ListQueries;
             }
             catch (Exception ex)
@@ -452,7 +452,7 @@ namespace quaviRel
                 // The plan handle is passed straight through. Operations are read from
                 // ListExecutionPlanOperations right after the refresh call.
                 var queryVm = (SqlQueriesVM)TVIHelper.GetTVIChildVm(GetSqlServerVm(server), "SqlQueriesVM");
-                queryVm.SqlQueries.RefreshExePlanOperationsAsync(planHandle);
+                queryVm.SqlQueries.RefreshExePlanOperationsAsync(planHandle).Wait();
                 returnList = queryVm.SqlQueries.ListExecutionPlanOperations;
             }
             catch (Exception ex)

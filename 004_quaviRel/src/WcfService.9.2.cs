@@ -111,12 +111,12 @@ namespace quaviRel
                 alerts = await _winService.AlertsDb.GetAllAlertsHistory();
 
                 SecureSubscriber subscriber = GetSecureSubscriber();
-                if (subscriber != null && !subscriber.IsInAdminRole)
+                if (subscriber == null || !subscriber.IsInAdminRole)
                 {
                     if (RequireExplicitGroupMembership())
                     {
                         IEnumerable<string> instanceNames =
-                            (await _TriggerManager.GetServerGroupsInstances()).Where((x => subscriber.AllowedServerGroups.Contains(x.groupname)))
+                            (await _TriggerManager.GetServerGroupsInstances()).Where((x => subscriber != null && subscriber.AllowedServerGroups.Contains(x.groupname)))
                                 .Select((x => x.instancename));
                         var selectedAlerts = new List<Alert>();
                         // Filter the selected Alerts
@@ -127,6 +127,7 @@ namespace quaviRel
                                 if (alert.Instance.Contains(instanceName))
                                 {
                                     selectedAlerts.Add(alert);
+                                    break;
                                 }
                             }
                         }

@@ -347,37 +347,37 @@ namespace quaviRel
                                             // its own and only the lists that fail are cleared.
                                             if (serializationError != null)
                                             {
-                                                slim.BasicRequests.ForEach(x =>
+                                                slim.BasicRequests?.ForEach(x =>
                                                 {
                                                     x.Pr = Helper.RemoveInvalidXMLChars(x.Pr);
                                                     x.St = Helper.RemoveInvalidXMLChars(x.St);
                                                     x.BlId = Helper.RemoveInvalidXMLChars(x.BlId);
                                                 });
-                                                slim.CurrentAlerts.ForEach(x =>
+                                                slim.CurrentAlerts?.ForEach(x =>
                                                 {
                                                     x.UniqueId = Helper.RemoveInvalidXMLChars(x.UniqueId);
                                                     x.Comment = Helper.RemoveInvalidXMLChars(x.Comment);
                                                     x.Description = Helper.RemoveInvalidXMLChars(x.Description);
                                                 });
-                                                slim.NewDeadlocks.ForEach(x =>
+                                                slim.NewDeadlocks?.ForEach(x =>
                                                 {
                                                     x.ResourceObjects = Helper.RemoveInvalidXMLChars(x.ResourceObjects);
                                                     x.QueryText = Helper.RemoveInvalidXMLChars(x.QueryText);
                                                     x.Graph = Helper.RemoveInvalidXMLChars(x.Graph);
                                                 });
-                                                slim.Processes.ForEach(x =>
+                                                slim.Processes?.ForEach(x =>
                                                 {
                                                     x.ProcessName = Helper.RemoveInvalidXMLChars(x.ProcessName);
                                                     x.Description = Helper.RemoveInvalidXMLChars(x.Description);
                                                 });
-                                                slim.Requests.ForEach(x =>
+                                                slim.Requests?.ForEach(x =>
                                                 {
                                                     x.Command = Helper.RemoveInvalidXMLChars(x.Command);
                                                     x.Query = Helper.RemoveInvalidXMLChars(x.Query);
                                                     x.EstimatedPlan = Helper.RemoveInvalidXMLChars(x.EstimatedPlan);
                                                     x.User = Helper.RemoveInvalidXMLChars(x.User);
                                                 });
-                                                slim.SessionRequests.ForEach(x =>
+                                                slim.SessionRequests?.ForEach(x =>
                                                 {
                                                     x.Command = Helper.RemoveInvalidXMLChars(x.Command);
                                                     x.Query = Helper.RemoveInvalidXMLChars(x.Query);
@@ -460,7 +460,7 @@ namespace quaviRel
                                                     {
                                                         logger.Error(serializationError,
                                                             "SqlServerStatusResponse Serialization still failed after clearing response lists:");
-                                                        return;
+                                                        continue;
                                                     }
                                                     else
                                                     {
@@ -502,7 +502,7 @@ namespace quaviRel
                                                 {
                                                     logger.Error(serializationError,
                                                         "Serialization still failed after removing response strings:");
-                                                    return;
+                                                    continue;
                                                 }
 
                                                 logger.Info("Serialization issue fixed by removing strings.");

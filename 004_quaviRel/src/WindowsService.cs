@@ -221,6 +221,7 @@ namespace quaviRel
                                    try
                                    {
                                        bool contains = false;
+                                       lock (_serverListlock)
                                        foreach (var vm in ServerVmsList)
                                        {
                                            if (vm.GetType().Name == "ServerVM" && ((SqlServerVM)vm).Name == server.Attribute("Name").Value)
@@ -239,7 +240,6 @@ namespace quaviRel
                                            int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                            if (refreshInterval < 2)
                                                refreshInterval = 2;
-                                           refreshInterval = 5; //reduce interval for testing
                                            string username = server.Attribute("Username").Value;
                                            string pw = server.Attribute("Hash").Value;
                                            // An empty Hash means no stored password, so the empty
@@ -312,6 +312,7 @@ namespace quaviRel
                                     try
                                     {
                                         bool contains = false;
+                                        lock (_serverListlock)
                                         foreach (TreeViewItemVM vm in ServerVmsList)
                                         {
                                             if (vm.GetType().Name == "AzureServerVM" && ((AzureServerVM)vm).Name == server.Attribute("Name").Value)
@@ -326,7 +327,6 @@ namespace quaviRel
                                             int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                             if (refreshInterval < 2)
                                                 refreshInterval = 2;
-                                            refreshInterval = 5; //reduce interval for testing
 
                                             string username = server.Attribute("Username").Value;
                                             string pw = server.Attribute("Hash").Value;
@@ -386,6 +386,7 @@ namespace quaviRel
                                     try
                                     {
                                         bool contains = false;
+                                        lock (_serverListlock)
                                         foreach (TreeViewItemVM vm in ServerVmsList)
                                         {
                                             if (vm is PgServerVm && ((PgServerVm)vm).Name == server.Attribute("Name").Value)
@@ -398,7 +399,6 @@ namespace quaviRel
                                         if (!contains)
                                         {
                                             int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
-                                            refreshInterval = 5; //reduce interval for testing
 
                                             string username = server.Attribute("Username").Value;
                                             string pw = server.Attribute("Hash").Value;
@@ -457,6 +457,7 @@ namespace quaviRel
                                     try
                                     {
                                         bool contains = false;
+                                        lock (_serverListlock)
                                         foreach (TreeViewItemVM vm in ServerVmsList)
                                         {
                                             if (vm is MySqlServerVm && ((MySqlServerVm)vm).Name == server.Attribute("Name").Value)
@@ -471,7 +472,6 @@ namespace quaviRel
                                             int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                             if (refreshInterval < 2)
                                                 refreshInterval = 2;
-                                            refreshInterval = 5; //reduce interval for testing
 
                                             string username = server.Attribute("Username").Value;
                                             string pw = server.Attribute("Hash").Value;
@@ -595,6 +595,7 @@ namespace quaviRel
             // The index therefore matches the list at the moment of the call.
             if (ServerVmsList != null)
             {
+                lock (_serverListlock)
                 foreach (TreeViewItemVM vm in ServerVmsList)
                 {
                     if (vm != null)
@@ -1092,7 +1093,6 @@ namespace quaviRel
                                     int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                     if (refreshInterval < 2)
                                         refreshInterval = 2;
-                                    refreshInterval = 5; //reduce interval for testing
                                     string username = server.Attribute("Username").Value;
                                     string pw = server.Attribute("Hash").Value;
                                     if (pw.Length > 0)
@@ -1169,7 +1169,6 @@ namespace quaviRel
                                 int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                 if (refreshInterval < 2)
                                     refreshInterval = 2;
-                                refreshInterval = 5; //reduce interval for testing
 
                                 string username = server.Attribute("Username").Value;
                                 string pw = server.Attribute("Hash").Value;
@@ -1241,7 +1240,6 @@ namespace quaviRel
                                 int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                 if (refreshInterval < 2)
                                     refreshInterval = 2;
-                                refreshInterval = 5; //reduce interval for testing
 
                                 string username = server.Attribute("Username").Value;
                                 string pw = server.Attribute("Hash").Value;
@@ -1310,7 +1308,6 @@ namespace quaviRel
                                 int refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                                 if (refreshInterval < 2)
                                     refreshInterval = 2;
-                                refreshInterval = 5; //reduce interval for testing
 
                                 string username = server.Attribute("Username").Value;
                                 string pw = server.Attribute("Hash").Value;

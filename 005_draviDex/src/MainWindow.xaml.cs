@@ -235,6 +235,8 @@ namespace draviDex
             catch (Exception exception)
             {
                 logger.Error(exception);
+                MessageText.Text = "Error saving proxy settings!\n" + exception;
+                return;
             }
             Application.Current.Shutdown();
         }

@@ -113,7 +113,7 @@ namespace priteZa.Tests
 
             var call = Assert.Single(clients.Calls);
             Assert.Equal("Caller.wcfConnectionError", call.Item1);
-            Assert.Equal(new object[] { "No username specified\n", "localhost", "8733", "pw" }, call.Item2);
+            Assert.Equal(new object[] { "No username specified\n", "localhost", "8733", "" }, call.Item2);
             Assert.Null(SamplingHub.ElbeRiaProxy);
         }
 
@@ -137,6 +137,53 @@ namespace priteZa.Tests
             Assert.Equal(new[] { 2, 3, 3, 4 }, errorsAfterEachTry);
         }
 
+        [Fact]
+        public void SaveConnectionDetails_writes_the_working_address_port_and_password_into_web_config()
+        {
+            InHostedWebApp(webConfig =>
+            {
+                SaveConnectionDetails(new SamplingHub(), "monitor.example", "8733", "s3cret");
+
+                var settings = XDocument.Load(webConfig).Descendants("add").ToDictionary(a => (string)a.Attribute("key"), a => (string)a.Attribute("value"));
+                Assert.Equal("monitor.example", settings["ServerIp"]);
+                Assert.Equal("8733", settings["ServerPort"]);
+                Assert.Equal("s3cret", settings["ServerAdminPw"]);
+            });
+        }
+
+        /// <summary>
+        /// A visitor arrives while the service is down: the hub's connect with the stored
+        /// credentials fails, and the visitor is told so without the stored password.
+        /// </summary>
+        [Fact]
+        public void A_failed_connect_with_the_stored_credentials_does_not_send_the_stored_password_to_the_visitor()
+        {
+            InHostedWebApp(webConfig => TestService.OnOwnThread(() =>
+            {
+                var clients = new Clients();
+                var hub = new SamplingHub { Clients = clients };
+                SaveConnectionDetails(hub, "localhost", "9", "s3cret");
+                try
+                {
+                    hub.ConnectWcfWithStoredCredentials().Wait();
+                }
+                finally
+                {
+                    SamplingHub.ElbeRiaProxy?.Dispose();
+                    SamplingHub.ElbeRiaProxy = null;
+                }
+
+                var error = Assert.Single(clients.Calls, c => c.Item1 == "Caller.wcfConnectionError");
+                Assert.DoesNotContain("s3cret", error.Item2);
+            }));
+        }
+
+        private static void SaveConnectionDetails(SamplingHub hub, string url, string port, string adminPw)
+        {
+            typeof(SamplingHub).GetMethod("SaveConnectionDetails", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(hub, new object[] { url, port, adminPw });
+        }
+
         /// <summary>
         /// Mono resolves "~" only once a host has set the application's virtual and physical paths
         /// (".appVPath", ".appPath"; without them: "The path to the application is not known"). Not
@@ -144,8 +191,7 @@ namespace priteZa.Tests
         /// sets ".:!MonoAspNetHostedApp!:."), with no request under way, "~" stays unmapped: the
         /// web.config in the folder "~" of the current directory.
         /// </summary>
-        [Fact]
-        public void SaveConnectionDetails_writes_the_working_address_port_and_password_into_web_config()
+        private static void InHostedWebApp(Action<string> body)
         {
             var root = Path.Combine(Path.GetTempPath(), "priteza-i13-web");
             var webConfig = Path.Combine(root, "~", "web.config");
@@ -158,14 +204,7 @@ namespace priteZa.Tests
                 for (int i = 0; i < hostData.Length; i += 2)
                     AppDomain.CurrentDomain.SetData(hostData[i], hostData[i + 1]);
                 Environment.CurrentDirectory = root;
-
-                typeof(SamplingHub).GetMethod("SaveConnectionDetails", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(new SamplingHub(), new object[] { "monitor.example", "8733", "s3cret" });
-
-                var settings = XDocument.Load(webConfig).Descendants("add").ToDictionary(a => (string)a.Attribute("key"), a => (string)a.Attribute("value"));
-                Assert.Equal("monitor.example", settings["ServerIp"]);
-                Assert.Equal("8733", settings["ServerPort"]);
-                Assert.Equal("s3cret", settings["ServerAdminPw"]);
+                body(webConfig);
             }
             finally
             {

@@ -107,11 +107,15 @@ namespace priteZa.Tests
             Assert.Equal("priteza", ConfServer(name).Attribute("OSUserName").Value);
             service.RequestStopServer(name, InstanceType.PostgreSql);
             service.Dispose();
+            var conf = XElement.Load(Path.Combine(TestPaths.DataFolder, "conf.xml"));
+            conf.Descendants("Server").Single().SetAttributeValue("RefreshInterval", "7");
+            conf.Save(Path.Combine(TestPaths.DataFolder, "conf.xml"));
 
             service = new WcfService(1);
             try
             {
                 Assert.True(PgTestServer.WaitFor(() => service.RequestServerLicenseStates().Result.Count == 1));
+                Assert.Equal(7, service.UseageWcf.Service.ServerVmsList.OfType<priteZaCommon.Vm.Pg.PgServerVm>().Single().RefreshIntervalSecs);
                 service.RequestStartServer(name, InstanceType.PostgreSql);
                 Assert.True(PgTestServer.WaitFor(() => PgTestServer.Status(service, name)?.HostOsMetrics.CpuPc > 0), "no CPU figure of the host");
             }

@@ -66,6 +66,24 @@ namespace priteZa.Tests
         }
 
         [Fact]
+        public void Service_options_are_saved_when_the_settings_file_lacks_the_optional_cloud_keys()
+        {
+            TestService.ResetDataFolder();
+            TestService.RemoveSettings("AWSKey", "AWSSecretHash", "AWSRegion", "AzureTenantId", "AzureClientId", "AzureClientSecretHash", "AzureRegion");
+            var service = new WcfService(0);
+            try
+            {
+                var saved = ChangedOptions(service.RequestServiceOptions().Result);
+                service.SaveServiceOptions(saved);
+                AssertSameOptions(saved, service.RequestServiceOptions().Result);
+            }
+            finally
+            {
+                service.Dispose();
+            }
+        }
+
+        [Fact]
         public void Saving_unchanged_service_options_keeps_the_settings_file()
         {
             var service = TestService.Start(0);

@@ -22,6 +22,20 @@ namespace priteZa.Tests
             {
                 service.Dispose();
             }
+
+            TestService.ResetDataFolder();
+            TestService.RemoveSettings("LogFolder");
+            service = new quaviRel.WcfService(0);
+            try
+            {
+                var settings = File.ReadAllText(TestService.ConfigPath);
+                Assert.Matches("key=\"LogFolder\" value=\"[^\"]+logs\"", settings);
+                Assert.DoesNotContain("key=\"InstallationId\" value=\"\"", settings);
+            }
+            finally
+            {
+                service.Dispose();
+            }
         }
     }
 }

@@ -86,6 +86,21 @@ namespace priteZa.Tests
             Assert.NotNull(status.ErrorMessage);
             Assert.Equal(status.ErrorMessage, status.SqlConnectionErrorMessage);
             Assert.Contains(await Service.RequestAllCurrentSqlServerStatuses(), s => s.Name == Server && s.ErrorMessage != null);
+
+            // With explicit group membership required, a caller that names no principals is in no
+            // group and sees no server.
+            var options = await Service.RequestServiceOptions();
+            options.RequireExplicitGroupMembership = true;
+            Service.SaveServiceOptions(options);
+            try
+            {
+                Assert.Empty(await Service.RequestAllCurrentSqlServerStatuses());
+            }
+            finally
+            {
+                options.RequireExplicitGroupMembership = false;
+                Service.SaveServiceOptions(options);
+            }
         }
 
         [Fact]

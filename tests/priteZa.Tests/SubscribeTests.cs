@@ -71,6 +71,14 @@ namespace priteZa.Tests
             try
             {
                 client.Subscribe("Administrator", "i4admin", true, "4.0.0", null);
+                // A SQL Server and an Azure database status that fail serialization even with their
+                // lists cleared, sent before the PostgreSQL status: they are skipped.
+                Cache(service, "_currentSqlStatusResponses", new SqlServerStatusResponse { Name = "sql\u0001", IsUserInterestedInServer = true });
+                Cache(service, "_currentAzureDbStatusResponses", new AzureDbStatusResponse
+                {
+                    Name = "db\u0001", BasicRequests = new List<BasicRequest>(), CurrentAlerts = new List<Alert>(), NewDeadlocks = new List<Deadlock>(),
+                    Processes = new List<ServerProcess>(), Requests = new List<Request>(), SessionRequests = new List<SessionRequest>()
+                });
                 Assert.Equal("", service.RequestConnectPgServer(name, "priteza", "priteza").Result);
 
                 Assert.True(PgTestServer.WaitFor(() => System.Linq.Enumerable.Contains(callback.Events, "refreshed " + name)),
@@ -91,6 +99,12 @@ namespace priteZa.Tests
                 PgTestServer.Stop(service, name);
                 host.Abort();
             }
+        }
+
+        private static void Cache(quaviRel.WcfService service, string field, ServerResponse response)
+        {
+            var responses = (System.Collections.IDictionary)typeof(quaviRel.WcfService).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(service);
+            responses[response.Name] = response;
         }
 
         /// <summary>

@@ -43,6 +43,17 @@ namespace priteZa.Tests
         }
 
         /// <summary>
+        /// Takes these keys out of the data folder's settings file, as an older file lacks them.
+        /// </summary>
+        public static void RemoveSettings(params string[] keys)
+        {
+            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = ConfigPath }, ConfigurationUserLevel.None);
+            foreach (var key in keys)
+                config.AppSettings.Settings.Remove(key);
+            config.Save(ConfigurationSaveMode.Full);
+        }
+
+        /// <summary>
         /// Runs a test's body on a thread of its own. Mono's WCF leaves a completed
         /// TransactionScope on the thread that opens a host or a channel, and the database
         /// connections later opened there fail (SqlClient's OpenAsync, SQLite, Npgsql,

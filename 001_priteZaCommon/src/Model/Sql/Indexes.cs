@@ -315,10 +315,10 @@ namespace priteZaCommon.Model.Sql
                     int i = 1;
                     foreach (DataRow row in results.Rows)
                     {
-                        // Row 1 is treated as the server-time row. Its LastUserUpdate becomes
+                        // The null-filled row is the server-time row. Its LastUserUpdate becomes
                         // @LastQueryTime for the next call, so that call sees only indexes touched
                         // after this one ran.
-                        if (i == 1)
+                        if (row.IsNull("ObjectId"))
                         {
                             LastCurrentIndexQueryTime = row.Field<DateTime>("LastUserUpdate");
                         }
@@ -466,6 +466,7 @@ namespace priteZaCommon.Model.Sql
 		JOIN sys.indexes AS i ON i.object_id = t.object_id
 		LEFT JOIN sys.dm_db_index_usage_stats us on i.index_id=us.index_id               
 			AND i.object_id=us.object_id
+			AND us.database_id = db_id()
 		WHERE i.name is not null
 		ORDER BY s.name, t.name, i.name
 
@@ -690,6 +691,7 @@ namespace priteZaCommon.Model.Sql
                 LEFT JOIN sys.dm_db_index_usage_stats us                
 	                on us.index_id=i.index_id
 	                and us.object_id=i.object_id
+	                and us.database_id = db_id()
                WHERE is_ms_shipped = 0 
                             ";
 
@@ -813,6 +815,7 @@ ORDER BY MD1.SchemaName,MD1.TableName,MD1.IndexName
                 INNER JOIN sys.dm_db_index_usage_stats us                
 	                on us.index_id=i.index_id
 	                and us.object_id=i.object_id
+	                and us.database_id = db_id()
                 WHERE ((user_scans = 0 and user_lookups = 0 and user_seeks = 0)
                     OR (user_scans IS NULL and user_lookups IS NULL and user_seeks IS NULL)
 					)
