@@ -289,6 +289,9 @@ namespace priteZa.Tests
             }
             finally
             {
+                // Disposing the service leaves a PostgreSQL or MySQL server sampling: disconnect
+                // it, as its alerts would otherwise follow the later tests' settings.
+                service.RequestDisconnectServer(name, type);
                 service.Dispose();
                 client.Dispose();
             }
