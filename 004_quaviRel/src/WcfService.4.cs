@@ -520,7 +520,7 @@ namespace quaviRel
                 SqlServerHistoryVM g = new SqlServerHistoryVM(_LogManager);
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
-                var data = await g.LogManager.GetDrivesFileIoSnapthot(instanceName, sampleTime, drive);
+                var data = await g.LogManager.GetDrivesFileIoSnapshot(instanceName, sampleTime, drive);
                 sw.Stop();                
                 Console.WriteLine("returning RequestDrivesFileIoSnapshot. Count:  " + data.Count.ToString());
                 return data;               

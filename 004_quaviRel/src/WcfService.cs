@@ -56,7 +56,7 @@ namespace quaviRel
                 outRtn.DbReplicaPerfDictionary = inResponse.DbReplicaPerfDictionary;
                 // files can be big
                 if (inResponse.FileIo?.Count > 0)
-                    if (inResponse.RefreshCounter < 5 || SqlServer.IsUSerInterestedDriveCounters())
+                    if (inResponse.RefreshCounter < 5 || SqlServer.IsUserInterestedDriveCounters())
                         outRtn.FileIo = inResponse.FileIo;
                 // small if need to convert to basic
                 if (inResponse.IsUserInterestedInServer)

@@ -42,12 +42,12 @@ namespace priteZaCommon
         /// </summary>
         void SetSqlServerList(List<SqlServer> servers);
 
-        void SetAzureServerList(List<AzureServer> azlist);
+        void SetAzureServerList(List<AzureServer> azureServers);
 
         /// <summary>
         /// Got the index and its analysis from SQL Server
         /// </summary>
-        event EventHandler<FragmentIndexArgs> OnAnalyzedIndexIndex;
+        event EventHandler<FragmentIndexArgs> OnAnalyzedIndex;
 
         /// <summary>
         /// Raised as an index moves through processing, separately from whole-job status changes.

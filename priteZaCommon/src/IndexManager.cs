@@ -95,7 +95,7 @@ namespace priteZaCommon
 
         public string JobsFolder { get; set; }
 
-        public event EventHandler<FragmentIndexArgs> OnAnalyzedIndexIndex;
+        public event EventHandler<FragmentIndexArgs> OnAnalyzedIndex;
         public event EventHandler<FragmentIndexArgs> OnIndexProcessingStatusChange;
         public event EventHandler<IndexJobArgs> OnJobStatusChange;
         public event EventHandler<IndexJobArgs> OnLoadedJobHistory;
@@ -115,11 +115,11 @@ namespace priteZaCommon
             }
         }
 
-        public void SetAzureServerList(List<AzureServer> azlist)
+        public void SetAzureServerList(List<AzureServer> azureServers)
         {
             lock (_serverListsLock)
             {
-                _azureServers = azlist == null ? new List<AzureServer>() : new List<AzureServer>(azlist);
+                _azureServers = azureServers == null ? new List<AzureServer>() : new List<AzureServer>(azureServers);
             }
         }
 
@@ -267,7 +267,7 @@ namespace priteZaCommon
         }
 
         /// <summary>
-        /// Loads the index partitions of one database through the first commit's Indexes model
+        /// Loads the index partitions of one database through the Indexes model
         /// and raises OnGotDbSchema with them, then OnTotalIndexesCountUpdated. The model reads
         /// with the connection string's own credentials; no caller passes an accessToken. A
         /// failed read throws.
@@ -304,7 +304,7 @@ namespace priteZaCommon
 
         /// <summary>
         /// Reads the fragmentation of one index partition under the job jobId; raises
-        /// OnAnalyzedIndexIndex. After RequestStopAnal(jobId) the index is left unread, marked
+        /// OnAnalyzedIndex. After RequestStopAnal(jobId) the index is left unread, marked
         /// Stopped.
         /// </summary>
         public async Task<FragmentIndex> AnalSqlServerIndex(FragmentIndex index, string jobId)
@@ -348,7 +348,7 @@ namespace priteZaCommon
                 SetIndexStatus(index, jobId != null && _stoppedAnalyses.ContainsKey(jobId) ? "Stopped" : "Failed");
             }
 
-            OnAnalyzedIndexIndex?.Invoke(this, new FragmentIndexArgs { Index = index });
+            OnAnalyzedIndex?.Invoke(this, new FragmentIndexArgs { Index = index });
             return index;
         }
 

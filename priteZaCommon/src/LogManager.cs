@@ -157,7 +157,7 @@ namespace priteZaCommon
         /// The database files' I/O logged for one server at one sample time, for the files on
         /// drive.
         /// </summary>
-        public Task<List<DTO.Sql.File>> GetDrivesFileIoSnapthot(string instanceName, DateTime sampleTime, string drive)
+        public Task<List<DTO.Sql.File>> GetDrivesFileIoSnapshot(string instanceName, DateTime sampleTime, string drive)
         {
             return Task.Run(() =>
             {

@@ -235,7 +235,7 @@ namespace priteZa.Tests
                     ended.Set();
             };
             manager.OnIndexProcessingStatusChange += (s, e) => { lock (events) events.Add(e.Index.IndexName + " " + e.Index.Status); };
-            manager.OnAnalyzedIndexIndex += (s, e) => { lock (events) events.Add("analysed " + e.Index.IndexName); };
+            manager.OnAnalyzedIndex += (s, e) => { lock (events) events.Add("analysed " + e.Index.IndexName); };
             IndexJob loaded = null;
             manager.OnLoadedJobHistory += (s, e) => loaded = e.Job;
             try

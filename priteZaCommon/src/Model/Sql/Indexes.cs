@@ -107,16 +107,6 @@ namespace priteZaCommon.Model.Sql
             _dbName = dbName;
             _connectionString = connString;
 
-            //for chart testing
-            IndexListForChart = new List<Index> {
-                new Index("indTest1", "table1", 12, 9120),
-                new Index("indTest2", "table2", 56, 523),
-                new Index("indTest3", "table3", 1, 7739),
-                new Index("indTest4", "table4", 34, 1)
-            };
-
-
-
             // Must run after _dbName is set, because every query string embeds QuotedDbName when
             // it is built. An override is called before a derived constructor body runs, so it can
             // use only base fields.
@@ -127,7 +117,6 @@ namespace priteZaCommon.Model.Sql
             MissingIndexesDt = new DataTable();
             _indexListBackground = new DataTable();
 
-            // Replaces the list built above, so the chart always starts empty.
             IndexListForChart = new List<Index>();
             ListCurrentUsageStats = new AsyncObservableCollection<IndexUsageStat>();
             ListTotalUsageStats = new List<IndexUsageStat>();
@@ -300,19 +289,18 @@ namespace priteZaCommon.Model.Sql
                     // 1200 seconds, which is 20 minutes. The SET LOCK_TIMEOUT in the text is in
                     // milliseconds, so 600000 is 10 minutes.
                     Command = new SqlCommand(sqlText, conn) { CommandTimeout = 1200 };
-                    SqlParameter lpar_datetime = new SqlParameter();
-                    lpar_datetime.ParameterName = "@LastQueryTime";
-                    lpar_datetime.SqlDbType = SqlDbType.DateTime;
-                    lpar_datetime.Direction = ParameterDirection.Input;
-                    lpar_datetime.Value = LastCurrentIndexQueryTime;
-                    Command.Parameters.Add(lpar_datetime);
+                    SqlParameter lastQueryTimeParam = new SqlParameter();
+                    lastQueryTimeParam.ParameterName = "@LastQueryTime";
+                    lastQueryTimeParam.SqlDbType = SqlDbType.DateTime;
+                    lastQueryTimeParam.Direction = ParameterDirection.Input;
+                    lastQueryTimeParam.Value = LastCurrentIndexQueryTime;
+                    Command.Parameters.Add(lastQueryTimeParam);
                     DataTable results = new System.Data.DataTable();
-                    using (SqlDataAdapter dataReader = new SqlDataAdapter(Command))
+                    using (SqlDataAdapter adapter = new SqlDataAdapter(Command))
                     {
-                        dataReader.Fill(results);
+                        adapter.Fill(results);
                     }
                     var fullResults = new List<IndexUsageStat>();
-                    int i = 1;
                     foreach (DataRow row in results.Rows)
                     {
                         // The null-filled row is the server-time row. Its LastUserUpdate becomes
@@ -354,7 +342,6 @@ namespace priteZaCommon.Model.Sql
                             else
                                 firstCurrentIndexesIteration = false;
                         }
-                        i++;
 
                     }
 
@@ -647,11 +634,11 @@ namespace priteZaCommon.Model.Sql
 
                 }
             }
-            catch (SqlException sex)
+            catch (SqlException sqlEx)
             {
-                _logger.Error(sex, "SQL: " + _queryFragmentation);
+                _logger.Error(sqlEx, "SQL: " + _queryFragmentation);
 
-                OnExceptionEmitted(new ExceptionEmittedEventArgs(sex, _queryFragmentation));
+                OnExceptionEmitted(new ExceptionEmittedEventArgs(sqlEx, _queryFragmentation));
             }
         }
 

@@ -230,7 +230,7 @@ namespace priteZaCommon.Vm.Sql
         /// True while a client looks at the drive counters of this server: they were switched on
         /// within UserInterestSpan.
         /// </summary>
-        public bool IsUSerInterestedDriveCounters()
+        public bool IsUserInterestedDriveCounters()
         {
             return ServerModel.IncludeDriveCounters && DateTime.Now - _driveCountersSetTime <= UserInterestSpan;
         }
