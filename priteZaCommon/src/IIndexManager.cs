@@ -19,12 +19,12 @@ namespace priteZaCommon
     public interface IIndexManager : IDisposable
     {
         /// <summary>
-        ///     Рабочий каталог для хранения журналов задач обслуживания и состояний задач.
+        ///     The working folder that holds the maintenance jobs' logs and states.
         /// </summary>
         string JobsFolder { get; set; }
 
         /// <summary>
-        ///     Получить информацию об индексах. Список и состояние индексов на SQL сервере и Azure.
+        ///     Gets the index information: the list and state of the indexes on SQL Server and Azure.
         /// </summary>
         /// <returns></returns>
         Task<List<FragmentIndex>> GetIndexSchemas();
@@ -124,7 +124,7 @@ namespace priteZaCommon
 
         void SaveJob(IndexJob job);
 
-        // Получение статистики использования индекса
+        // Request the usage statistics of the specified indexes
         Task<List<IndexUsageStat>> RequestIndexCurrentUsageAsync(string server, string db, Indexes indexes, InstanceType logInstanceType = InstanceType.Sql);
 
         /// <summary>
