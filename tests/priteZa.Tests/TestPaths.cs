@@ -16,7 +16,7 @@ namespace priteZa.Tests
 
         public static string Configuration => TestBin.Parent.Name;
 
-        public static string ServiceExe => Path.Combine(RepoRoot, "002_zalreTix", "bin", Configuration, "net48", "elbeRia.exe");
+        public static string ServiceExe => Path.Combine(RepoRoot, "zalreTix", "bin", Configuration, "net48", "elbeRia.exe");
 
         public const string DataFolder = "/usr/share/priteZa Server";
     }
