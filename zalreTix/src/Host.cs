@@ -196,12 +196,7 @@ namespace zalreTix
 		{
 			try
 			{
-                Assembly assembly = Assembly.GetExecutingAssembly();
-                FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
-                string version = fileVersionInfo.FileVersion;
-                // The entry assembly version replaces the file version read above, so the reported
-                // version matches the one the constructor logs.
-                version = Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string version = Assembly.GetEntryAssembly().GetName().Version.ToString();
                 _serverExecutionInfoList.Add("Server Version: " + version);
                 _elbeRiaStatus.ServerVersion = version;
                 // All three proxy keys must exist in the config, or this throws and startup stops
@@ -253,7 +248,7 @@ namespace zalreTix
 
                 }
                 _wcfService = new quaviRel.WcfService(maxConnections);
-                _wcfService.LicenseMessage = _wcfService.LicenseMessage = _licenseMessage;
+                _wcfService.LicenseMessage = _licenseMessage;
                 _wcfService.UseageWcf.Demo = _demo;
                 _wcfService.UseageWcf.DemoExpired = _demoExpired;
                 _wcfService.UseageWcf.LicenseMaxConnections = maxConnections;

@@ -1,8 +1,5 @@
 using System;
-using System.Data.SqlClient;
-using System.IO;
 using System.Reflection;
-using System.Xml;
 using Topshelf;
 using NLog;
 using LogicNP.CryptoLicensing;
@@ -21,7 +18,7 @@ namespace zalreTix
         public static CryptoLicense License;
         private static string Licensee;
         public static int ConcurrentConnectionsLimit;
-        private static Topshelf.Host _IHost;
+        private static Topshelf.Host _topshelfHost;
         private static Host _host;
         public static bool ValidLicense = false;
         public static TelemetryClient _telemetry;
@@ -68,7 +65,7 @@ namespace zalreTix
             // Built before HostFactory, so ConstructUsing always returns this one instance and the
             // crash handler can stop it.
             _host = new Host();
-            _IHost = HostFactory.New(configuration =>
+            _topshelfHost = HostFactory.New(configuration =>
             {
                 configuration.Service<Host>(callback =>
                 {
@@ -90,7 +87,7 @@ namespace zalreTix
 
             logger.Info("Running host, version: " + Assembly.GetExecutingAssembly().GetName().Version?.ToString());
             // Blocks until the service or console run ends.
-            _IHost.Run();
+            _topshelfHost.Run();
         }
 
 
@@ -128,22 +125,9 @@ namespace zalreTix
             object sender,
             System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs e)
         {
-            string message = e.Exception.Message;
-            XmlException xmlException = e.Exception as XmlException;
-            System.Runtime.Serialization.SerializationException serEx = e.Exception as System.Runtime.Serialization.SerializationException;
-            System.Net.Sockets.SocketException socketEx = e.Exception as System.Net.Sockets.SocketException;
             if(e.Exception is InvalidOperationException && e.Exception.Message.Contains("not enough free threads in the ThreadPool"))
             {
                 logger.Error(e.Exception, "no free threads");
-            }
-            FormatException formatEx = e.Exception as FormatException;
-            SqlException sqlEx = e.Exception as SqlException;
-            StackOverflowException stackOverflowException = e.Exception as StackOverflowException;
-            InvalidCastException invalidCast = e.Exception as InvalidCastException;
-            IOException ioEx = e.Exception as IOException;
-            if (e.Exception is ArgumentException)
-            {
-                ArgumentException argEx = (ArgumentException)e.Exception;
             }
             if (e.Exception is System.ServiceModel.CommunicationObjectFaultedException)
             {
