@@ -20,7 +20,7 @@ namespace elbeRiaWebsite.Hubs
     {
         private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         private string _serviceUserRole;
-        private string _serviceUserPWord;
+        private string _serviceUserPassword;
         private string _serviceIp;
         private string _servicePort;
         private string WcfConnectionError;
@@ -31,7 +31,7 @@ namespace elbeRiaWebsite.Hubs
 
         private BackgroundWorker _BgWorkerWcfConnector = new BackgroundWorker();
         private static int _connectionCount = 0;
-        private int _serviceFaultRetrys;
+        private int _serviceFaultRetries;
         private string ServiceAccount;
         private string ServiceVersion;
         private string websiteVersion = "3.0";
@@ -100,10 +100,6 @@ namespace elbeRiaWebsite.Hubs
             _logger.Info($@"Hub: OnConnected");
             Interlocked.Increment(ref _connectionCount);
             
-            if (ElbeRiaProxy != null)
-            {
-                var proxy = ElbeRiaProxy.InternalProxy;
-            }
             if (!IsConnectedToPriteZaService)
             {
                 ThreadPool.QueueUserWorkItem(async x =>
@@ -132,10 +128,10 @@ namespace elbeRiaWebsite.Hubs
             try
             {
                 var rootWebConfig = WebConfigurationManager.OpenWebConfiguration("~");
-                var url = rootWebConfig.AppSettings.Settings["ServerIp"].Value.ToString();
+                var url = rootWebConfig.AppSettings.Settings["ServerIp"].Value;
                 var username = "Administrator";
-                var password = rootWebConfig.AppSettings.Settings["ServerAdminPw"].Value.ToString();
-                var port = rootWebConfig.AppSettings.Settings["ServerPort"].Value.ToString();
+                var password = rootWebConfig.AppSettings.Settings["ServerAdminPw"].Value;
+                var port = rootWebConfig.AppSettings.Settings["ServerPort"].Value;
 
                 await ConnectToWcf(url, username, password, port);
             }
@@ -146,7 +142,7 @@ namespace elbeRiaWebsite.Hubs
         }
 
         //Wcf connection and subscription
-        public async Task ConnectToWcf(string ip, string u, string p, string port)
+        public async Task ConnectToWcf(string ip, string username, string password, string port)
         {
             _logger.Info($@"Hub: ConnectToWcf");
             if (IsConnectedToPriteZaService)
@@ -154,8 +150,8 @@ namespace elbeRiaWebsite.Hubs
                 return;
             }
 
-            _serviceUserRole = u;
-            _serviceUserPWord = p;
+            _serviceUserRole = username;
+            _serviceUserPassword = password;
             _serviceIp = ip;
             _servicePort = port;
 
@@ -205,7 +201,7 @@ namespace elbeRiaWebsite.Hubs
                 proxy.OperationTimeout = TimeSpan.FromSeconds(10);
                 try
                 {
-                    WcfConnectionError = await ElbeRiaProxy.Service.Subscribe(_serviceUserRole, _serviceUserPWord, true, websiteVersion, null);
+                    WcfConnectionError = await ElbeRiaProxy.Service.Subscribe(_serviceUserRole, _serviceUserPassword, true, websiteVersion, null);
                     if (WcfConnectionError != "")
                     {
                         ElbeRiaProxy.Service.Unsubscribe();
@@ -252,13 +248,13 @@ namespace elbeRiaWebsite.Hubs
                     Clients.Caller.ShowInfo("Connected to priteZa server!");
                     
                     Clients.Caller.ConnectedToWcf();
-                    _serviceFaultRetrys = 0;
+                    _serviceFaultRetries = 0;
                     SendLatestServerDataToCaller();
 
                     //save successful login details into configuration, could
                     //obfuscate password with a default key but hardly helps
                     //security any
-                    SaveConnectionDetails(_serviceIp, _servicePort, _serviceUserRole == "Administrator" ? _serviceUserPWord : null);
+                    SaveConnectionDetails(_serviceIp, _servicePort, _serviceUserRole == "Administrator" ? _serviceUserPassword : null);
                 }
                 catch (ProtocolException) //happens on first connect, cleared by reconnect
                 {
@@ -296,17 +292,17 @@ namespace elbeRiaWebsite.Hubs
             {
                 await DisconnectWcfProxy();
 
-                _logger.Info($@"HandleServiceFaulted, serviceFaultRetrys: " + _serviceFaultRetrys);
-                _serviceFaultRetrys++;
-                if (_serviceFaultRetrys < 3)
+                _logger.Info($@"HandleServiceFaulted, serviceFaultRetrys: " + _serviceFaultRetries);
+                _serviceFaultRetries++;
+                if (_serviceFaultRetries < 3)
                 {
                     _logger.Info($@"Kicking off a service connection attempt after service fault");
-                    await ConnectToWcf(_serviceIp, _serviceUserRole, _serviceUserPWord, _servicePort);
+                    await ConnectToWcf(_serviceIp, _serviceUserRole, _serviceUserPassword, _servicePort);
                 }
                 else
                 {
                     _logger.Info($@"Giving up retrying to connect after 2 attempts");
-                    _serviceFaultRetrys = 0;
+                    _serviceFaultRetries = 0;
                 }
             }
             catch (Exception e)
@@ -406,7 +402,7 @@ namespace elbeRiaWebsite.Hubs
             _logger.Info($@"PriteZaProxy_AzureServerStarted");
         }
 
-        private void PriteZaProxy_AzureServerRefreshed(AzureServerStatusResponse reponse)
+        private void PriteZaProxy_AzureServerRefreshed(AzureServerStatusResponse response)
         {
             _logger.Info($@"PriteZaProxy_AzureServerRefreshed");
         }
@@ -620,8 +616,7 @@ namespace elbeRiaWebsite.Hubs
             _logger.Info($@"RequestSqlOptions");
             try
             {
-                var returnSettings = new priteZaCommon.DTO.Sql.SqlServerOptions();
-                returnSettings = ElbeRiaProxy.Service.RequestSqlSettings(serverName);
+                var returnSettings = ElbeRiaProxy.Service.RequestSqlSettings(serverName);
                 Clients.Caller.sqlServerOptionsUpdated(returnSettings);
             }
             catch (Exception ex)
