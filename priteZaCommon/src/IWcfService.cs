@@ -24,7 +24,7 @@ namespace priteZaCommon
     [ServiceContract(CallbackContract = typeof(IServerRefreshCallBack))]
     public interface IWcfService
     {
-        // Health checks, session detail and Azure database queries (WcfService.10.cs)
+        // Health checks, session detail and Azure database queries (WcfService.HealthChecksAndSessions.cs)
         [OperationContract]
         Task<List<HealthCheck>> RefreshHealthChecks(string server, bool includeBlitzDbObjects);
 
@@ -115,7 +115,7 @@ namespace priteZaCommon
         [OperationContract]
         Task<List<SqlLock>> GetAzureDbLocksAsync(string server, string dbName);
 
-        // Azure tables, the index manager and its jobs, alert recipients, server groups, extended events, Query Store (WcfService.11.cs)
+        // Azure tables, the index manager and its jobs, alert recipients, server groups, extended events, Query Store (WcfService.Managers.cs)
         [OperationContract]
         Task<TablesResponse> GetAzureDbTables(string server, string dbName);
 
@@ -275,7 +275,7 @@ namespace priteZaCommon
         [OperationContract]
         Task<List<QueryStoreQueryPlanBucket>> QsRefreshQueryPlanBuckets(string server, string db, long queryId, DateTime startTime, DateTime endTime);
 
-        // Query Store plans, MySQL and PostgreSQL diagnostics and history (WcfService.12.cs)
+        // Query Store plans, MySQL and PostgreSQL diagnostics and history (WcfService.VmLookupsAndMySqlPg.cs)
         [OperationContract]
         Task<string> QsGetExePlan(string server, string db, long queryId, long? planId);
 
@@ -333,7 +333,7 @@ namespace priteZaCommon
         [OperationContract]
         Task<MySqlHistory> RequestMySqlHistoryData(string instanceName, List<int> requiredDates, DateTime? startTime, DateTime? endTime, DateTime? alertTime);
 
-        // MySQL and PostgreSQL permissions, SQL logins, missing indexes, the servers list (WcfService.13.cs)
+        // MySQL and PostgreSQL permissions, SQL logins, missing indexes, the servers list (WcfService.PermissionsAndServers.cs)
         [OperationContract]
         Task<string> KillMySqlSession(string server, List<int> connIds);
 
@@ -364,11 +364,11 @@ namespace priteZaCommon
         [OperationContract]
         Task<ServersMeta> RequestServers();
 
-        // Connection test (WcfService.14.cs)
+        // Connection test (WcfService.Lifetime.cs)
         [OperationContract]
         void TestWcfConnection();
 
-        // Subscription, live sessions, connecting a SQL Server (WcfService.2.cs)
+        // Subscription, live sessions, connecting a SQL Server (WcfService.Subscribers.cs)
         [OperationContract]
         Task<string> Subscribe(string username, string pw, bool pwIsPlain, string assemblyVersion, List<string> WinPrincipals = null);
 
@@ -384,7 +384,7 @@ namespace priteZaCommon
         [OperationContract]
         Task<string> RequestConnectSqlServer(string serverName, string userName, string passWord);
 
-        // Connecting Azure, PostgreSQL and MySQL servers, sampling flags, saving the servers list (WcfService.3.2.cs)
+        // Connecting Azure, PostgreSQL and MySQL servers, sampling flags, saving the servers list (WcfService.ConnectServer.cs)
         [OperationContract]
         string RequestConnectAzureDb(string serverName, string dbName, string userName, string passWord);
 
@@ -427,7 +427,7 @@ namespace priteZaCommon
         [OperationContract]
         void SaveServers(ServersMeta servers);
 
-        // Disconnecting, OS logins, stopping and starting sampling (WcfService.3.cs)
+        // Disconnecting, OS logins, stopping and starting sampling (WcfService.ServerControl.cs)
         [OperationContract]
         void RequestDisconnectServer(string serverName, InstanceType instanceType);
 
@@ -440,7 +440,7 @@ namespace priteZaCommon
         [OperationContract]
         void RequestStartServer(string serverName, InstanceType instanceType = InstanceType.Sql);
 
-        // Service options, logs, SQL Server settings, history (WcfService.4.cs)
+        // Service options, logs, SQL Server settings, history (WcfService.OptionsAndHistory.cs)
         [OperationContract]
         Task<ServiceOptions> RequestServiceOptions();
 
@@ -474,11 +474,11 @@ namespace priteZaCommon
         [OperationContract]
         bool TestWmiConnection(string serverName);
 
-        // Server properties (WcfService.6.2.cs)
+        // Server properties (WcfService.DrivesAndProperties.cs)
         [OperationContract]
         Dictionary<string, bool> RefreshProperties(string serverName);
 
-        // Statuses, locks, files, memory, error logs, health checks (WcfService.7.2.cs)
+        // Statuses, locks, files, memory, error logs, health checks (WcfService.StatusesAndSqlObjects.cs)
         [OperationContract]
         Task<ObservableCollection<DbMetaData>> RequestSqlDbSummaries(string serverName);
 
@@ -545,7 +545,7 @@ namespace priteZaCommon
         [OperationContract]
         Task<List<HealthCheck>> RequestSqlDbHealthChecks(string server, string db, Helper.DbHealthcheckMode mode = Helper.DbHealthcheckMode.Standard);
 
-        // Indexes, buffers, queries, plans, default trace, transaction log, triggers, ignore list (WcfService.8.2.cs)
+        // Indexes, buffers, queries, plans, default trace, transaction log, triggers, ignore list (WcfService.IndexUsageAndMonitoring.cs)
         [OperationContract]
         Task<List<IndexUsageStat>> GetIndexCurrentUsageAsync(string server, string db, InstanceType logInstanceType = InstanceType.OnPremSQL);
 
@@ -618,7 +618,7 @@ namespace priteZaCommon
         [OperationContract]
         void SaveSqlIgnoreList(string xmlContent);
 
-        // Alerts and triggers, configuration copies, service details, test e-mail, ad hoc queries, Agent jobs (WcfService.9.2.cs)
+        // Alerts and triggers, configuration copies, service details, test e-mail, ad hoc queries, Agent jobs (WcfService.AlertsAndTriggers.cs)
         [OperationContract]
         Task<List<Alert>> RequestAlertsHistory(string server, DateTime? startTime, DateTime? endTime, InstanceType instanceType = InstanceType.Sql);
 
@@ -682,7 +682,7 @@ namespace priteZaCommon
         [OperationContract]
         Task<HealthCheck> TestCustomHealthCheck(string server, HealthCheck hc);
 
-        // Cloud connection tests, extended-event deadlocks, PostgreSQL settings (WcfService.9.cs)
+        // Cloud connection tests, extended-event deadlocks, PostgreSQL settings (WcfService.CloudConnections.cs)
         [OperationContract]
         Task<bool> TestAzureConnectionAsync(string azureClientId, string azureClientSecret, string azureTenantId);
 

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace quaviRel
 {
-	static class tester
+	static class SerializationCheck
 	{
 		/// <summary>
 		/// Round-trips a value through DataContractSerializer and returns the copy. It throws if
