@@ -137,7 +137,6 @@ namespace quaviRel
             if (ex == null) return;
             if (AiTelemetryEnabled)
             {
-                var exc = new ExceptionTelemetry(ex);
                 AITelemetry.TrackException(ex, GetDefaultAIProperties(), GetDefaultAIMetrics());
                 FlushAiTelemetry();
             }
@@ -245,8 +244,8 @@ namespace quaviRel
                 if (ExceptionQueue.Count >= ExceptionQueueSize) return;
 
                 // Don't repeat already logged exceptions.
-                var eil = ExceptionQueue.FirstOrDefault(x => x.Exception.StackTrace == e.StackTrace);
-                if (eil != null) return;
+                var alreadyQueued = ExceptionQueue.FirstOrDefault(x => x.Exception.StackTrace == e.StackTrace);
+                if (alreadyQueued != null) return;
 
                 // ExceptionCount counts only distinct, queued exceptions, and UploadUsage reports
                 // this number, not every exception seen.
@@ -401,7 +400,7 @@ namespace quaviRel
 
                             // Timeouts as a percentage of attempts, e.g. 3 timeouts out of 150
                             // attempts gives 2.
-                            float topPc = (float)server.BasicQueriesTimeouts / server.AttemptedBasicQueries * 100;
+                            float basicPc = (float)server.BasicQueriesTimeouts / server.AttemptedBasicQueries * 100;
                             float minPc = (float)server.MinuteQueriesTimeouts / server.AttemptedMinuteQueries * 100;
                             float optPc = (float)server.OptionalQueriesTimeouts / server.AttemptedOptionalQueries * 100;
                             float propPc = (float)server.PropertiesQueriesTimeouts / server.AttemptedPropertiesQueries * 100;
@@ -409,7 +408,7 @@ namespace quaviRel
                             svrStats += string.Format(
                                 "<br/>Timeouts[Basic: {0}/{1} ({2}%), Optional: {3}/{4} ({5}%), Minute: {6}/{7} ({8}%), Props: {9}/{10} ({11}%)]",
                                 Helper.ConditionallyColourHtmlRed(server.BasicQueriesTimeouts.ToString(),
-                                    server.BasicQueriesTimeouts == 0), server.AttemptedBasicQueries, topPc,
+                                    server.BasicQueriesTimeouts == 0), server.AttemptedBasicQueries, basicPc,
                                 Helper.ConditionallyColourHtmlRed(server.OptionalQueriesTimeouts.ToString(),
                                     server.OptionalQueriesTimeouts == 0), server.AttemptedOptionalQueries, optPc,
                                 Helper.ConditionallyColourHtmlRed(server.MinuteQueriesTimeouts.ToString(),

@@ -521,7 +521,6 @@ namespace quaviRel
                 Thread thread = new Thread(delegate ()
                 {
                     //need thread for db
-                    List<IServerRefreshCallBack> subsToRemove = new List<IServerRefreshCallBack>();
                     Parallel.ForEach(_subscribers, subscriber =>
                     {
                         try

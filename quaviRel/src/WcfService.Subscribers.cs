@@ -39,8 +39,8 @@ namespace quaviRel
                 // Store new sql status response
                 lock (_currentStatusResponsesLock)
                 {
-                    AzureServerStatusResponse mmIngore;
-                    if (!_currentAzureServerStatusResponses.TryGetValue(serverName, out mmIngore))
+                    AzureServerStatusResponse ignored;
+                    if (!_currentAzureServerStatusResponses.TryGetValue(serverName, out ignored))
                     {
                         _currentAzureServerStatusResponses.Add(serverName, response);
                     }
@@ -144,15 +144,14 @@ namespace quaviRel
                 string instanceName = args.AzureDbVm.AzureDb.FullyQualifiedDbName;
                 string dbName = args.AzureDbVm.DbName;
 
-                long gcMem = GC.GetTotalMemory(false);
 
                 AzureDbStatusResponse response = GenerateAzureDbStatusResponse(serverName, dbName);
 
                 // Store new sql status response
                 lock (_currentStatusResponsesLock)
                 {
-                    AzureDbStatusResponse mmIngore;
-                    if (!_currentAzureDbStatusResponses.TryGetValue(instanceName, out mmIngore))
+                    AzureDbStatusResponse ignored;
+                    if (!_currentAzureDbStatusResponses.TryGetValue(instanceName, out ignored))
                     {
                         _currentAzureDbStatusResponses.Add(instanceName, response);
                     }
@@ -251,8 +250,8 @@ namespace quaviRel
                 // Store new pg status response
                 lock (_currentStatusResponsesLock)
                 {
-                    PgServerStatusResponse mmIngore;
-                    if (!_currentPgStatusResponses.TryGetValue(serverName, out mmIngore))
+                    PgServerStatusResponse ignored;
+                    if (!_currentPgStatusResponses.TryGetValue(serverName, out ignored))
                     {
                         _currentPgStatusResponses.Add(serverName, response);
                     }
@@ -351,8 +350,8 @@ namespace quaviRel
                 // Store new mysql status response
                 lock (_currentStatusResponsesLock)
                 {
-                    MySqlServerStatusResponse mmIngore;
-                    if (!_currentMySqlStatusResponses.TryGetValue(serverName, out mmIngore))
+                    MySqlServerStatusResponse ignored;
+                    if (!_currentMySqlStatusResponses.TryGetValue(serverName, out ignored))
                     {
                         _currentMySqlStatusResponses.Add(serverName, response);
                     }
@@ -600,10 +599,10 @@ namespace quaviRel
                     }
                 }
 
-                var ep2 = OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-                string address2 = ep2.Address;
+                var ep = OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
+                string address = ep.Address;
 
-                var msg = "Complete UNSubscribing OK for " + address2;
+                var msg = "Complete UNSubscribing OK for " + address;
                 Console.WriteLine(msg);
                 logger.Info(msg);
             }
@@ -773,9 +772,9 @@ namespace quaviRel
                         {
                             protectedPw = Helper.ProtectPw(passWord, k1, k2);
                         }
-                        XElement addedServerKey = _winService.AddServerToFile(serverName, guidStr, userName, protectedPw, InstanceType.Sql, DefaultRefreshInterval);
+                        XElement serverElement = _winService.AddServerToFile(serverName, guidStr, userName, protectedPw, InstanceType.Sql, DefaultRefreshInterval);
 
-                        var vm = new SqlServerVM(serverName, guidStr, userName, passWord, DefaultRefreshInterval, UseageWcf.AppDataFolder, new LogManager(UseageWcf.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), 10000, 100, 5, UseageWcf.AITelemetry), addedServerKey, true);
+                        var vm = new SqlServerVM(serverName, guidStr, userName, passWord, DefaultRefreshInterval, UseageWcf.AppDataFolder, new LogManager(UseageWcf.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), 10000, 100, 5, UseageWcf.AITelemetry), serverElement, true);
                         vm.QueryTimeoutSeconds = 20; //default query timeout of 20 seconds
                         vm.RetryConnectionMinutes = 1; // use default repeat connect attempt interval of 1 minute
                         vm.WriteToLog = true; // log sessions by default
@@ -858,9 +857,9 @@ namespace quaviRel
                     });
                 }
             }
-            catch (Exception ew)
+            catch (Exception ex)
             {
-                ReportExEventsException(ew);
+                ReportExEventsException(ex);
             }
 
             try

@@ -31,7 +31,7 @@ namespace quaviRel
         {
             SqlServerStatusResponse outRtn = new SqlServerStatusResponse();
 
-            SqlServerVM SqlServer = GetSqlServerVm(inResponse.Name);
+            SqlServerVM sqlServerVm = GetSqlServerVm(inResponse.Name);
             try
             {
                 outRtn.RefreshCounter = inResponse.RefreshCounter;
@@ -39,9 +39,6 @@ namespace quaviRel
                 // these are small and needed un-filtered to update e.g. VM
                 outRtn.AlertsSnoozeTime = inResponse.AlertsSnoozeTime;
                 outRtn.CurrentAlerts = inResponse.CurrentAlerts;
-                string sName;
-                sName = inResponse
-                    .DisplayName;
                 outRtn.DisplayName = inResponse.DisplayName;
                 outRtn.IsLicensed = inResponse.IsLicensed;
                 outRtn.IsUserInterestedInServer = inResponse.IsUserInterestedInServer;
@@ -56,7 +53,7 @@ namespace quaviRel
                 outRtn.DbReplicaPerfDictionary = inResponse.DbReplicaPerfDictionary;
                 // files can be big
                 if (inResponse.FileIo?.Count > 0)
-                    if (inResponse.RefreshCounter < 5 || SqlServer.IsUserInterestedDriveCounters())
+                    if (inResponse.RefreshCounter < 5 || sqlServerVm.IsUserInterestedDriveCounters())
                         outRtn.FileIo = inResponse.FileIo;
                 // small if need to convert to basic
                 if (inResponse.IsUserInterestedInServer)
@@ -135,14 +132,13 @@ namespace quaviRel
             try
             {
                 List<string> uiDbList = new List<string>();
-                SqlDbSummaryVM uiDbs = (SqlDbSummaryVM) TVIHelper.GetTVIChildVm(SqlServer, "SqlDbSummaryVM");
+                SqlDbSummaryVM uiDbs = (SqlDbSummaryVM) TVIHelper.GetTVIChildVm(sqlServerVm, "SqlDbSummaryVM");
                 if (uiDbs != null)
                     foreach (SqlDbVM db in uiDbs?.Children)
                         if (db.IncludeDatabaseMetricsSetTime > DateTime.Now.AddMinutes(-2))
                             uiDbList.Add(db.DbName.ToUpper());
 
                 outRtn.ServerPerfCounters = new List<PCntr>();
-                List<string> uiDbsUsed = new List<string>();
 
                 if (inResponse.ServerPerfCounters != null)
                     foreach (PCntr cv in inResponse.ServerPerfCounters)
@@ -152,15 +148,8 @@ namespace quaviRel
                         }
                         else if (uiDbList.Contains(cv.Inst.Trim().ToUpper()))
                         {
-                            if (!uiDbsUsed.Contains(cv.Inst.Trim().ToUpper())) uiDbsUsed.Add(cv.Inst.Trim().ToUpper());
                             outRtn.ServerPerfCounters.Add(cv);
                         }
-
-                if (uiDbsUsed.Count > 0)
-                {
-                    string g = "SERVER returning perf data for DBs: ";
-                    foreach (string s in uiDbsUsed) g += s.ToString();
-                }
 
                 if (inResponse.IsUserInterestedInServer)
                 {
@@ -184,13 +173,13 @@ namespace quaviRel
 
                 // Uses the view model's refresh counter, not the one in the response, so DbPerms
                 // is sent only while that counter is exactly 2.
-                if (SqlServer.ServerModel.RefreshCounter == 2)
+                if (sqlServerVm.ServerModel.RefreshCounter == 2)
                     outRtn.DbPerms = inResponse.DbPerms;
 
 
                 // Heavier server-wide data is sent on every-minute cycles and during the first
                 // four refreshes of the view model (counter 0 to 3).
-                if (inResponse.ExecuteEveryMinuteQueries || SqlServer.ServerModel.RefreshCounter < 4)
+                if (inResponse.ExecuteEveryMinuteQueries || sqlServerVm.ServerModel.RefreshCounter < 4)
                 {
                     outRtn.ServerProperties = inResponse.ServerProperties;
                     outRtn.AccessLevel = inResponse.AccessLevel;
@@ -225,14 +214,13 @@ namespace quaviRel
             try
             {
                 NLog.LogManager.Flush();
-                long bef = GC.GetTotalMemory(false);
                 SqlServerStatusResponse response = GenerateSqlServerStatusResponse(svrName);
                 // The timer thread reads these dictionaries, so the add-or-replace must be done
                 // under the same lock. The full response is stored here, and slimming happens per
                 // send.
                 lock (_currentStatusResponsesLock)
                 {
-                    if (_currentSqlStatusResponses.TryGetValue(svrName, out SqlServerStatusResponse sessionVal) == false)
+                    if (_currentSqlStatusResponses.TryGetValue(svrName, out SqlServerStatusResponse ignored) == false)
                         _currentSqlStatusResponses.Add(svrName, response);
                     else
                         _currentSqlStatusResponses[svrName] = response;
@@ -288,11 +276,11 @@ namespace quaviRel
                     lock (_subscribers)
                     {
                         List<SecureSubscriber> badSubs = new List<SecureSubscriber>();
-                        List<SecureSubscriber> _tempSUbs = new List<SecureSubscriber>();
+                        List<SecureSubscriber> subscribersCopy = new List<SecureSubscriber>();
                         v = "5,";
-                        foreach (SecureSubscriber akk in _subscribers) _tempSUbs.Add(akk);
+                        foreach (SecureSubscriber sub in _subscribers) subscribersCopy.Add(sub);
                         v = "6,";
-                        foreach (SecureSubscriber subscriber in _tempSUbs.ToList())
+                        foreach (SecureSubscriber subscriber in subscribersCopy.ToList())
                             try
                             {
                                 v = "7,";
@@ -472,8 +460,6 @@ namespace quaviRel
                                             }
 
 
-                                            Stopwatch sw;
-                                            sw = Stopwatch.StartNew();
                                             subscriber.ServerRefreshCallBack.OnSqlServerRefreshed(slim, DateTime.Now);
                                             v = "21,";
                                         }
@@ -513,13 +499,13 @@ namespace quaviRel
                                         }
                                         else if (s is PgServerStatusResponse)
                                         {
-                                            PgServerStatusResponse resp1 = (PgServerStatusResponse) s;
-                                            subscriber.ServerRefreshCallBack.OnPgServerRefreshed(resp1, DateTime.Now);
+                                            PgServerStatusResponse resp = (PgServerStatusResponse) s;
+                                            subscriber.ServerRefreshCallBack.OnPgServerRefreshed(resp, DateTime.Now);
                                         }
                                         else if (s is MySqlServerStatusResponse)
                                         {
-                                            MySqlServerStatusResponse resp1 = (MySqlServerStatusResponse) s;
-                                            subscriber.ServerRefreshCallBack.OnMySqlServerRefreshed(resp1, DateTime.Now);
+                                            MySqlServerStatusResponse resp = (MySqlServerStatusResponse) s;
+                                            subscriber.ServerRefreshCallBack.OnMySqlServerRefreshed(resp, DateTime.Now);
                                         }
                                     }
                                 }
@@ -533,15 +519,15 @@ namespace quaviRel
 
                                 v = "23,";
                             }
-                            catch (CommunicationObjectFaultedException cofe)
+                            catch (CommunicationObjectFaultedException faultedEx)
                             {
-                                logger.Error(cofe);
+                                logger.Error(faultedEx);
                                 badSubs.Add(subscriber);
                                 LogResponseContent(s);
                             }
-                            catch (CommunicationObjectAbortedException coae)
+                            catch (CommunicationObjectAbortedException abortedEx)
                             {
-                                logger.Error(coae, "Subscriber aborted exception");
+                                logger.Error(abortedEx, "Subscriber aborted exception");
                                 badSubs.Add(subscriber);
                                 LogResponseContent(s);
                             }
@@ -549,14 +535,14 @@ namespace quaviRel
                             {
                                 logger.Error(f, "subscriber.OnSqlServerRefreshed FaultException");
                             }
-                            catch (InsufficientMemoryException iMex)
+                            catch (InsufficientMemoryException insufficientMemoryEx)
                             {
-                                logger.Error(iMex, "MEMORY!");
+                                logger.Error(insufficientMemoryEx, "MEMORY!");
                                 LoggedGc();
                             }
-                            catch (OutOfMemoryException oOMex)
+                            catch (OutOfMemoryException outOfMemoryEx)
                             {
-                                logger.Error(oOMex, "MEMORY!");
+                                logger.Error(outOfMemoryEx, "MEMORY!");
                                 LoggedGc();
                             }
 
@@ -574,9 +560,9 @@ namespace quaviRel
                             foreach (SecureSubscriber badSub in badSubs)
                                 _subscribers.Remove(badSub);
                         }
-                        catch (Exception rmex)
+                        catch (Exception removeEx)
                         {
-                            logger.Error(rmex, "subscribers.Remove error");
+                            logger.Error(removeEx, "subscribers.Remove error");
                         }
 
                         try
@@ -617,10 +603,6 @@ namespace quaviRel
             if (_subscribers.Count == 0)
             {
                 HasClients = false;
-                if (_winService != null)
-                {
-                    bool bbb = _winService.BackGroundSamplingMode;
-                }
             }
         }
 
@@ -666,8 +648,8 @@ namespace quaviRel
                     // no subscriber is removed on that call.
                     _subscribers.ForEach(sub =>
                     {
-                        ICommunicationObject _comms = (ICommunicationObject) sub.ServerRefreshCallBack;
-                        if (_comms.State == CommunicationState.Opened)
+                        ICommunicationObject commObj = (ICommunicationObject) sub.ServerRefreshCallBack;
+                        if (commObj.State == CommunicationState.Opened)
                         {
                             logger.Info("Broadcasting server STOP: " + serverName);
                             sub.ServerRefreshCallBack.OnSqlServerStopped(serverName, DateTime.Now);
@@ -676,7 +658,7 @@ namespace quaviRel
                         {
                             logger.Info(string.Format(
                                 "Service callback state is not open ({0}), so removing subscriber from server.",
-                                _comms.State));
+                                commObj.State));
                             // store the client so that it can be removed from the list outside the loop
                             toRemove = sub;
                         }
@@ -706,8 +688,8 @@ namespace quaviRel
                     // for the subscribers after it.
                     _subscribers.ForEach(sub =>
                     {
-                        ICommunicationObject _comms = (ICommunicationObject) sub.ServerRefreshCallBack;
-                        if (_comms.State == CommunicationState.Opened)
+                        ICommunicationObject commObj = (ICommunicationObject) sub.ServerRefreshCallBack;
+                        if (commObj.State == CommunicationState.Opened)
                         {
                             logger.Info("Broadcasting server START: " + serverName);
                             sub.ServerRefreshCallBack.OnSqlServerStarted(serverName, DateTime.Now);
@@ -716,7 +698,7 @@ namespace quaviRel
                         {
                             logger.Info(string.Format(
                                 "Service callback state is not open ({0}), so removing subscriber from server.",
-                                _comms.State));
+                                commObj.State));
                             toRemove = sub;
                         }
                     });

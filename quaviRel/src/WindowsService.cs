@@ -158,7 +158,7 @@ namespace quaviRel
             {
                 ServerVmsList = new ObservableCollection<TreeViewItemVM>();
 
-                var startUpPath = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                var startUpPath = AppDomain.CurrentDomain.BaseDirectory;
 
                 // Copy alerts file from server to appdata folder
                 CopyFile(startUpPath + @"\template\alerts.db", _appDataFolder + @"\alerts.db");
@@ -621,8 +621,8 @@ namespace quaviRel
 
                         if (vm is MySqlServerVm)
                         {
-                            MySqlServerVm pgServerVm = (MySqlServerVm)vm;
-                            mySqlServers.Add(pgServerVm.ServerModel);
+                            MySqlServerVm mySqlServerVm = (MySqlServerVm)vm;
+                            mySqlServers.Add(mySqlServerVm.ServerModel);
                         }
                     }
                 }
@@ -639,21 +639,20 @@ namespace quaviRel
         /// </summary>
         private void OpenTriggerFile()
         {
-            // The name destFilename holds the template path, which is the copy source. The
-            // app-data file is created from the template only when it is missing or empty.
-            string destFilename = priteZaCommon.Helper.GetTemplateFilePath("trig.db");
-            string sourceFilename = _appDataFolder + @"\trig.db";
+            // The app-data file is created from the template only when it is missing or empty.
+            string templateFilename = priteZaCommon.Helper.GetTemplateFilePath("trig.db");
+            string dbFilename = _appDataFolder + @"\trig.db";
 
-            CopyFile(destFilename, sourceFilename);
+            CopyFile(templateFilename, dbFilename);
             try
             {
                 // If opening fails, TriggerDb stays null and startup continues. The error is
                 // logged and queued through the usage object.
-                TriggerDb = new TriggerDbFileLite(sourceFilename);
+                TriggerDb = new TriggerDbFileLite(dbFilename);
             }
             catch (Exception ex)
             {
-                Console.WriteLine(string.Format("Error initialising server trigger file {0}, \n\n{1}\n\nshutting down", destFilename, ex));
+                Console.WriteLine(string.Format("Error initialising server trigger file {0}, \n\n{1}\n\nshutting down", templateFilename, ex));
                 logger.Error(ex);
                 UseageWinService.EnqueueException(ex, "");
             }
@@ -661,17 +660,17 @@ namespace quaviRel
 
         private void OpenAlertsFile()
         {
-            string sourceFilename = _appDataFolder + @"\alerts.db";
+            string dbFilename = _appDataFolder + @"\alerts.db";
 
             try
             {
                 // If opening fails, AlertsDb stays null and startup continues. The error is logged
                 // and queued.
-                AlertsDb = new AlertsDbFileLite(sourceFilename);
+                AlertsDb = new AlertsDbFileLite(dbFilename);
             }
             catch (Exception ex)
             {
-                Console.WriteLine(string.Format("Error initialising server alerts file {0}, \n\n{1}\n\nshutting down", sourceFilename, ex));
+                Console.WriteLine(string.Format("Error initialising server alerts file {0}, \n\n{1}\n\nshutting down", dbFilename, ex));
                 logger.Error(ex);
                 UseageWinService.EnqueueException(ex, "");
             }
@@ -1038,7 +1037,7 @@ namespace quaviRel
                 // see changes.
                 ServerVmsList = new ObservableCollection<TreeViewItemVM>();
 
-                var startUpPath = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                var startUpPath = AppDomain.CurrentDomain.BaseDirectory;
 
                 // Copy alerts file from server to appdata folder
                 CopyFile(startUpPath + @"\template\alerts.db", _appDataFolder + @"\alerts.db");
