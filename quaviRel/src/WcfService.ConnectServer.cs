@@ -127,26 +127,26 @@ namespace quaviRel
                         // Reaching here means verification passed but setup failed part way
                         // through. Depending on where it failed, the server may already be in the
                         // list and the file.
-                        string ee = "Error adding new azure server after it was connected to OK\n" + e.ToString();
-                        logger.Error(ee);
-                        ProcessException(e, ee);
-                        return ee;
+                        string error = "Error adding new azure server after it was connected to OK\n" + e.ToString();
+                        logger.Error(error);
+                        ProcessException(e, error);
+                        return error;
                     }
                 }
                 else
                 {
-                    string ee = "*COULD NOT CONNECT* to new azure server\n" + err;
-                    Console.WriteLine(ee);
-                    logger.Info(ee);
-                    return ee;
+                    string error = "*COULD NOT CONNECT* to new azure server\n" + err;
+                    Console.WriteLine(error);
+                    logger.Info(error);
+                    return error;
                 }
             }
-            catch (Exception eEx)
+            catch (Exception ex)
             {
-                string edd = "Error adding new azure server\n" + eEx.ToString();
-                logger.Error(edd);
-                Console.WriteLine(edd);
-                return edd;
+                string error = "Error adding new azure server\n" + ex.ToString();
+                logger.Error(error);
+                Console.WriteLine(error);
+                return error;
             }
         }
 
@@ -221,26 +221,26 @@ namespace quaviRel
                     }
                     catch (Exception e)
                     {
-                        string ee = "Error adding new pg server after it was connected to OK\n" + e.ToString();
-                        logger.Error(ee);
-                        ProcessException(e, ee);
-                        return ee;
+                        string error = "Error adding new pg server after it was connected to OK\n" + e.ToString();
+                        logger.Error(error);
+                        ProcessException(e, error);
+                        return error;
                     }
                 }
                 else
                 {
-                    string ee = "*COULD NOT CONNECT* to new pg server\n" + err;
-                    Console.WriteLine(ee);
-                    logger.Info(ee);
-                    return ee;
+                    string error = "*COULD NOT CONNECT* to new pg server\n" + err;
+                    Console.WriteLine(error);
+                    logger.Info(error);
+                    return error;
                 }
             }
-            catch (Exception eEx)
+            catch (Exception ex)
             {
-                string edd = "Error adding new pg server\n" + eEx.ToString();
-                logger.Error(edd);
-                Console.WriteLine(edd);
-                return edd;
+                string error = "Error adding new pg server\n" + ex.ToString();
+                logger.Error(error);
+                Console.WriteLine(error);
+                return error;
             }
         }
 
@@ -307,26 +307,26 @@ namespace quaviRel
                     }
                     catch (Exception e)
                     {
-                        string ee = "Error adding new MySql server after it was connected to OK\n" + e.ToString();
-                        logger.Error(ee);
-                        ProcessException(e, ee);
-                        return ee;
+                        string error = "Error adding new MySql server after it was connected to OK\n" + e.ToString();
+                        logger.Error(error);
+                        ProcessException(e, error);
+                        return error;
                     }
                 }
                 else
                 {
-                    string ee = "*COULD NOT CONNECT* to new MySql server\n" + err;
-                    Console.WriteLine(ee);
-                    logger.Info(ee);
-                    return ee;
+                    string error = "*COULD NOT CONNECT* to new MySql server\n" + err;
+                    Console.WriteLine(error);
+                    logger.Info(error);
+                    return error;
                 }
             }
-            catch (Exception eEx)
+            catch (Exception ex)
             {
-                string edd = "Error adding new MySql server\n" + eEx.ToString();
-                logger.Error(edd);
-                Console.WriteLine(edd);
-                return edd;
+                string error = "Error adding new MySql server\n" + ex.ToString();
+                logger.Error(error);
+                Console.WriteLine(error);
+                return error;
             }
         }
 
@@ -616,9 +616,9 @@ namespace quaviRel
                                 }
                             }
                         }
-                        catch (Exception ee)
+                        catch (Exception error)
                         {
-                           logger.Error(ee, "Snooze format error: " + serverInList.Attribute("AlertsSnoozeTime").Value);
+                           logger.Error(error, "Snooze format error: " + serverInList.Attribute("AlertsSnoozeTime").Value);
                         }
                     }
                     else
@@ -664,11 +664,11 @@ namespace quaviRel
                 }
 
             }
-            catch (Exception ee)
+            catch (Exception error)
             {
                 string desc = "SaveServers() ServersXmlFile";
-                logger.Error(ee);
-                ProcessException(ee, desc);
+                logger.Error(error);
+                ProcessException(error, desc);
             }
 
             logger.Info("Done SaveServers() ServersXmlFile");

@@ -39,13 +39,11 @@ namespace quaviRel
                     if (sqlServer.PerfmonCounters != null)
                         if (sqlServer.PerfmonCounters.PhysicalDrives != null)
                         {
-                            string physicalDriveList = "";
                             foreach (PhysicalDriveCounterInfo physicalDriveCounterInfo in sqlServer.PerfmonCounters
                                          .PhysicalDrives)
                             {
                                 try
                                 {
-                                    physicalDriveList += physicalDriveCounterInfo.Name.ToUpper() + ",";
                                     // The name is upper-cased before any length check, so a null
                                     // drive name throws here and is caught by the per-drive
                                     // handler below; that skips only this drive and keeps the rest
@@ -104,7 +102,7 @@ namespace quaviRel
         [OperationBehavior]
         public Dictionary<String, bool> RefreshProperties(string serverName)
         {
-            this.UseageWcf.AddFeatureUse("RefreshProperties", null, null);
+            UseageWcf.AddFeatureUse("RefreshProperties");
             Console.WriteLine("Requesting RefreshProperties");
             Dictionary<String, bool> dic = new Dictionary<string, bool>();
             try

@@ -22,7 +22,7 @@ namespace quaviRel
 {
     public partial class WcfService: IWcfService, IDisposable
     {
-        #region Query Store
+        #region Indexes
         /// <summary>
         /// Answers from the index list the view model already holds; nothing here re-queries the
         /// server. An instance type other than OnPremSQL or AzureDbSQL matches neither branch and
@@ -474,22 +474,22 @@ namespace quaviRel
             try
             {
                 // check for OnPremDb or Azure db
-                var cont = GetControllableServerObjectVm(server, InstanceType.OnPremSQL);
-                if (cont == null)
+                var controllableVm = GetControllableServerObjectVm(server, InstanceType.OnPremSQL);
+                if (controllableVm == null)
                 {
-                    cont = GetControllableServerObjectVm(server, InstanceType.AzureDbSQL);
+                    controllableVm = GetControllableServerObjectVm(server, InstanceType.AzureDbSQL);
                 }
 
                 // The type test picks the branch. A name that matched on-prem never reaches the
                 // Azure path.
-                if (cont is SqlServerVM)
+                if (controllableVm is SqlServerVM)
                 {
                     var sqlServerVm = GetSqlServerVm(server);
                     var queryVm = (SqlQueriesVM)TVIHelper.GetTVIChildVm(sqlServerVm, "SqlQueriesVM");
                     plan = await Task.Run(async () => { return await queryVm.SqlQueries.GetExePlan(planHandle); }); 
                 }
 
-                if (cont is AzureDbVM)
+                if (controllableVm is AzureDbVM)
                 {
                     var dbVm = GetAzureDbVm(server);
                     // need to now find the database under the Azure server

@@ -73,7 +73,7 @@ namespace quaviRel
                 x.JiraAutoComplete = bool.Parse(_config.AppSettings.Settings["JiraAutoComplete"].Value);
                 x.TeamsMajorAlertWebHookUrl = _config.AppSettings.Settings["TeamsMajorAlertWebHookUrl"].Value;
                 x.TeamsMinorAlertWebHookUrl = _config.AppSettings.Settings["TeamsMinorAlertWebHookUrl"].Value;
-                x.DefaultExEventSlowThresholdMs = int.TryParse(_config.AppSettings.Settings["DefaultExEventSlowThresholdMs"]?.Value, out var wcfThr) ? wcfThr : 1000;
+                x.DefaultExEventSlowThresholdMs = int.TryParse(_config.AppSettings.Settings["DefaultExEventSlowThresholdMs"]?.Value, out var thresholdMs) ? thresholdMs : 1000;
                 x.RequireExplicitGroupMembership = bool.Parse(_config.AppSettings.Settings["RequireExplicitGroupMembership"].Value);
                 if (_config.AppSettings.Settings["AWSKey"] != null)
                 {
@@ -259,13 +259,13 @@ namespace quaviRel
             {
                 if (IsPathInsideFolder(logPath, _appDataFolder + "\\ConnectivityLogs\\") && System.IO.File.Exists(logPath))
                 {
-                    var logText2 = System.IO.File.ReadAllText(logPath);
-                    var x = Helper.TestSerialization(logText2);
+                    var fileText = System.IO.File.ReadAllText(logPath);
+                    var x = Helper.TestSerialization(fileText);
                     if (x != null)
                     {
                         logger.Error(x, "RequestConnectivityLog() - TestSerialization failed");
                     }
-                    logText = logText2;                    
+                    logText = fileText;                    
                     }               
             }
             catch (Exception ex)
@@ -361,7 +361,7 @@ namespace quaviRel
             try
             {
 
-                var server = _winService.ServersXmlFile.Descendants("Server").Where(xml2 =>xml2.Attribute("Name").Value == serverName).FirstOrDefault(xml2 => xml2.Attribute("Type").Value == "sql" || xml2.Attribute("Type").Value== InstanceType.Sql.ToString());
+                var server = _winService.ServersXmlFile.Descendants("Server").Where(serverElement =>serverElement.Attribute("Name").Value == serverName).FirstOrDefault(serverElement => serverElement.Attribute("Type").Value == "sql" || serverElement.Attribute("Type").Value== InstanceType.Sql.ToString());
 
                 if (server != null)
                 {
@@ -415,7 +415,7 @@ namespace quaviRel
 
                 if (_config.AppSettings.Settings["LogFolder"] != null)
                 {
-                    var logManager = new priteZaCommon.LogManager(_config.AppSettings.Settings["LogFolder"].Value.ToString()
+                    var logManager = new priteZaCommon.LogManager(_config.AppSettings.Settings["LogFolder"].Value
                         , priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db")
                         , Int32.Parse(_config.AppSettings.Settings["TotalLogsMaxSizeMb"].Value)
                         , Int32.Parse(_config.AppSettings.Settings["IndividualLogMaxSizeMb"].Value)
@@ -426,7 +426,6 @@ namespace quaviRel
 
 
 
-                    var x = logManager.LogDbs;
 
                     //per instance
 
@@ -492,12 +491,8 @@ namespace quaviRel
             {
                 UseageWcf.AddFeatureUse("RequestExePlansByTime");
                 Console.WriteLine("RequestExePlansByTime()");
-                var result = new List<SessionExePlan>();
                 SqlServerHistoryVM g = new SqlServerHistoryVM(_LogManager);
-                Stopwatch sw = new Stopwatch();
-                sw.Start();
                 var data = await g.LogManager.GetExePlansForSampleTime(instanceName, sampleTime);
-                sw.Stop();
                 Console.WriteLine("returning RequestExePlansByTime");
                 return data;
 
@@ -516,12 +511,8 @@ namespace quaviRel
             {
                 UseageWcf.AddFeatureUse("RequestDrivesFileIoSnapthot");
                 Console.WriteLine("RequestDrivesFileIoSnapthot()");
-                var result = new List<priteZaCommon.DTO.Sql.File>();
                 SqlServerHistoryVM g = new SqlServerHistoryVM(_LogManager);
-                Stopwatch sw = new Stopwatch();
-                sw.Start();
                 var data = await g.LogManager.GetDrivesFileIoSnapshot(instanceName, sampleTime, drive);
-                sw.Stop();                
                 Console.WriteLine("returning RequestDrivesFileIoSnapshot. Count:  " + data.Count.ToString());
                 return data;               
 
@@ -540,9 +531,9 @@ namespace quaviRel
             UseageWcf.AddFeatureUse("TestWmiConnection");
             try
             {
-                SqlServerVM sqlServerVm1 = GetSqlServerVm(serverName);
-                SqlServerCpuVM sv = (SqlServerCpuVM)priteZaCommon.Helpers.TVIHelper.GetTVIChildVm(sqlServerVm1, "SqlServerCpuVM");
-                return sv.Processes.TestWmiConnection();
+                SqlServerVM sqlServerVm = GetSqlServerVm(serverName);
+                SqlServerCpuVM cpuVm = (SqlServerCpuVM)priteZaCommon.Helpers.TVIHelper.GetTVIChildVm(sqlServerVm, "SqlServerCpuVM");
+                return cpuVm.Processes.TestWmiConnection();
             }
             catch(Exception ex)
             {

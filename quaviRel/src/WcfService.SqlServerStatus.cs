@@ -376,14 +376,14 @@ namespace quaviRel
                     // IncludeDriveCounters on the shared model is forced on for every-minute
                     // queries, so both drive-counter reads below return data. The saved value is
                     // written back right after, so the change only lasts for these two calls.
-                    var siDdriveCounters = sqlServer.IncludeDriveCounters;
+                    var savedIncludeDriveCounters = sqlServer.IncludeDriveCounters;
 
                     if (sqlServer.ExecuteEveryMinuteQueries)
                         sqlServer.IncludeDriveCounters = true;
 
                     response.LogicalDriveCounters = GetLogicalDriveCounters(sqlServer);
                     response.PhysicalDriveCounters = GetPhysicalDriveCounters(sqlServer);
-                    sqlServer.IncludeDriveCounters = siDdriveCounters;
+                    sqlServer.IncludeDriveCounters = savedIncludeDriveCounters;
 
                     response.FileIo = sqlServer.Files.ToList();
                     response.Cores = new List<CpuCore>();

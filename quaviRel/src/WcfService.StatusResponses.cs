@@ -32,7 +32,6 @@ namespace quaviRel
         /// </summary>
         /// <param name="serverName"></param>
         /// <returns></returns>
-        /// 4.1.6
         private AzureServerStatusResponse GenerateAzureServerStatusResponse(string serverName)
         {
             var azureServerStatusResponse = new AzureServerStatusResponse { Name = serverName, UserName = ServiceLogonAccount };
@@ -74,7 +73,6 @@ namespace quaviRel
                     azureServerStatusResponse.AccessLevel = azureServer.AccessLevel;
                     azureServerStatusResponse.MyServerPerms = azureServer.MyServerPerms;
                     azureServerStatusResponse.DisplayName = azureServer.DisplayName;
-                    var s1 = azureServer.DisplayName;
                     azureServerStatusResponse.IsConnected = azureServer.IsConnected;
                     // ChildDbNames stays null when no server model is found, and becomes an empty
                     // list for a server with no databases.
@@ -82,10 +80,9 @@ namespace quaviRel
 
                     foreach (var azureDb in azureServer.ChildAzureDbs) azureServerStatusResponse.ChildDbNames.Add(azureDb.Name);
 
-                    // 4.3.2 Alert frequency on the clients only
+                    // Alert frequency on the clients only
                     azureServerStatusResponse.RefreshInterval = azureServerVM.RefreshIntervalSecs;
 
-                    // 4.1.5
                     var waits2 = new List<Wait>();
 
                     // Waits are read only when IncludeQueryWaits is on. The inner catch keeps a
@@ -118,7 +115,7 @@ namespace quaviRel
         }
 
         /// <summary>
-        ///     Generates Azure Db Status - 4.1.6
+        ///     Generates Azure Db Status
         /// </summary>
         /// <param name="serverName"></param>
         /// <param name="dbName"></param>
@@ -135,7 +132,6 @@ namespace quaviRel
                 DbName = dbName,
                 UserName = ServiceLogonAccount,
 
-                // 4.1.7
                 BasicRequests = new List<BasicRequest>(),
                 BasicFileIo = new List<BasicFile>(),
                 NewDeadlocks = new List<Deadlock>(),
@@ -214,10 +210,8 @@ namespace quaviRel
                     azureDbStatusResponse.ReadOnly = azureDb.ReadOnly;
                     azureDbStatusResponse.AccessLevel = azureDb.AccessLevel;
                     azureDbStatusResponse.DisplayName = azureDb.DisplayName;
-                    var s1 = azureDb.DisplayName;
                     azureDbStatusResponse.IsConnected = azureDb.IsConnected;
 
-                    // 4.1.7
 
                     azureDbStatusResponse.ExecuteEveryMinuteQueries = azureDb.ExecuteEveryMinuteQueries;
                     azureDbStatusResponse.PointInTimeCountersDictionary = azureDb.PointInTimeCountersDictionary;
@@ -300,7 +294,6 @@ namespace quaviRel
                     }
                     azureDbStatusResponse.DbProperties = DbPropertiesResult;
 
-                    // 4.1.7
 
                     try
 
@@ -336,7 +329,7 @@ namespace quaviRel
                     { logger.Error(e1);}
 
 
-                    // 4.1.8 - Alerts
+                    // Alerts
 
                     var alerts = new List<Alert>();
 

@@ -294,12 +294,12 @@ namespace quaviRel
 				}
 
 				var tablesVm	 = (Vm.Sql.TablesVM)Helpers.TVIHelper.GetTVIChildVm(dbVm, "TablesVM");
-				var isOK         = await tablesVm.Tables.RefreshData();
+				var refreshError         = await tablesVm.Tables.RefreshData();
 				// RefreshData reports failure as a non-empty message and success as null or empty;
 				// the message is rethrown so the caller sees it.
-				if (!String.IsNullOrEmpty(isOK))
+				if (!String.IsNullOrEmpty(refreshError))
 				{
-					throw new Exception(isOK);
+					throw new Exception(refreshError);
 					
 				}
 				
@@ -347,7 +347,7 @@ namespace quaviRel
 				{
 					// Every child whose type is the memory view model adds its rows, so more than
 					// one such child would give duplicate caches.
-					foreach (var child in ((Vm.TreeViewItemVM)serverVm).Children)
+					foreach (var child in serverVm.Children)
 					{
 						// Children are matched by runtime type name, so a subclass with a
 						// different name is not picked up.
@@ -391,7 +391,7 @@ namespace quaviRel
 
 				if (serverVm != null)
 				{
-					foreach (var child in ((Vm.TreeViewItemVM)serverVm).Children)
+					foreach (var child in serverVm.Children)
 					{
 						if (child.GetType().Name == nameof(Vm.Sql.SqlServerMemoryVM))
 						{
@@ -432,7 +432,7 @@ namespace quaviRel
 
 				// There is no null check here, unlike the memory lookups above; an unknown server
 				// throws and the catch returns the empty list.
-				foreach (var child in ((Vm.TreeViewItemVM)serverVm).Children )
+				foreach (var child in serverVm.Children )
 				{
 					if (child.GetType().Name == nameof(Vm.Sql.SqlServerMemoryVM))
 					{
@@ -492,7 +492,7 @@ namespace quaviRel
 			try
 			{
                 var serverVm = GetSqlServerVm(server); 
-                foreach (var child in ((Vm.TreeViewItemVM)serverVm).Children )
+                foreach (var child in serverVm.Children )
 				{
 					if (child.GetType().Name == nameof(Vm.Sql.ErrorLogVM))
 					{
@@ -529,7 +529,7 @@ namespace quaviRel
 			try
 			{
                 var serverVm = GetSqlServerVm(request.ServerName);
-                foreach (var child in ((Vm.TreeViewItemVM)serverVm).Children )
+                foreach (var child in serverVm.Children )
 				{
 					if (child.GetType().Name == nameof(Vm.Sql.ErrorLogVM))
 					{
@@ -559,7 +559,7 @@ namespace quaviRel
 			{
                 var serverVm = GetSqlServerVm(server);
 
-                foreach (var tvi in ((Vm.TreeViewItemVM)serverVm).Children)
+                foreach (var tvi in serverVm.Children)
 				{
 					if (tvi.GetType().Name == nameof(Vm.Sql.SqlServerHealthCheckVM))
 					{

@@ -470,7 +470,7 @@ namespace quaviRel
                 // The server is matched on both Name and Type, and only the first match is
                 // updated. Any entry without a Name or Type attribute throws here, and the catch
                 // below logs it.
-                var xElement = _winService.ServersXmlFile.Descendants("Server").Where(xml2 => xml2.Attribute("Name").Value == serverName).Where(xml2 => xml2.Attribute("Type").Value == serverType).FirstOrDefault();
+                var xElement = _winService.ServersXmlFile.Descendants("Server").Where(serverElement => serverElement.Attribute("Name").Value == serverName).Where(serverElement => serverElement.Attribute("Type").Value == serverType).FirstOrDefault();
                 if (xElement != null)
                 {
                     // The attribute must already exist on the element. A missing one throws and
