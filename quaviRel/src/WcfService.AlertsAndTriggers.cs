@@ -116,8 +116,8 @@ namespace quaviRel
                     if (RequireExplicitGroupMembership())
                     {
                         IEnumerable<string> instanceNames =
-                            (await _TriggerManager.GetServerGroupsInstances()).Where((x => subscriber != null && subscriber.AllowedServerGroups.Contains(x.groupname)))
-                                .Select((x => x.instancename));
+                            (await _TriggerManager.GetServerGroupsInstances()).Where(x => subscriber != null && subscriber.AllowedServerGroups.Contains(x.groupname))
+                                .Select(x => x.instancename);
                         var selectedAlerts = new List<Alert>();
                         // Filter the selected Alerts
                         foreach (Alert alert in alerts)
@@ -177,7 +177,7 @@ namespace quaviRel
         {
             try
             {
-                Trigger foundTrigger = triggers.ListTriggers.FirstOrDefault((x => x.Name == trigger.Name));
+                Trigger foundTrigger = triggers.ListTriggers.FirstOrDefault(x => x.Name == trigger.Name);
                 if (foundTrigger != null)
                 {
                     Reflection.CopyProperties(trigger, foundTrigger);
@@ -215,7 +215,7 @@ namespace quaviRel
             try
             {
                 Triggers triggers = GetTriggersFromInstance(instanceName, instanceType);
-                Trigger trigger = triggers.ListTriggers.FirstOrDefault((x => x.Name == name));
+                Trigger trigger = triggers.ListTriggers.FirstOrDefault(x => x.Name == name);
                 if (trigger != null)
                 {
                     triggers.ListTriggers.Remove(trigger);

@@ -288,16 +288,16 @@ namespace quaviRel
 					// The entry must match on both Name and Type (ordinal comparison), so the same
 					// name registered under a different instance type is not overwritten. An entry
 					// lacking either attribute throws here and nothing is saved.
-					var el = this._winService.ServersXmlFile.Descendants("Server").Where(
+					var serverElement = this._winService.ServersXmlFile.Descendants("Server").Where(
 						x => x.Attribute("Name").Value.Equals(serverVm.Name) && x.Attribute("Type").Value.Equals(serverVm.InstanceType.ToString(), StringComparison.Ordinal)).FirstOrDefault();
-					if (el != null)
+					if (serverElement != null)
 					{
 						// Only the protected form of the password is written to the servers file,
 						// never the decoded text; k1 and k2 must be the same values used when
 						// reading it back.
-						var prot = Helper.ProtectPw(decodedPw, this.k1, this.k2);
-						el.SetAttributeValue("OSUserName", username);
-						el.SetAttributeValue("OSHash", prot);
+						var protectedPw = Helper.ProtectPw(decodedPw, this.k1, this.k2);
+						serverElement.SetAttributeValue("OSUserName", username);
+						serverElement.SetAttributeValue("OSHash", protectedPw);
 
 						// Persisting happens only after both attributes are set, so the file never
 						// holds a user name without its matching hash from this call.
@@ -332,13 +332,13 @@ namespace quaviRel
 
 				if (result.Contains("successful"))
 				{
-					var el = this._winService.ServersXmlFile.Descendants("Server").Where(
+					var serverElement = this._winService.ServersXmlFile.Descendants("Server").Where(
 						x => x.Attribute("Name").Value.Equals(serverVm.Name) && x.Attribute("Type").Value.Equals(serverVm.InstanceType.ToString(), StringComparison.Ordinal)).FirstOrDefault();
-					if (el != null)
+					if (serverElement != null)
 					{
-						var prot = Helper.ProtectPw(decodedPw, this.k1, this.k2);
-						el.SetAttributeValue("OSUserName", username);
-						el.SetAttributeValue("OSHash", prot);
+						var protectedPw = Helper.ProtectPw(decodedPw, this.k1, this.k2);
+						serverElement.SetAttributeValue("OSUserName", username);
+						serverElement.SetAttributeValue("OSHash", protectedPw);
 
 						this._winService.SaveServersXmlFile();
 					}
@@ -523,10 +523,10 @@ namespace quaviRel
 				var vm = GetAzureDbVm(server, db);
 				// The cast depends on the child view model found under this name having this exact
 				// type; a mismatch throws and is caught below.
-				var vmQ = (AzureDbHealthCheckVM)TVIHelper.GetTVIChildVm(vm, "AzureDbHealthCheckVM");
-				await vmQ.RefreshHealthChecks();
+				var childVm = (AzureDbHealthCheckVM)TVIHelper.GetTVIChildVm(vm, "AzureDbHealthCheckVM");
+				await childVm.RefreshHealthChecks();
 
-				ListChecks = vmQ.ListDbHealthChecks.ToList();
+				ListChecks = childVm.ListDbHealthChecks.ToList();
 			}
 			catch (Exception e)
 			{
@@ -548,10 +548,10 @@ namespace quaviRel
 			try
 			{
 				var vm = GetPgServerVm(server);
-				var vmQ = (PgServerHealthCheckVm)TVIHelper.GetTVIChildVm(vm, "PgServerHealthCheckVm");
-				await vmQ.RefreshHealthChecks();
+				var childVm = (PgServerHealthCheckVm)TVIHelper.GetTVIChildVm(vm, "PgServerHealthCheckVm");
+				await childVm.RefreshHealthChecks();
 
-				return vmQ.HealthChecksList.OrderBy(x => x.SortOrder).ToList();
+				return childVm.HealthChecksList.OrderBy(x => x.SortOrder).ToList();
 			}
 			catch (Exception e)
 			{
@@ -569,10 +569,10 @@ namespace quaviRel
 			try
 			{
 				var vm = GetMySqlServerVm(server);
-				var vmQ = (MySqlServerHealthCheckVm)TVIHelper.GetTVIChildVm(vm, "MySqlServerHealthCheckVm");
-				await vmQ.RefreshHealthChecks();
+				var childVm = (MySqlServerHealthCheckVm)TVIHelper.GetTVIChildVm(vm, "MySqlServerHealthCheckVm");
+				await childVm.RefreshHealthChecks();
 
-				return vmQ.HealthChecksList.OrderBy(x => x.SortOrder).ToList();
+				return childVm.HealthChecksList.OrderBy(x => x.SortOrder).ToList();
 			}
 			catch (Exception e)
 			{
@@ -611,8 +611,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
-				return await vmQ.GetExePlan(planHandle);
+				var childVm = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
+				return await childVm.GetExePlan(planHandle);
 			}
 			catch (Exception e)
 			{
@@ -635,8 +635,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
-				returnList = await vmQ.GetExePlanOperations(planHandle);
+				var childVm = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
+				returnList = await childVm.GetExePlanOperations(planHandle);
 			}
 			catch (Exception e)
 			{
@@ -656,8 +656,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
-				returnList = await vmQ.GetSlowQueries();
+				var childVm = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
+				returnList = await childVm.GetSlowQueries();
 			}
 			catch (Exception e)
 			{
@@ -677,8 +677,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
-				returnList = await vmQ.GetRecentQueries();
+				var childVm = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
+				returnList = await childVm.GetRecentQueries();
 			}
 			catch (Exception e)
 			{
@@ -698,8 +698,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
-				returnList = await vmQ.GetExpensiveCpu();
+				var childVm = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
+				returnList = await childVm.GetExpensiveCpu();
 			}
 			catch (Exception e)
 			{
@@ -719,8 +719,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
-				returnList = await vmQ.GetExpensiveReads();
+				var childVm = (AzureDbQueriesVM)TVIHelper.GetTVIChildVm(vm, "AzureDbQueriesVM");
+				returnList = await childVm.GetExpensiveReads();
 			}
 			catch (Exception e)
 			{
@@ -740,8 +740,8 @@ namespace quaviRel
 			try
 			{
 				var vm = GetAzureDbVm(server, dbName);
-				var vmQ = (AzureDbLocksVM)TVIHelper.GetTVIChildVm(vm, "AzureDbLocksVM");
-				returnList = await vmQ.GetLocks();
+				var childVm = (AzureDbLocksVM)TVIHelper.GetTVIChildVm(vm, "AzureDbLocksVM");
+				returnList = await childVm.GetLocks();
 			}
 			catch (Exception e)
 			{

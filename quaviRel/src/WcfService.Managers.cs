@@ -145,10 +145,10 @@ namespace quaviRel
 
             try
             {
-                var sqlSsVm = GetSqlServerVm(server);
-                if (sqlSsVm != null)
+                var sqlServerVm = GetSqlServerVm(server);
+                if (sqlServerVm != null)
                 {
-                    _indexManager.GetSqlServerIndexes(sqlSsVm.ServerModel);
+                    _indexManager.GetSqlServerIndexes(sqlServerVm.ServerModel);
                 }
             }
             catch (Exception e)
@@ -168,12 +168,12 @@ namespace quaviRel
 
             try
             {
-                var sqlSsVm = GetSqlServerVm(server);
-                if (sqlSsVm != null)
+                var sqlServerVm = GetSqlServerVm(server);
+                if (sqlServerVm != null)
                 {
                     // The last argument is passed as null for every request made through this
                     // method.
-                    await _indexManager.GetSqlDbSchema(sqlSsVm.ServerModel.ConnectionString, dbName, server, instanceType, null);
+                    await _indexManager.GetSqlDbSchema(sqlServerVm.ServerModel.ConnectionString, dbName, server, instanceType, null);
                 }
             }
             catch (Exception e)
@@ -684,13 +684,12 @@ namespace quaviRel
 
         /// <summary>
         /// Falls back to the text "Default Group" when the lookup throws, so a failure looks like a
-        /// server that belongs to the default group. The stopwatch is started but never read.
+        /// server that belongs to the default group.
         /// </summary>
         [OperationBehavior]
         public async Task<string> GetServerGroupName(string serverName)
         {
             UseageWcf.AddFeatureUse("GetServerGroupName");
-            Stopwatch sw = Stopwatch.StartNew();
             try
             {
                 return await _TriggerManager.GetServerGroupName(serverName);
@@ -799,13 +798,13 @@ namespace quaviRel
             Console.WriteLine("SyncServerExEventSessions");
             try
             {
-                var e = GetExEvents(sqlServerName);
-                await _exEventManager.SyncServerExEventSessions(e);
+                var exEvents = GetExEvents(sqlServerName);
+                await _exEventManager.SyncServerExEventSessions(exEvents);
 
                 var sessions = new List<string>();
                 // The names are read after the sync has finished, so they reflect the collection
                 // as updated by it.
-                foreach (var s in e.ExSessionsCollection)
+                foreach (var s in exEvents.ExSessionsCollection)
                 {
                     sessions.Add(s.Name);
                 }
@@ -824,8 +823,8 @@ namespace quaviRel
             UseageWcf.AddFeatureUse("ConnectExEventSession");
             try
             {
-                var e = GetExEvents(sqlServerName);
-                await _exEventManager.ConnectExEventSession(e, sessionName);
+                var exEvents = GetExEvents(sqlServerName);
+                await _exEventManager.ConnectExEventSession(exEvents, sessionName);
             }
             catch (Exception e)
             {
@@ -839,8 +838,8 @@ namespace quaviRel
             UseageWcf.AddFeatureUse("DisConnectExEventSession");
             try
             {
-                var e = GetExEvents(sqlServerName);
-                _exEventManager.DisConnectExEventSession(e, sessionName);
+                var exEvents = GetExEvents(sqlServerName);
+                _exEventManager.DisConnectExEventSession(exEvents, sessionName);
             }
             catch (Exception e)
             {
@@ -856,8 +855,8 @@ namespace quaviRel
         {
             try
             {
-                var e = GetExEvents(sqlServerName);
-                return await _exEventManager.GetSessionEvents(e, sessionName);
+                var exEvents = GetExEvents(sqlServerName);
+                return await _exEventManager.GetSessionEvents(exEvents, sessionName);
             }
             catch (Exception e)
             {
@@ -874,8 +873,8 @@ namespace quaviRel
         {
             try
             {
-                var e = GetExEvents(sqlServerName);
-                return await _exEventManager.SaveSessionEvent(e, sessionEvent);
+                var exEvents = GetExEvents(sqlServerName);
+                return await _exEventManager.SaveSessionEvent(exEvents, sessionEvent);
             }
             catch (Exception e)
             {
@@ -893,8 +892,8 @@ namespace quaviRel
         {
             try
             {
-                var e = GetExEvents(sqlServerName);
-                  _exEventManager.SaveSessionDuration(e, sessionName, microseconds);
+                var exEvents = GetExEvents(sqlServerName);
+                  _exEventManager.SaveSessionDuration(exEvents, sessionName, microseconds);
             }
             catch (Exception e)
             {

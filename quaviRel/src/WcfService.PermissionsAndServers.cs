@@ -148,9 +148,9 @@ namespace quaviRel
                {
                    // Only alert children take the trigger settings; every other child node is
                    // skipped.
-                   if(child is SqlAlertsVM sq)
+                   if(child is SqlAlertsVM alertsVm)
                    {
-                        sq.CopyLocalConfigFromTriggers(triggers);
+                        alertsVm.CopyLocalConfigFromTriggers(triggers);
                    } 
                }
                Console.WriteLine("Finished CopyConfigFromTriggers()");

@@ -321,7 +321,7 @@ namespace quaviRel
                         // Azure databases are matched only on the database name, not on the
                         // server. If two Azure servers hold a database with the same name, the
                         // first one in list order wins.
-                        if (((TreeViewItemVM)s).GetType().Name == "AzureServerVM")
+                        if (s.GetType().Name == "AzureServerVM")
                         {
                             foreach (var a in ((AzureServerVM)s).Children)
                             {
@@ -336,7 +336,7 @@ namespace quaviRel
 
                         // SQL Server instances are matched on the server name and return the
                         // server-level event source.
-                        if (((TreeViewItemVM)s).GetType().Name == "SqlServerVM")
+                        if (s.GetType().Name == "SqlServerVM")
                         {
                             SqlServerVM vm = (SqlServerVM)s;
                             if (vm.Name == instanceName)
@@ -425,26 +425,26 @@ namespace quaviRel
                 SqlDbVM sqlDbVm = null;
                 var dbsCount = 0;
                 var dbs = "";
-                var sqlDbSum = false;
+                var foundSummaryNode = false;
                 // Databases are looked for only under SqlDbSummaryVM nodes. Databases placed
                 // directly under the server are never found.
                 foreach (var c in sqlServerVm.Children)
                     if (c.GetType().Name == "SqlDbSummaryVM")
                     {
-                        sqlDbSum = true;
+                        foundSummaryNode = true;
                         foreach (var d in ((SqlDbSummaryVM) c).Children)
                         {
                             if (d.GetType().Name == "SqlDbVM")
                             {
-                                var sVm = (SqlDbVM) d;
+                                var childDbVm = (SqlDbVM) d;
                                 // Every database name is collected so that the not-found log shows
                                 // what was actually there.
-                                dbs = dbs + sVm.SqlDb.Name + @", ";
+                                dbs = dbs + childDbVm.SqlDb.Name + @", ";
                                 // The name match ignores case because both sides are upper-cased.
                                 // The loop keeps going after a hit, so the last matching database
                                 // wins.
-                                if (sVm.SqlDb.Name.ToUpper() == db.ToUpper())
-                                    sqlDbVm = sVm;
+                                if (childDbVm.SqlDb.Name.ToUpper() == db.ToUpper())
+                                    sqlDbVm = childDbVm;
                             }
                             // This counts every child of the summary node, not only SqlDbVM
                             // entries. The logged count can therefore be higher than the number of
@@ -453,7 +453,7 @@ namespace quaviRel
                         }
                     }
                 if (sqlDbVm == null)
-                    logger.Info(string.Format("Couldnt find db {0} on server {1}, found summary node: {2}, looked at {3} databases ({4})", db, sqlServerVm.Name, sqlDbSum, dbsCount, dbs));
+                    logger.Info(string.Format("Couldnt find db {0} on server {1}, found summary node: {2}, looked at {3} databases ({4})", db, sqlServerVm.Name, foundSummaryNode, dbsCount, dbs));
                 return sqlDbVm;
             }
             catch (Exception ex)
