@@ -249,7 +249,6 @@ namespace quaviRel
             // With no subscribers the method returns at once, so HasClients is not updated on this
             // path.
             if (_subscribers == null || !_subscribers.Any()) return;
-            DateTime start = DateTime.Now;
             // v records the last step reached. It is appended to the log message in the general
             // catch, to show where a send failed.
             string v = "1,";
@@ -598,7 +597,6 @@ namespace quaviRel
                 ProcessException(ex, s1);
             }
 
-            TimeSpan duration = DateTime.Now - start;
             // HasClients is cleared only once every subscriber has been dropped.
             if (_subscribers.Count == 0)
             {
