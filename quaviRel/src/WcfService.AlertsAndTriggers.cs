@@ -34,8 +34,8 @@ namespace quaviRel
             try
             {
                 AlerterVM alerterVm =  GetAlerterVmFromInstance(server, instanceType);
-                var alerter = alerterVm.AlertsDb;
-                foreach (Alert alert in await alerter.GetAlertsHistory(server, instanceType, startTime, endTime))
+                var alertsDb = alerterVm.AlertsDb;
+                foreach (Alert alert in await alertsDb.GetAlertsHistory(server, instanceType, startTime, endTime))
                 {
                     Exception err = Helper.TestSerialization(alert, false);
 

@@ -458,9 +458,9 @@ namespace quaviRel
             Console.WriteLine("RequestHistoryData()");
             try
             {
-                SqlServerHistoryVM g = new SqlServerHistoryVM(_LogManager);
+                SqlServerHistoryVM historyVm = new SqlServerHistoryVM(_LogManager);
                 Stopwatch sw = Stopwatch.StartNew();
-                var data = await g.GetHistory(instanceName, instanceType, requiredDates, startTime, endTime, alertTime);
+                var data = await historyVm.GetHistory(instanceName, instanceType, requiredDates, startTime, endTime, alertTime);
                 sw.Stop();
                 var msg = $"RequestHistoryData got {data.ListAllConnections.Count} data points in " + sw.Elapsed.TotalSeconds + " secs.";
                 logger.Info(msg);
@@ -491,8 +491,8 @@ namespace quaviRel
             {
                 UseageWcf.AddFeatureUse("RequestExePlansByTime");
                 Console.WriteLine("RequestExePlansByTime()");
-                SqlServerHistoryVM g = new SqlServerHistoryVM(_LogManager);
-                var data = await g.LogManager.GetExePlansForSampleTime(instanceName, sampleTime);
+                SqlServerHistoryVM historyVm = new SqlServerHistoryVM(_LogManager);
+                var data = await historyVm.LogManager.GetExePlansForSampleTime(instanceName, sampleTime);
                 Console.WriteLine("returning RequestExePlansByTime");
                 return data;
 
@@ -511,8 +511,8 @@ namespace quaviRel
             {
                 UseageWcf.AddFeatureUse("RequestDrivesFileIoSnapthot");
                 Console.WriteLine("RequestDrivesFileIoSnapthot()");
-                SqlServerHistoryVM g = new SqlServerHistoryVM(_LogManager);
-                var data = await g.LogManager.GetDrivesFileIoSnapshot(instanceName, sampleTime, drive);
+                SqlServerHistoryVM historyVm = new SqlServerHistoryVM(_LogManager);
+                var data = await historyVm.LogManager.GetDrivesFileIoSnapshot(instanceName, sampleTime, drive);
                 Console.WriteLine("returning RequestDrivesFileIoSnapshot. Count:  " + data.Count.ToString());
                 return data;               
 
