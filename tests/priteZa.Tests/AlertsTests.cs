@@ -16,7 +16,7 @@ using Xunit;
 namespace priteZa.Tests
 {
     /// <summary>
-    /// Issue 11: triggers, alerts and their history, their sending, recipients, server groups and
+    /// Triggers, alerts and their history, their sending, recipients, server groups and
     /// custom health checks, through the service's operations.
     /// </summary>
     public class AlertsTests
@@ -71,7 +71,7 @@ namespace priteZa.Tests
         }
 
         /// <summary>
-        /// Needs the PostgreSQL refresh (issue 4) to fill the server's metrics: it watches the
+        /// Needs the PostgreSQL refresh to fill the server's metrics: it watches the
         /// first two figures that the refresh fills, one for a major alert, one for a minor. The
         /// receiver refuses the second Slack post; the usage report on stop counts what was sent.
         /// </summary>

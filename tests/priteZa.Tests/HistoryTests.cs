@@ -256,7 +256,7 @@ namespace priteZa.Tests
         }
 
         /// <summary>
-        /// Needs the merge of issues 4 and 6: the PostgreSQL and MySQL samples themselves.
+        /// Needs the PostgreSQL and MySQL samples themselves.
         /// </summary>
         [Theory]
         [InlineData(PgName, InstanceType.PostgreSql)]
